@@ -4,7 +4,7 @@ namespace GALROLIA.Hr.DataAccess
     using System.Text.RegularExpressions;
     using Cloud.Public;
 
-    public class DAVirtualFirstFH
+    public partial class DAVirtualFirstFH
     {
         /// <summary>
         /// 按需求数自动获取配货数--商品类型

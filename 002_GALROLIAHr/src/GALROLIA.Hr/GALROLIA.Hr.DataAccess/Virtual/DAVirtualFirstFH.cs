@@ -6,7 +6,7 @@ using Cloud.Public.Entity;
 
 namespace GALROLIA.Hr.DataAccess
 {
-    public class DAVirtualFirstFH
+    public partial class DAVirtualFirstFH
     {
         public string StepQueryFirstInfo(DbBase db, CloudParamEntity p, string stepname, string temptable,string regions)
         {

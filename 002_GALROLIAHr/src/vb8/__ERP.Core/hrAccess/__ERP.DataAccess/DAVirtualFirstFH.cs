@@ -442,14 +442,5 @@ EXEC(@sql)
                 throw new ArgumentException("temptable");
             return name;
         }
-
-        private static string ToIdList(string regions)
-        {
-            if (string.IsNullOrWhiteSpace(regions)) return regions;
-            string body = regions.Trim();
-            if (body.StartsWith("(") && body.EndsWith(")")) body = body.Substring(1, body.Length - 2);
-            var ids = body.Split(',').Select(s => long.Parse(s.Trim().Trim('\'').Trim(), System.Globalization.CultureInfo.InvariantCulture));
-            return "(" + string.Join(",", ids) + ")";
-        }
     }
 }

@@ -6,7 +6,7 @@ using Cloud.Public.Entity;
 
 namespace GALROLIA.Hr.DataAccess
 {
-    public class DAVirtualFirstFH
+    public partial class DAVirtualFirstFH
     {
 
         public DbPageTable GetBillsPager(DbBase db, DbPageTable pt, CloudParamEntity p)
