@@ -69,15 +69,15 @@ namespace GALROLIA.Hr.BusinessLogic
                 {
                     save.UpdateRegionDpt(dbBase, new
                     {
-                        f_states = states,
-                        f_code = code,
-                        f_name = name,
-                        f_modname = base.self.UserName,
-                        f_moddate = base.self.GetDate,
-                        f_comment = comment,
-                        f_showorder = showorder,
-                        f_itemtype = itemtype,
-                        f_d_types = d_types
+                        states = states,
+                        code = code,
+                        name = name,
+                        update_name = base.self.UserName,
+                        update_date = base.self.GetDate,
+                        comment = comment,
+                        showorder = showorder,
+                        itemtype = itemtype,
+                        d_types = d_types
                     }, id);
                 }
                 else
@@ -85,17 +85,17 @@ namespace GALROLIA.Hr.BusinessLogic
                     id = self.NewId;
                     save.InsertRegionDpt(dbBase, new
                     {
-                        keyid = id,
-                        f_states = 0,
-                        f_code = code,
-                        f_name = name,
-                        f_adduserid = self.UserId,
-                        f_addname = self.UserName,
-                        f_adddate = base.self.GetDate,
-                        f_comment = comment,
-                        f_showorder = showorder,
-                        f_itemtype = itemtype,
-                        f_d_types = d_types
+                        id = id,
+                        states = 0,
+                        code = code,
+                        name = name,
+                        adduserid = self.UserId,
+                        cr_name = self.UserName,
+                        cr_date = base.self.GetDate,
+                        comment = comment,
+                        showorder = showorder,
+                        itemtype = itemtype,
+                        d_types = d_types
                     });
 
                     entity.Data = id;
@@ -320,15 +320,15 @@ namespace GALROLIA.Hr.BusinessLogic
                 {
                     save.UpdateRegionDpt(dbBase, new
                     {
-                        f_states = states,
-                        f_code = code,
-                        f_itemtype = itemtype,
-                        f_name = name,
-                        f_modname = base.self.UserName,
-                        f_moddate = base.self.GetDate,
-                        f_comment = comment,
-                        f_showorder = showorder,
-                        f_d_types = d_types
+                        states = states,
+                        code = code,
+                        itemtype = itemtype,
+                        name = name,
+                        update_name = base.self.UserName,
+                        update_date = base.self.GetDate,
+                        comment = comment,
+                        showorder = showorder,
+                        d_types = d_types
                     }, id);
 
                 }
@@ -337,17 +337,17 @@ namespace GALROLIA.Hr.BusinessLogic
                     id = self.NewId;
                     save.InsertRegionDpt(dbBase, new
                     {
-                        keyid = id,
-                        f_states = 0,
-                        f_code = code,
-                        f_itemtype = itemtype,
-                        f_name = name,
-                        f_adduserid = self.UserId,
-                        f_addname = self.UserName,
-                        f_adddate = base.self.GetDate,
-                        f_comment = comment,
-                        f_showorder = showorder,
-                        f_d_types = d_types
+                        id = id,
+                        states = 0,
+                        code = code,
+                        itemtype = itemtype,
+                        name = name,
+                        adduserid = self.UserId,
+                        cr_name = self.UserName,
+                        cr_date = base.self.GetDate,
+                        comment = comment,
+                        showorder = showorder,
+                        d_types = d_types
                     });
 
                     entity.Data = id;

@@ -60,7 +60,7 @@ USING
     where power.access = 1 and power.selection=1
 ) AS s ON (t.depot_id=s.depot_id)
 WHEN NOT MATCHED THEN INSERT(id,code,depot_id,cr_date,cr_name)
-VALUES(dbo.func_newid(),s.code,s.depot_id,GETDATE(),{1});
+VALUES(dbo.func_newid(),s.code,s.depot_id,GETDATE(),'{1}');
 ", powerdb, userid);
 
             db.Execute(sql, new { code = code });
@@ -138,7 +138,7 @@ USING
     where power.access = 1 and power.selection=1
 ) AS s ON (t.code=s.code AND t.depot_id=s.depot_id)
 WHEN NOT MATCHED THEN INSERT(id,code,depot_id,cr_date,cr_name)
-VALUES(dbo.func_newid(),s.code,s.depot_id,GETDATE(),{1});
+VALUES(dbo.func_newid(),s.code,s.depot_id,GETDATE(),'{1}');
 ", powerdb, userid);
 
             db.Execute(sql, new { code = code });
