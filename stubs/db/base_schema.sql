@@ -24,7 +24,7 @@ CREATE TABLE b_depot (
 -- bill numbers: the last number given per table (DASystemFormBill)
 CREATE TABLE s_formbill_code (
     tablename varchar(100) PRIMARY KEY,
-    code_date date NOT NULL,
+    code_date varchar(8) NOT NULL,
     seq integer NOT NULL
 );
 

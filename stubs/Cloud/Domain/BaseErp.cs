@@ -10,19 +10,26 @@ using Cloud.Public.BusinessLogic.system;
 
 namespace Cloud.Public.DataAccess.system
 {
-    /// <summary>单据编号</summary>
+    /// <summary>单据编号：日期 yyyyMMdd 加当天的 4 位流水号，每张表（每类单据）一个流水，记在 s_formbill_code</summary>
     public class DASystemFormBill
     {
         /// <summary>取表 tableName 的下一个单据编号</summary>
         public string GetCode(DbBase db, string tableName, string userId)
         {
-            throw BaseErp.NotConnected("单据编号");
+            string day = DateTime.Today.ToString("yyyyMMdd");
+            DbObject row = db.Single(@"
+MERGE INTO s_formbill_code AS a
+USING (SELECT @tablename AS tablename, @day AS code_date) AS b ON a.tablename = b.tablename
+WHEN MATCHED THEN UPDATE SET seq = CASE WHEN a.code_date = b.code_date THEN a.seq + 1 ELSE 1 END, code_date = b.code_date
+WHEN NOT MATCHED THEN INSERT (tablename, code_date, seq) VALUES (b.tablename, b.code_date, 1);
+SELECT seq FROM s_formbill_code WHERE tablename = @tablename;", new { tablename = tableName, day = day });
+            return day + row.GetInt32("seq").ToString("0000");
         }
 
         /// <summary>取某类单据（id 为 id）的下一个单据编号</summary>
         public string GetID(DbBase db, EnumFormType formType, string userId, string id)
         {
-            throw BaseErp.NotConnected("单据编号");
+            return GetCode(db, formType == EnumFormType.Quota ? "u_quota" : formType.ToString(), userId);
         }
     }
 }
@@ -31,9 +38,9 @@ namespace Cloud.Public.DataAccess
 {
     internal static class BaseErp
     {
-        internal static Exception NotConnected(string what)
+        internal static Exception NotYet(string what)
         {
-            return new NotSupportedException(what + "：数据库尚未接入");
+            return new NotSupportedException(what + "尚未实现");
         }
     }
 }
@@ -64,7 +71,7 @@ namespace Cloud.Public.BusinessLogic.domain
         /// <summary>重算配货单的合计</summary>
         public void RefreshQuota(DbBase db, string id)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotConnected("配货单刷新");
+            throw Cloud.Public.DataAccess.BaseErp.NotYet("配货单刷新");
         }
     }
 }
@@ -77,7 +84,7 @@ namespace Cloud.Public.BusinessLogic.archives
         /// <summary>按款式补配货单的吊牌价</summary>
         public void GetStyleQuotadp(DbBase db, string id, EnumStyleDpkGetWay way)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotConnected("补吊牌");
+            throw Cloud.Public.DataAccess.BaseErp.NotYet("补吊牌");
         }
     }
 }
@@ -110,7 +117,7 @@ namespace Cloud.Domain.BusinessLogic.business
         /// <summary>按发布价刷新配货单价格</summary>
         public void RefreshPricePublic(DbBase db, string id, EnumStyleDpkGetWay way)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotConnected("调价");
+            throw Cloud.Public.DataAccess.BaseErp.NotYet("调价");
         }
     }
 
@@ -124,13 +131,13 @@ namespace Cloud.Domain.BusinessLogic.business
         /// <summary>日期在仓库的锁账日期之前时抛出异常</summary>
         public void CheckLockzmDate(DbBase db, string depotId, DateTime date)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotConnected("锁账检查");
+            throw Cloud.Public.DataAccess.BaseErp.NotYet("锁账检查");
         }
 
         /// <summary>配货单登账检查</summary>
         public FormCheckResult GetQuota(DbBase db, string id)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotConnected("配货单检查");
+            throw Cloud.Public.DataAccess.BaseErp.NotYet("配货单检查");
         }
     }
 }
@@ -146,12 +153,12 @@ namespace Cloud.DataService.BusinessLogic
 
         public void ChkSure(DbBase db, string id, DateTime date, string remark)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotConnected("配货单审核");
+            throw Cloud.Public.DataAccess.BaseErp.NotYet("配货单审核");
         }
 
         public void Sure(DbBase db, string id, DateTime date, string remark)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotConnected("配货单登账");
+            throw Cloud.Public.DataAccess.BaseErp.NotYet("配货单登账");
         }
     }
 }

@@ -68,7 +68,7 @@ namespace Cloud.Public
 
         internal static string NextId()
         {
-            long id = (long)(DateTime.UtcNow - new DateTime(2020, 1, 1)).TotalMilliseconds * 100000;
+            long id = (long)(DateTime.UtcNow - new DateTime(2020, 1, 1)).TotalMilliseconds * 10000;
             long last = Interlocked.Read(ref lastId);
             while (true)
             {

@@ -61,7 +61,8 @@ namespace Cloud.Public.DataAccess
             if (first) list.Insert(0, edit); else list.Add(edit);
         }
 
-        private string Render(int start, int end)
+        /// <summary>The tokens from start to end as PostgreSQL text.</summary>
+        public string Render(int start, int end)
         {
             var sb = new StringBuilder();
             for (int i = start; i <= end; i++)

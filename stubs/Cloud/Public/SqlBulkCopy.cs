@@ -1,8 +1,11 @@
 // Stand-in for System.Data.SqlClient.SqlBulkCopy: writes a DataTable's rows into a table of the database that the
-// connection string names (the files use it with the temp database's connection string). Columns are matched by
-// position.
+// connection string names (the files use it with the temp database's connection string), by PostgreSQL's COPY.
+// Columns are matched by position; a three-part name db.dbo.table is the table of schema db.
 using System;
 using System.Data;
+using System.Globalization;
+using System.Linq;
+using Npgsql;
 
 namespace System.Data.SqlClient
 {
@@ -21,7 +24,26 @@ namespace System.Data.SqlClient
 
         public void WriteToServer(DataTable table)
         {
-            throw new NotSupportedException("数据库尚未接入");
+            string[] parts = DestinationTableName.Split('.');
+            string name = parts.Length == 3 ? parts[0] + "." + parts[2] : DestinationTableName;
+            using (var connection = new NpgsqlConnection(ConnectionString))
+            {
+                connection.Open();
+                using (var writer = connection.BeginTextImport("COPY " + name + " FROM STDIN"))
+                {
+                    foreach (DataRow row in table.Rows)
+                    {
+                        writer.Write(string.Join("\t", row.ItemArray.Select(Field)) + "\n");
+                    }
+                }
+            }
+        }
+
+        private static string Field(object value)
+        {
+            if (value == null || value == DBNull.Value) return "\\N";
+            return Convert.ToString(value, CultureInfo.InvariantCulture)
+                .Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\n", "\\n").Replace("\r", "\\r");
         }
 
         public void Dispose()

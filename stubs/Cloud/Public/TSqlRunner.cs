@@ -389,7 +389,8 @@ namespace Cloud.Public.DataAccess
 
         private bool Condition(BooleanExpression predicate, TSqlStatement statement, Scope scope)
         {
-            DbArray rows = Query("SELECT CASE WHEN " + Rewrite(statement, scope).Render(predicate) + " THEN 1 ELSE 0 END");
+            // from the word after IF / WHILE: ScriptDom may leave a leading EXISTS out of the predicate's tokens
+            DbArray rows = Query("SELECT CASE WHEN " + Rewrite(statement, scope).Render(statement.FirstTokenIndex + 1, predicate.LastTokenIndex) + " THEN 1 ELSE 0 END");
             return Convert.ToInt32(rows[0].Get("case")) == 1;
         }
 
