@@ -29,7 +29,7 @@ for i in $(seq 1 30); do
     sleep 1
 done
 
-su postgres -c "psql -q -p $PORT -v ON_ERROR_STOP=1" <<SQL
+su postgres -c "psql -q -p $PORT -v ON_ERROR_STOP=1" >/dev/null <<SQL
 SELECT pg_terminate_backend(pid) FROM pg_stat_activity WHERE datname = '$DB' AND pid <> pg_backend_pid();
 DROP DATABASE IF EXISTS $DB;
 DO \$\$BEGIN

@@ -54,13 +54,15 @@ namespace Cloud.Public
         /// <summary>前置用户勾选的款式临时表 #sty(id)</summary>
         public void AddPowerStyle(CloudParamEntity p)
         {
-            Sql.Insert(0, string.Format("select id into #sty from {0}.dbo.power_sty{1} where access=1 and selection=1;\n", p.PowerDatabase, p.UserId));
+            Sql.Insert(0, string.Format("IF OBJECT_ID('tempdb..#sty') IS NOT NULL DROP TABLE #sty;\n"
+                + "select id into #sty from {0}.dbo.power_sty{1} where access=1 and selection=1;\n", p.PowerDatabase, p.UserId));
         }
 
         /// <summary>前置用户勾选的店铺临时表 #dpt(id)</summary>
         public void AddPowerDepot(CloudParamEntity p)
         {
-            Sql.Insert(0, string.Format("select id into #dpt from {0}.dbo.power_dpt{1} where access=1 and selection=1;\n", p.PowerDatabase, p.UserId));
+            Sql.Insert(0, string.Format("IF OBJECT_ID('tempdb..#dpt') IS NOT NULL DROP TABLE #dpt;\n"
+                + "select id into #dpt from {0}.dbo.power_dpt{1} where access=1 and selection=1;\n", p.PowerDatabase, p.UserId));
         }
 
         public int Execute(object param)
