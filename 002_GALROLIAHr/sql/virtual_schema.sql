@@ -33,3 +33,32 @@ CREATE TABLE c_hr_virtual_regiondptuser (
     code bigint,
     user_id bigint
 );
+
+-- regional stock-up indents (分区备量单): header; states 0 draft, 1 audited, 2 posted (sure = 1)
+CREATE TABLE c_hr_virtual_indent (
+    id bigint NOT NULL PRIMARY KEY,
+    states int,
+    code varchar(50),
+    regiondpt_id bigint,
+    selltype varchar(50),
+    znums int,
+    comment varchar(500),
+    cr_name varchar(50),
+    cr_date datetime,
+    chk_name varchar(50),
+    chk_date datetime,
+    sure_name varchar(50),
+    sure_date datetime,
+    sure int,
+    ov_sure int,
+    isedit int
+);
+
+-- lines (code = c_hr_virtual_indent.id)
+CREATE TABLE c_hr_virtual_indentsub (
+    id bigint NOT NULL PRIMARY KEY,
+    code bigint,
+    style_id bigint,
+    clothing_id bigint,
+    nums int
+);

@@ -34,3 +34,61 @@ INSERT INTO plat_user (id, userid, username) VALUES (1, 'admin', '管理员');
 CREATE TABLE erp_power.power_styadmin (id bigint PRIMARY KEY, access integer DEFAULT 1, selection integer DEFAULT 0);
 CREATE TABLE erp_power.power_dptadmin (id bigint PRIMARY KEY, access integer DEFAULT 1, selection integer DEFAULT 0);
 CREATE TABLE erp_power.power_useradmin (id bigint PRIMARY KEY, access integer DEFAULT 1, selection integer DEFAULT 0);
+
+-- styles, colours, sizes and SKUs
+CREATE TABLE b_style (
+    id bigint PRIMARY KEY,
+    styleid varchar(50),
+    helpid varchar(50),
+    s_name varchar(100),
+    st_year varchar(20),
+    st_month varchar(20),
+    st_dl varchar(50),
+    st_xl varchar(50),
+    x_price numeric(18,2),
+    image_url varchar(200)
+);
+CREATE TABLE b_color (
+    id bigint PRIMARY KEY,
+    colorid varchar(50),
+    colorname varchar(100)
+);
+CREATE TABLE b_size (
+    id bigint PRIMARY KEY,
+    sizeid varchar(50),
+    sizename varchar(100),
+    showorder int
+);
+-- the sizes of a style
+CREATE TABLE b_stylesubs (
+    style_id bigint,
+    size_id bigint
+);
+CREATE TABLE b_clothing (
+    id bigint PRIMARY KEY,
+    clothingid varchar(50),
+    style_id bigint,
+    color_id bigint,
+    size_id bigint
+);
+
+-- shop orders (需求单): d_type 0 订货, 1 补货, 2 铺货, 3 代销, 4 买断; sure > 0 posted, ov_sure 1 closed
+CREATE TABLE u_indent (
+    id bigint PRIMARY KEY,
+    depot_id bigint,
+    d_type int,
+    sure int,
+    sure_date timestamp,
+    ov_sure int
+);
+CREATE TABLE u_indentsub (
+    id bigint PRIMARY KEY,
+    code bigint,
+    clothing_id bigint,
+    nums int
+);
+
+-- styles released for distribution (分货款式)
+CREATE TABLE u_fh_fhstyle (
+    style_id bigint
+);

@@ -72,7 +72,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 {
                     id = self.NewId;
                     code = formBill.GetCode(db, "c_hr_virtual_indent", self.UserId);
-                    var model = new { id, states = 0, code, regiondpt_id, selltype, creater = self.UserName, date = self.GetDate, isedit = 0, isuse = 0, comment };
+                    var model = new { id, states = 0, code, regiondpt_id, selltype, cr_name = self.UserName, cr_date = self.GetDate, isedit = 0, sure = 0, comment };
                     dal.SaveBill(db, model);
                 }
                 DbObject outdbo = new DbObject();
@@ -157,7 +157,7 @@ namespace GALROLIA.Hr.BusinessLogic
                         {
                             throw new Exception("没有明细，不允许操作！");
                         }
-                        editcnt = dal.Edit(db, new { states = 1, isedit = 1, isuse = 0, auditer = self.UserName, auditdate = date },
+                        editcnt = dal.Edit(db, new { states = 1, isedit = 1, sure = 0, chk_name = self.UserName, chk_date = date },
                             new { id });
                         break;
                     case "登账":
@@ -169,7 +169,7 @@ namespace GALROLIA.Hr.BusinessLogic
                         {
                             throw new Exception("没有明细，不允许操作！");
                         }
-                        editcnt = dal.Edit(db, new { states = 2, isedit = 1, isuse = 1, auditer = self.UserName, auditdate = date },
+                        editcnt = dal.Edit(db, new { states = 2, isedit = 1, sure = 1, sure_name = self.UserName, sure_date = date },
                             new { id });
                         break;
                     case "反审核":
@@ -177,7 +177,7 @@ namespace GALROLIA.Hr.BusinessLogic
                         {
                             throw new Exception("非审核状态的单不允许反审核！");
                         }
-                        editcnt = dal.Edit(db, new { states = 0, isedit = 0, isuse = 0, auditer = self.UserName, auditdate = self.GetDate },
+                        editcnt = dal.Edit(db, new { states = 0, isedit = 0, sure = 0, chk_name = self.UserName, chk_date = self.GetDate },
                             new { id });
                         break;
                     case "反登账":
@@ -259,8 +259,8 @@ namespace GALROLIA.Hr.BusinessLogic
                     type_value += dh_flag.Equals("1") ? "0," : "";
                     type_value += bh_flag.Equals("1") ? "1," : "";
                     type_value += ph_flag.Equals("1") ? "2," : "";
-                    type_value += md_flag.Equals("1") ? "3," : "";
-                    type_value += dx_flag.Equals("1") ? "4," : "";
+                    type_value += md_flag.Equals("1") ? "4," : "";
+                    type_value += dx_flag.Equals("1") ? "3," : "";
                     type_value = type_value.Substring(0, type_value.Length - 1) + ")";
                     db.BeginTransaction();
                     dal.MegerIndent(db, dbp.Database, self.UserId, regiondpt_id, id, begdate, enddate, use_style, use_depot, type_value);
@@ -367,7 +367,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 dal.DelSubByClothingId(db, id, clothing_id);
                 if (nums != 0)
                 {
-                    dal.InsertSub(db, new { id = self.NewId, c_hr_virtual_indent_id = id, style_id, clothing_id, nums });
+                    dal.InsertSub(db, new { id = self.NewId, code = id, style_id, clothing_id, nums });
                 }
                 db.Commit();
                 //刷新
