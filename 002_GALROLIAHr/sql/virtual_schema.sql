@@ -62,3 +62,129 @@ CREATE TABLE c_hr_virtual_indentsub (
     clothing_id bigint,
     nums int
 );
+
+-- distribution bills between the warehouse and the regions: dtype 0 first-level distribution (一级分货,
+-- setdepot_id = warehouse), 1 return (区域回收, setdepot_id = warehouse), 2 adjustment (区域调整,
+-- setdepot_id = source region); states 0 draft, 1 audited, 2 posted (sure = 1)
+CREATE TABLE c_hr_first_fh (
+    id bigint NOT NULL PRIMARY KEY,
+    code varchar(50),
+    dtype int,
+    states int,
+    setdepot_id bigint,
+    selltype varchar(50),
+    itemtypes varchar(200),
+    comment varchar(500),
+    cr_name varchar(50),
+    cr_date datetime,
+    chk_sure int,
+    chk_name varchar(50),
+    chk_date datetime,
+    sure int,
+    sure_name varchar(50),
+    sure_date datetime
+);
+
+-- styles of a bill (code = c_hr_first_fh.id)
+CREATE TABLE c_hr_first_fhstyle (
+    id bigint NOT NULL PRIMARY KEY,
+    code bigint,
+    style_id bigint
+);
+
+-- lines: per region and SKU (style_code = c_hr_first_fhstyle.id), itemtype = 分货类型 (订货备量...)
+CREATE TABLE c_hr_first_fhsub (
+    id bigint NOT NULL PRIMARY KEY,
+    code bigint,
+    style_code bigint,
+    style_id bigint,
+    regiondpt_id bigint,
+    clothing_id bigint,
+    nums int,
+    itemtype varchar(50)
+);
+
+-- target regions of an adjustment bill
+CREATE TABLE c_hr_first_fhdpt (
+    id bigint NOT NULL PRIMARY KEY,
+    code bigint,
+    depot_id bigint
+);
+
+-- a region's allocatable stock (二级可分, depot_id = region id): raised by posted first-level bills
+CREATE TABLE c_hr_b_stock (
+    depot_id bigint NOT NULL,
+    clothing_id bigint NOT NULL,
+    kf_num int,
+    PRIMARY KEY (depot_id, clothing_id)
+);
+
+-- a region's demand (需求): its posted, open stock-up indents
+CREATE VIEW view_vfh_nums_xq AS
+SELECT a.regiondpt_id, b.style_id, b.clothing_id, b.nums
+FROM c_hr_virtual_indent a
+INNER JOIN c_hr_virtual_indentsub b ON b.code = a.id
+WHERE a.sure > 0 AND COALESCE(a.ov_sure, 0) < 1;
+
+-- the same by 分货类型: the indent's sales type + 备量 (订货备量, 补货备量, 铺货备量)
+CREATE VIEW view_vfh_nums_item_xq AS
+SELECT a.selltype + '备量' AS itemtype, a.regiondpt_id, b.style_id, b.clothing_id, b.nums
+FROM c_hr_virtual_indent a
+INNER JOIN c_hr_virtual_indentsub b ON b.code = a.id
+WHERE a.sure > 0 AND COALESCE(a.ov_sure, 0) < 1;
+
+-- a region's demand for the 集货仓 (JHF) screens: the posted, open orders of the region's shops
+CREATE VIEW view_vfh_jhf_nums_xq AS
+SELECT c.code AS regiondpt_id, a.depot_id, a.d_type, d.style_id, b.clothing_id, b.nums
+FROM u_indent a
+INNER JOIN u_indentsub b ON b.code = a.id
+INNER JOIN c_hr_virtual_regiondptsub c ON c.depot_id = a.depot_id
+INNER JOIN b_clothing d ON d.id = b.clothing_id
+WHERE a.sure > 0 AND COALESCE(a.ov_sure, 0) < 1;
+
+-- what posted bills gave a region (已分): distributed, less returned, plus adjusted in, less adjusted out
+CREATE VIEW view_vfh_nums_yf AS
+SELECT b.regiondpt_id, b.style_id, b.clothing_id, CASE WHEN a.dtype = 1 THEN -b.nums ELSE b.nums END AS nums
+FROM c_hr_first_fh a
+INNER JOIN c_hr_first_fhsub b ON b.code = a.id
+WHERE a.sure > 0
+UNION ALL
+SELECT a.setdepot_id, b.style_id, b.clothing_id, -b.nums
+FROM c_hr_first_fh a
+INNER JOIN c_hr_first_fhsub b ON b.code = a.id
+WHERE a.sure > 0 AND a.dtype = 2;
+
+-- the same by 分货类型, for lines that carry one
+CREATE VIEW view_vfh_nums_item_yf AS
+SELECT b.itemtype, b.regiondpt_id, b.style_id, b.clothing_id, CASE WHEN a.dtype = 1 THEN -b.nums ELSE b.nums END AS nums
+FROM c_hr_first_fh a
+INNER JOIN c_hr_first_fhsub b ON b.code = a.id
+WHERE a.sure > 0 AND a.dtype IN (0, 1) AND b.itemtype IS NOT NULL;
+
+-- the order in which 分货类型 are shown and served
+CREATE VIEW view_fhorder AS
+SELECT '订货备量' AS itemtype, 1 AS showorder
+UNION ALL SELECT '补货备量', 2
+UNION ALL SELECT '铺货备量', 3
+UNION ALL SELECT '订货发货', 4
+UNION ALL SELECT '补货发货', 5
+UNION ALL SELECT '铺货发货', 6;
+
+-- second-level distribution bills (二级分货), from a region to its shops; states 0 draft, 1 audited, 2 posted
+CREATE TABLE c_hr_second_fh (
+    id bigint NOT NULL PRIMARY KEY,
+    code varchar(50),
+    regiondpt_id bigint,
+    sure int,
+    sure_date datetime
+);
+
+-- lines: per shop (depot_id) and SKU
+CREATE TABLE c_hr_second_fhsub (
+    id bigint NOT NULL PRIMARY KEY,
+    code bigint,
+    depot_id bigint,
+    clothing_id bigint,
+    nums int,
+    itemtype varchar(50)
+);

@@ -18,7 +18,15 @@ CREATE TABLE b_depot (
     id bigint PRIMARY KEY,
     depotid varchar(50),
     s_name varchar(100),
-    states integer DEFAULT 1
+    states integer DEFAULT 1,
+    merchant_id bigint,
+    st_level varchar(50)
+);
+
+CREATE TABLE b_merchant (
+    id bigint PRIMARY KEY,
+    merchantid varchar(50),
+    s_name varchar(100)
 );
 
 -- bill numbers: the last number given per table (DASystemFormBill)
@@ -45,13 +53,15 @@ CREATE TABLE b_style (
     st_month varchar(20),
     st_dl varchar(50),
     st_xl varchar(50),
+    st_bd varchar(50),
     x_price numeric(18,2),
     image_url varchar(200)
 );
 CREATE TABLE b_color (
     id bigint PRIMARY KEY,
     colorid varchar(50),
-    colorname varchar(100)
+    colorname varchar(100),
+    showorder int
 );
 CREATE TABLE b_size (
     id bigint PRIMARY KEY,
@@ -59,22 +69,51 @@ CREATE TABLE b_size (
     sizename varchar(100),
     showorder int
 );
--- the sizes of a style
+-- the sizes and the colours of a style
 CREATE TABLE b_stylesubs (
     style_id bigint,
     size_id bigint
 );
+CREATE TABLE b_stylesubc (
+    style_id bigint,
+    color_id bigint,
+    image_url varchar(200)
+);
+-- sizeid and colorid repeat the codes of the size and the colour
 CREATE TABLE b_clothing (
     id bigint PRIMARY KEY,
     clothingid varchar(50),
     style_id bigint,
     color_id bigint,
-    size_id bigint
+    size_id bigint,
+    colorid varchar(50),
+    sizeid varchar(50)
+);
+
+-- stock per warehouse and SKU: k_num on hand, zt_num in transit, p_num allocatable to quota bills (可配),
+-- kf_num free for the virtual distribution (可分)
+CREATE TABLE b_stock (
+    depot_id bigint NOT NULL,
+    clothing_id bigint NOT NULL,
+    k_num int,
+    zt_num int,
+    p_num int,
+    kf_num int,
+    PRIMARY KEY (depot_id, clothing_id)
+);
+CREATE VIEW view_b_stock AS
+SELECT depot_id, clothing_id, k_num, zt_num, p_num, kf_num FROM b_stock;
+
+-- the distribution warehouses (分货仓)
+CREATE TABLE u_fh_fhdpt (
+    depot_id bigint
 );
 
 -- shop orders (需求单): d_type 0 订货, 1 补货, 2 铺货, 3 代销, 4 买断; sure > 0 posted, ov_sure 1 closed
 CREATE TABLE u_indent (
     id bigint PRIMARY KEY,
+    code varchar(50),
+    selltype varchar(50),
     depot_id bigint,
     d_type int,
     sure int,
@@ -92,3 +131,37 @@ CREATE TABLE u_indentsub (
 CREATE TABLE u_fh_fhstyle (
     style_id bigint
 );
+
+-- quota bills (配货单) from a warehouse to a shop; vfh_id / vregion_id: made by the virtual distribution
+CREATE TABLE u_quota (
+    id bigint PRIMARY KEY,
+    code varchar(50),
+    states int,
+    chk_sure int,
+    sure int,
+    vfh_id bigint,
+    vregion_id bigint,
+    znums int
+);
+CREATE TABLE u_quotastyle (
+    id bigint PRIMARY KEY,
+    code bigint,
+    style_id bigint
+);
+CREATE TABLE u_quotasub (
+    id bigint PRIMARY KEY,
+    code bigint,
+    style_code bigint,
+    clothing_id bigint,
+    nums int
+);
+
+-- purchase plans, production schedules, goods in and goods out (for the purchase panel)
+CREATE TABLE u_plan (id bigint PRIMARY KEY, depot_id bigint, sure int);
+CREATE TABLE u_plansub (id bigint PRIMARY KEY, code bigint, clothing_id bigint, nums int);
+CREATE TABLE u_plansked (id bigint PRIMARY KEY, depot_id bigint, sure int);
+CREATE TABLE u_planskedsub (id bigint PRIMARY KEY, code bigint, clothing_id bigint, nums int);
+CREATE TABLE u_indepot (id bigint PRIMARY KEY, depot_id bigint, sure int);
+CREATE TABLE u_indepotsub (id bigint PRIMARY KEY, code bigint, clothing_id bigint, nums int);
+CREATE TABLE u_outdepot (id bigint PRIMARY KEY, depot_id bigint, sure int);
+CREATE TABLE u_outdepotsub (id bigint PRIMARY KEY, code bigint, clothing_id bigint, nums int);

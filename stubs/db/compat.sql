@@ -55,7 +55,7 @@ END$$;
 CREATE FUNCTION dbo.object_id(text) RETURNS integer
     LANGUAGE sql STABLE AS $$
 SELECT CASE WHEN position('#' IN $1) > 0
-    THEN to_regclass('pg_temp.' || quote_ident(substring($1 FROM position('#' IN $1))))::oid::integer
+    THEN to_regclass('pg_temp.' || quote_ident(lower(substring($1 FROM position('#' IN $1)))))::oid::integer
     ELSE to_regclass(replace($1, '.dbo.', '.'))::oid::integer
 END$$;
 

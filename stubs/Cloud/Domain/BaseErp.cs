@@ -68,10 +68,10 @@ namespace Cloud.Public.BusinessLogic.domain
     /// <summary>单据汇总刷新</summary>
     public class BLRefreshSummary
     {
-        /// <summary>重算配货单的合计</summary>
+        /// <summary>重算配货单的合计（总数量）</summary>
         public void RefreshQuota(DbBase db, string id)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotYet("配货单刷新");
+            db.Execute("UPDATE u_quota SET znums=(SELECT ISNULL(SUM(b.nums),0) FROM u_quotasub b WHERE b.code=@id) WHERE id=@id", new { id });
         }
     }
 }

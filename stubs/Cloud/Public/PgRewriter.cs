@@ -3,6 +3,7 @@
 // names, #temp names become quoted "#temp" names, variables become literals, and the constructs PostgreSQL writes
 // otherwise (TOP, UPDATE/DELETE ... FROM, MERGE, CREATE TABLE, SELECT INTO, CONVERT, CHAR, DATEDIFF, FOR XML PATH,
 // three-part names, table hints, T-SQL type names) are replaced by "edits" that render their parts again.
+// #temp names are quoted in lower case ("#tmp"), so that they never meet a real table and keep T-SQL's case rules.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -103,7 +104,8 @@ namespace Cloud.Public.DataAccess
                 case TSqlTokenType.QuotedIdentifier:
                     return Quote(text.Substring(1, text.Length - 2).Replace(text[0] == '[' ? "]]" : "\"\"", text[0] == '[' ? "]" : "\""));
                 case TSqlTokenType.Identifier:
-                    return text.StartsWith("#") ? Quote(text) : text;
+                    // temp table names, like all names in T-SQL here, do not depend on case
+                    return text.StartsWith("#") ? Quote(text.ToLowerInvariant()) : text;
                 case TSqlTokenType.Variable:
                     return variable(text);
                 case TSqlTokenType.UnicodeStringLiteral:

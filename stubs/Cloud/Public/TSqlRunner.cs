@@ -183,7 +183,7 @@ namespace Cloud.Public.DataAccess
             }
             finally
             {
-                foreach (string table in inner.TempTables) NonQuery("DROP TABLE IF EXISTS " + PgRewriter.Quote(table));
+                foreach (string table in inner.TempTables) NonQuery("DROP TABLE IF EXISTS " + PgRewriter.Quote(table.ToLowerInvariant()));
             }
         }
 
@@ -417,7 +417,11 @@ namespace Cloud.Public.DataAccess
                         var row = new DbObject();
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
-                            row.Set(reader.GetName(i), reader.IsDBNull(i) ? null : reader.GetValue(i));
+                            object value = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                            // a whole numeric (SUM of integers) comes back as an integer, as in T-SQL
+                            if (value is decimal && (decimal.GetBits((decimal)value)[3] & 0xFF0000) == 0
+                                && (decimal)value >= long.MinValue && (decimal)value <= long.MaxValue) value = (long)(decimal)value;
+                            row.Set(reader.GetName(i), value);
                         }
                         rows.Add(row);
                     }

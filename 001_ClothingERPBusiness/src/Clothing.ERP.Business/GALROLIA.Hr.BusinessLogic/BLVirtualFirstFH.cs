@@ -108,7 +108,7 @@ namespace GALROLIA.Hr.BusinessLogic
 
                 if (!string.IsNullOrEmpty(id))
                 {
-                    dao.UpdateFHBill(db, new { depot_id = setdepot_id, comment, selltype, itemtypes }, id);
+                    dao.UpdateFHBill(db, new { setdepot_id = setdepot_id, comment, selltype, itemtypes }, id);
                 }
                 else
                 {
@@ -118,11 +118,11 @@ namespace GALROLIA.Hr.BusinessLogic
                     {
                         id,
                         states = 0,
-                        state = 0,
+                        dtype = 0,
                         code,
-                        depot_id = setdepot_id,
-                        credentor = base.self.UserName,
-                        credate = base.self.GetDate,
+                        setdepot_id = setdepot_id,
+                        cr_name = base.self.UserName,
+                        cr_date = base.self.GetDate,
                         sure = 0,
                         chk_sure = 0,
                         comment,
@@ -644,7 +644,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(item.GetString("depot_id"
                             if (!temp.Success)
                                 return temp;
                             i = dao.edit(db,
-                                    new { states = 1, chk_sure = 1, sure = 0, chk_credetor = base.self.UserName, chk_credate = sure_date },
+                                    new { states = 1, chk_sure = 1, sure = 0, chk_name = base.self.UserName, chk_date = sure_date },
                                     new { id });
                         }
                         break;
@@ -662,7 +662,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(item.GetString("depot_id"
                             db.BeginTransaction();
                             ds.Sure(db, id, sure_date, "");
                             i = dao.edit(db,
-                                        new { states = 2, chk_sure = 1, sure = 1, sure_credetor = base.self.UserName, sure_date = sure_date },
+                                        new { states = 2, chk_sure = 1, sure = 1, sure_name = base.self.UserName, sure_date = sure_date },
                                         new { id });
                             db.Commit();
                         }
@@ -672,7 +672,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(item.GetString("depot_id"
                             if (getstates(id) != 1)
                                 throw new Exception("非审核状态的单不允许反审核！");
                             i = dao.edit(db,
-                                    new { states = 0, chk_sure = 0, sure = 0, chk_credetor = base.self.UserName, chk_credate = base.self.GetDate },
+                                    new { states = 0, chk_sure = 0, sure = 0, chk_name = base.self.UserName, chk_date = base.self.GetDate },
                                     new { id });
                         }
                         break;
@@ -920,6 +920,17 @@ select dbo.func_newid(),@code,'{3}','{0}','{4}','{1}',{2}
                 DbObject obj = new DbObject();
                 DbArray sizes = new DbArray();
                 DbArray datas = new DbArray();
+                string syscode = this.self.Get("system_menu_id").Value;
+                if (syscode.Equals("6002451"))
+                {
+                    sizes = dao.getFHMXBsizes_JHF(db, id, depot_id);
+                    datas = dao.getFHMXBdatas_JHF(db, id, depot_id);
+                }
+                else if (syscode.Equals("6002403"))
+                {
+                    sizes = dao.getFHMXBsizes(db, id, depot_id);
+                    datas = dao.getFHMXBdatas(db, id, depot_id);
+                }
                 obj.Set("sizes", sizes);
                 obj.Set("datas", datas);
                 result.Data = JsonHelper.ModelToJson(obj);

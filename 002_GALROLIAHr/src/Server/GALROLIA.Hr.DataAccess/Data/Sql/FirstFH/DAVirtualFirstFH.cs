@@ -453,7 +453,7 @@ EXEC(@sql)
 ");
             return db.Query(sql, new
             {
-                id = id,
+                code = id,
                 setdepot_id = setdepot_id,
                 style_id = style_id,
                 color_id = color_id,
