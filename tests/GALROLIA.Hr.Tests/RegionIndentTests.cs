@@ -9,43 +9,6 @@ namespace GALROLIA.Hr.Tests
     /// <summary>分区备量单: a region's stock-up indent</summary>
     public class RegionIndentTests
     {
-        /// <summary>a released style with two colours x two sizes; gives the SKU ids [colour, size]</summary>
-        private static long[,] NewStyle(out long style, out long[] colors, out long[] sizes)
-        {
-            style = NewId();
-            Sql("INSERT INTO b_style (id, styleid, helpid, s_name) VALUES (@id, @code, @code, '款' + @code); INSERT INTO u_fh_fhstyle (style_id) VALUES (@id)",
-                new { id = style, code = "ST" + style });
-            colors = new[] { NewId(), NewId() };
-            sizes = new[] { NewId(), NewId() };
-            var skus = new long[2, 2];
-            for (int c = 0; c < 2; c++)
-            {
-                Sql("INSERT INTO b_color (id, colorid, colorname) VALUES (@id, @code, @code)", new { id = colors[c], code = "C" + c });
-                Sql("INSERT INTO b_size (id, sizeid, sizename, showorder) VALUES (@id, @code, @code, @c); INSERT INTO b_stylesubs (style_id, size_id) VALUES (@style, @id)",
-                    new { id = sizes[c], code = "Z" + c, c, style });
-            }
-            for (int c = 0; c < 2; c++)
-            {
-                for (int s = 0; s < 2; s++)
-                {
-                    skus[c, s] = NewId();
-                    Sql("INSERT INTO b_clothing (id, clothingid, style_id, color_id, size_id) VALUES (@id, @code, @style, @color, @size)",
-                        new { id = skus[c, s], code = "K" + skus[c, s], style, color = colors[c], size = sizes[s] });
-                }
-            }
-            return skus;
-        }
-
-        private static string NewRegionWithShop(out long shop)
-        {
-            shop = NewId();
-            Sql("INSERT INTO b_depot (id, depotid, s_name, states) VALUES (@id, @code, @code, 1)", new { id = shop, code = "D" + shop });
-            string region = CallOk("business.virtual.regiondpt.save2", new { code = "R" + NewId(), name = "区域", d_types = "0" }).Data;
-            Tick("power_dpt", shop);
-            CallOk("business.virtual.regiondpt.mergedpts", new { code = region });
-            return region;
-        }
-
         private static void NewOrder(long shop, int type, int sure, string date, long sku, int nums)
         {
             long id = NewId();
