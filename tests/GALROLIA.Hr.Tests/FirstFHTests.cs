@@ -202,7 +202,7 @@ namespace GALROLIA.Hr.Tests
             string id = w.NewBill();
             Assert.Equal("没有明细，不允许操作！", Step(id, "审核"));
             w.Enter(id, w.A, 4, 2);
-            w.Enter(id, w.B, 2, 0);
+            CallOk("business.virtual.firstfh.sub.edit", new { id, style_id = w.Style, color_id = w.Colors[0], regiondpt_id = w.B, itemtype = "补货备量", sizeid = "Z0", nums = 2 });
             Sql("UPDATE b_stock SET kf_num = 5 WHERE clothing_id = @sku", new { sku = w.Sku[0, 0] });
             var tag2 = Call("business.virtual.firstfh.editstates", new { id, typename = "审核", date = "2026-06-10", system_menu_id = Standard });
             Assert.Equal(2, tag2.Tag);
@@ -224,6 +224,8 @@ namespace GALROLIA.Hr.Tests
             Assert.Equal(2, w.Kf("c_hr_b_stock", w.B, 0));
             var detail = JObject.Parse(CallOk("business.virtual.firstfh.detail.get", new { id = w.NewBill(), style_id = w.Style, depot_id = w.Warehouse, color_id = w.Colors[0], system_menu_id = Standard }).Data);
             Assert.Equal(3, (int)detail["datas"].Single(d => (string)d["typename"] == "欠分" && (string)d["depot_id"] == w.B && (long)d["clothing_id"] == w.Sku[0, 0])["nums"]);
+            var panel = JArray.Parse((string)JObject.Parse(CallOk("business.virtual.firstfh.fhinfo.query", new { regiondpt_id = w.B, style_id = w.Style, color_id = w.Colors[0], itemtypes = "分入" }).Data)["data"]);
+            Assert.Equal(2, (int)panel.Single(r => (string)r["typename"] == "分入")["xq_Z0"]);
         }
 
         [Fact]
