@@ -188,3 +188,42 @@ CREATE TABLE c_hr_second_fhsub (
     nums int,
     itemtype varchar(50)
 );
+
+-- a shop's demand (二级需求) by 分货类型: its posted, open orders, by order type (订货发货, 补货发货...)
+CREATE VIEW view_vfh_nums_second_item_xq AS
+SELECT CASE a.d_type WHEN 0 THEN '订货发货' WHEN 1 THEN '补货发货' WHEN 2 THEN '铺货发货' WHEN 3 THEN '代销发货' ELSE '买断发货' END AS itemtype,
+    a.depot_id, c.style_id, c.color_id, b.clothing_id, b.nums
+FROM u_indent a
+INNER JOIN u_indentsub b ON b.code = a.id
+INNER JOIN b_clothing c ON c.id = b.clothing_id
+WHERE a.sure > 0 AND COALESCE(a.ov_sure, 0) < 1;
+
+-- the same over all types
+CREATE VIEW view_vfh_nums_second_xq AS
+SELECT depot_id, style_id, clothing_id, nums FROM view_vfh_nums_second_item_xq;
+
+-- what posted second-level bills gave a shop (二级已分)
+CREATE VIEW view_vfh_nums_second_item_yf AS
+SELECT b.itemtype, b.depot_id, c.style_id, c.color_id, b.clothing_id, b.nums
+FROM c_hr_second_fh a
+INNER JOIN c_hr_second_fhsub b ON b.code = a.id
+INNER JOIN b_clothing c ON c.id = b.clothing_id
+WHERE a.sure > 0;
+
+-- the same from the quota bills that second-level posting made (as later edited)
+CREATE VIEW view_vfh_nums_second_item_yf2 AS
+SELECT a.itemtype, a.depot_id, c.style_id, c.color_id, b.clothing_id, b.nums
+FROM u_quota a
+INNER JOIN u_quotasub b ON b.code = a.id
+INNER JOIN b_clothing c ON c.id = b.clothing_id
+WHERE a.vfh_id > 0;
+
+-- a shop's demand not yet allocated (总未分)
+CREATE VIEW view_vfh_nums_second_item_zwf AS
+SELECT itemtype, depot_id, clothing_id, SUM(nums) AS zwf_nums
+FROM (
+    SELECT itemtype, depot_id, clothing_id, nums FROM view_vfh_nums_second_item_xq
+    UNION ALL
+    SELECT itemtype, depot_id, clothing_id, -nums FROM view_vfh_nums_second_item_yf2
+) a
+GROUP BY itemtype, depot_id, clothing_id;

@@ -132,15 +132,19 @@ CREATE TABLE u_fh_fhstyle (
     style_id bigint
 );
 
--- quota bills (配货单) from a warehouse to a shop; vfh_id / vregion_id: made by the virtual distribution
+-- quota bills (配货单) from a warehouse to a shop, cz_id = the shop order it serves; vfh_id / vregion_id: made by
+-- the virtual distribution
 CREATE TABLE u_quota (
     id bigint PRIMARY KEY,
     code varchar(50),
     states int,
     chk_sure int,
     sure int,
+    depot_id bigint,
+    cz_id bigint,
     vfh_id bigint,
     vregion_id bigint,
+    itemtype varchar(50),
     znums int
 );
 CREATE TABLE u_quotastyle (
@@ -155,6 +159,10 @@ CREATE TABLE u_quotasub (
     clothing_id bigint,
     nums int
 );
+
+-- shipments to shops (发货单), cz_id = the quota bill shipped
+CREATE TABLE u_sell (id bigint PRIMARY KEY, depot_id bigint, sure int, cz_id bigint);
+CREATE TABLE u_sellsub (id bigint PRIMARY KEY, code bigint, clothing_id bigint, nums int);
 
 -- purchase plans, production schedules, goods in and goods out (for the purchase panel)
 CREATE TABLE u_plan (id bigint PRIMARY KEY, depot_id bigint, sure int);

@@ -268,7 +268,6 @@ group by rdpt.id,b.id,b.style_id,b.color_id,b.size_id
 IF OBJECT_ID('tempdb..#tmp_stock2')<>0 DROP TABLE #tmp_stock2;
 select rdpt.id as regiondpt_id,b.id as clothing_id,b.style_id,b.color_id,b.size_id,sum(c.kf_num) as sjkf_nums into #tmp_stock2
 from b_clothing b(nolock)
-left join u_fh_fhdpt dpt(nolock) on 1=1
 left join c_hr_virtual_regiondpt rdpt on 1=1
 left join #sty sty on b.style_id=sty.id
 left join c_hr_b_stock c on(rdpt.id=c.depot_id and b.id=c.clothing_id)
@@ -394,7 +393,7 @@ INTO @@temptable
 FROM(
     select [style_id],
     '+@sql+' 
-    from {0} a
+    from {0} a where a.itemname<>''zkf_'' or a.regiondpt_id=(select min(b.regiondpt_id) from {0} b)
     group by [style_id]
 ) a 
 LEFT JOIN b_style c on a.style_id=c.id
@@ -417,7 +416,7 @@ INTO @@temptable
 FROM(
     select [style_id],[color_id],
     '+@sql+' 
-    from {0} a
+    from {0} a where a.itemname<>''zkf_'' or a.regiondpt_id=(select min(b.regiondpt_id) from {0} b)
     group by [style_id],[color_id]
 ) a 
 LEFT JOIN b_style c on a.style_id=c.id
