@@ -5,98 +5,97 @@ using static GALROLIA.Hr.Tests.TestData;
 
 namespace GALROLIA.Hr.Tests
 {
+    /// <summary>a warehouse holding one style (2 colours x 2 sizes), two enabled regions with posted demand</summary>
+    internal class World
+    {
+        public long Warehouse, Style, ShopA, ShopB;
+        public long[] Colors, Sizes;
+        public long[,] Sku;
+        public string A, B;
+
+        public World(int[] stock, int[] demandA, int[] demandB)
+        {
+            Sku = NewStyle(out Style, out Colors, out Sizes);
+            Warehouse = NewId();
+            Sql("INSERT INTO b_depot (id, depotid, s_name, states) VALUES (@id, @code, '总仓', 1)", new { id = Warehouse, code = "W" + Warehouse });
+            A = NewRegionWithShop(out ShopA);
+            B = NewRegionWithShop(out ShopB);
+            Tick("power_user", long.Parse(Cloud.Public.ConfigHelper.GetValue("User_Id")));
+            int order = 0;
+            foreach (string region in new[] { A, B })
+            {
+                CallOk("business.virtual.regiondpt.save2", new { id = region, code = "R" + region, name = "区域" + region, states = "1", d_types = "0", showorder = ++order });
+                CallOk("business.virtual.regiondpt.mergeusers", new { code = region });
+            }
+            for (int i = 0; i < 4; i++)
+            {
+                Sql("INSERT INTO b_stock (depot_id, clothing_id, k_num, zt_num, p_num, kf_num) VALUES (@w, @sku, 50, 0, 50, @kf)", new { w = Warehouse, sku = Sku[i / 2, i % 2], kf = stock[i] });
+            }
+            Demand(A, "订货", demandA);
+            Demand(B, "补货", demandB);
+        }
+
+        private void Demand(string region, string selltype, int[] nums)
+        {
+            long id = NewId();
+            Sql("INSERT INTO c_hr_virtual_indent (id, states, code, regiondpt_id, selltype, sure, sure_date) VALUES (@id, 2, @code, @region, @selltype, 1, '2026-06-01')",
+                new { id, code = "I" + id, region, selltype });
+            for (int i = 0; i < 4; i++)
+            {
+                Sql("INSERT INTO c_hr_virtual_indentsub (id, code, style_id, clothing_id, nums) VALUES (@sub, @id, @style, @sku, @n)",
+                    new { sub = NewId(), id, style = Style, sku = Sku[i / 2, i % 2], n = nums[i] });
+            }
+        }
+
+        public string NewBill()
+        {
+            string id = (string)JObject.Parse(CallOk("business.virtual.firstfh.save", new { setdepot_id = Warehouse, comment = "一级" }).Data)["id"];
+            Tick("power_sty", Style);
+            CallOk("business.virtual.firstfh.selectsty", new { id });
+            return id;
+        }
+
+        public string StyleCode(string id)
+        {
+            return Sql("SELECT id FROM c_hr_first_fhstyle WHERE code = @id", new { id }).Single().GetString("id");
+        }
+
+        /// <summary>lines of colour 0 for one region: nums per size</summary>
+        public Cloud.Public.CloudDataEntity Enter(string id, string region, params int[] nums)
+        {
+            var subs = Enumerable.Range(0, 2).Select(s => new { clothing_id = Sku[0, s], nums = nums[s], depot_id = region });
+            return Call("business.virtual.firstfh.stylesub.save", new
+            {
+                id, style_id = Style, style_code = StyleCode(id), setdepot_id = Warehouse, depot_id = region, color_id = Colors[0],
+                system_menu_id = FirstFHTests.Standard, subs
+            });
+        }
+
+        /// <summary>the bill's lines as region:sku-index:nums</summary>
+        public string[] Lines(string id)
+        {
+            return Sql("SELECT regiondpt_id, clothing_id, nums FROM c_hr_first_fhsub WHERE code = @id", new { id })
+                .Select(r => (r.GetString("regiondpt_id") == A ? "A" : "B") + ":" + Index(r.GetInt64("clothing_id")) + ":" + r.GetInt32("nums"))
+                .OrderBy(x => x).ToArray();
+        }
+
+        private int Index(long sku)
+        {
+            for (int i = 0; i < 4; i++) if (Sku[i / 2, i % 2] == sku) return i;
+            return -1;
+        }
+
+        public int Kf(string table, object depot, int index)
+        {
+            var row = Sql("SELECT kf_num FROM " + table + " WHERE depot_id = @depot AND clothing_id = @sku", new { depot, sku = Sku[index / 2, index % 2] });
+            return row.Count == 0 ? 0 : row[0].GetInt32("kf_num");
+        }
+    }
+
     /// <summary>一级分货: the warehouse's allocatable stock shared out to the regions</summary>
     public class FirstFHTests
     {
-        private const string Standard = "6002403";
-
-        /// <summary>a warehouse holding one style (2 colours x 2 sizes), two enabled regions with posted demand</summary>
-        private class World
-        {
-            public long Warehouse, Style;
-            public long[] Colors, Sizes;
-            public long[,] Sku;
-            public string A, B;
-
-            public World(int[] stock, int[] demandA, int[] demandB)
-            {
-                long shop;
-                Sku = NewStyle(out Style, out Colors, out Sizes);
-                Warehouse = NewId();
-                Sql("INSERT INTO b_depot (id, depotid, s_name, states) VALUES (@id, @code, '总仓', 1)", new { id = Warehouse, code = "W" + Warehouse });
-                A = NewRegionWithShop(out shop);
-                B = NewRegionWithShop(out shop);
-                Tick("power_user", long.Parse(Cloud.Public.ConfigHelper.GetValue("User_Id")));
-                int order = 0;
-                foreach (string region in new[] { A, B })
-                {
-                    CallOk("business.virtual.regiondpt.save2", new { id = region, code = "R" + region, name = "区域" + region, states = "1", d_types = "0", showorder = ++order });
-                    CallOk("business.virtual.regiondpt.mergeusers", new { code = region });
-                }
-                for (int i = 0; i < 4; i++)
-                {
-                    Sql("INSERT INTO b_stock (depot_id, clothing_id, k_num, zt_num, p_num, kf_num) VALUES (@w, @sku, 50, 0, 50, @kf)", new { w = Warehouse, sku = Sku[i / 2, i % 2], kf = stock[i] });
-                }
-                Demand(A, "订货", demandA);
-                Demand(B, "补货", demandB);
-            }
-
-            private void Demand(string region, string selltype, int[] nums)
-            {
-                long id = NewId();
-                Sql("INSERT INTO c_hr_virtual_indent (id, states, code, regiondpt_id, selltype, sure, sure_date) VALUES (@id, 2, @code, @region, @selltype, 1, '2026-06-01')",
-                    new { id, code = "I" + id, region, selltype });
-                for (int i = 0; i < 4; i++)
-                {
-                    Sql("INSERT INTO c_hr_virtual_indentsub (id, code, style_id, clothing_id, nums) VALUES (@sub, @id, @style, @sku, @n)",
-                        new { sub = NewId(), id, style = Style, sku = Sku[i / 2, i % 2], n = nums[i] });
-                }
-            }
-
-            public string NewBill()
-            {
-                string id = (string)JObject.Parse(CallOk("business.virtual.firstfh.save", new { setdepot_id = Warehouse, comment = "一级" }).Data)["id"];
-                Tick("power_sty", Style);
-                CallOk("business.virtual.firstfh.selectsty", new { id });
-                return id;
-            }
-
-            public string StyleCode(string id)
-            {
-                return Sql("SELECT id FROM c_hr_first_fhstyle WHERE code = @id", new { id }).Single().GetString("id");
-            }
-
-            /// <summary>lines of colour 0 for one region: nums per size</summary>
-            public Cloud.Public.CloudDataEntity Enter(string id, string region, params int[] nums)
-            {
-                var subs = Enumerable.Range(0, 2).Select(s => new { clothing_id = Sku[0, s], nums = nums[s], depot_id = region });
-                return Call("business.virtual.firstfh.stylesub.save", new
-                {
-                    id, style_id = Style, style_code = StyleCode(id), setdepot_id = Warehouse, depot_id = region, color_id = Colors[0],
-                    system_menu_id = Standard, subs
-                });
-            }
-
-            /// <summary>the bill's lines as region:sku-index:nums</summary>
-            public string[] Lines(string id)
-            {
-                return Sql("SELECT regiondpt_id, clothing_id, nums FROM c_hr_first_fhsub WHERE code = @id", new { id })
-                    .Select(r => (r.GetString("regiondpt_id") == A ? "A" : "B") + ":" + Index(r.GetInt64("clothing_id")) + ":" + r.GetInt32("nums"))
-                    .OrderBy(x => x).ToArray();
-            }
-
-            private int Index(long sku)
-            {
-                for (int i = 0; i < 4; i++) if (Sku[i / 2, i % 2] == sku) return i;
-                return -1;
-            }
-
-            public int Kf(string table, object depot, int index)
-            {
-                var row = Sql("SELECT kf_num FROM " + table + " WHERE depot_id = @depot AND clothing_id = @sku", new { depot, sku = Sku[index / 2, index % 2] });
-                return row.Count == 0 ? 0 : row[0].GetInt32("kf_num");
-            }
-        }
+        internal const string Standard = "6002403";
 
         private static string Step(string id, string typename, object extra = null)
         {
