@@ -161,5 +161,27 @@ FROM #c a WHERE a.id = @id", new { empty = "", id = "1" });
                 Assert.Equal("ab,c", row.GetString("names"));
             }
         }
+
+        [Fact]
+        public void TempTableOfABuilderOutlivesTheConnectionAndIsNamedInsideDynamicSql()
+        {
+            string table;
+            using (var db = Db())
+            {
+                var builder = new SqlBuilderEntity(db);
+                builder.AppendLine(@"
+CREATE TABLE #src (k VARCHAR(10), n INT)
+INSERT INTO #src VALUES ('a', 1), ('a', 2), ('b', 5)
+DECLARE @sql VARCHAR(MAX)
+SELECT @sql = 'SELECT k, SUM(n) AS n INTO @@temptable FROM #src GROUP BY k'
+EXEC(@sql)");
+                builder.Execute(new { });
+                table = builder.TableName;
+            }
+            using (var db = Db())
+            {
+                Assert.Equal(new[] { "a:3", "b:5" }, db.Query("SELECT k, n FROM " + table + " ORDER BY k").Select(r => r.GetString("k") + ":" + r.GetString("n")));
+            }
+        }
     }
 }
