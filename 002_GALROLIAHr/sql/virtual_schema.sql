@@ -170,24 +170,58 @@ UNION ALL SELECT '订货发货', 4
 UNION ALL SELECT '补货发货', 5
 UNION ALL SELECT '铺货发货', 6;
 
--- second-level distribution bills (二级分货), from a region to its shops; states 0 draft, 1 audited, 2 posted
+-- second-level distribution bills (二级分货) from a region (regiondpt_id) to its shops, shipped from the warehouse
+-- setdepot_id; states 0 draft, 1 audited, 2 posted (sure = 1)
 CREATE TABLE c_hr_second_fh (
     id bigint NOT NULL PRIMARY KEY,
     code varchar(50),
+    dtype int DEFAULT 0,
+    tag int,
+    states int,
+    setdepot_id bigint,
     regiondpt_id bigint,
+    itemtypes varchar(200),
+    comment varchar(500),
+    cr_name varchar(50),
+    cr_date datetime,
+    chk_sure int,
+    chk_name varchar(50),
+    chk_date datetime,
     sure int,
+    sure_name varchar(50),
     sure_date datetime
 );
 
--- lines: per shop (depot_id) and SKU
+-- shops of a bill (code = c_hr_second_fh.id)
+CREATE TABLE c_hr_second_fhdpt (
+    id bigint NOT NULL PRIMARY KEY,
+    code bigint,
+    depot_id bigint
+);
+
+-- styles of a bill
+CREATE TABLE c_hr_second_fhstyle (
+    id bigint NOT NULL PRIMARY KEY,
+    code bigint,
+    style_id bigint
+);
+
+-- lines: per shop (depot_id), 分货类型 and SKU (style_code = c_hr_second_fhstyle.id)
 CREATE TABLE c_hr_second_fhsub (
     id bigint NOT NULL PRIMARY KEY,
     code bigint,
+    style_code bigint,
     depot_id bigint,
+    style_id bigint,
     clothing_id bigint,
     nums int,
     itemtype varchar(50)
 );
+
+-- the quota bills that second-level posting makes: the bill (vfh_id), its region and its 分货类型
+ALTER TABLE u_quota ADD vfh_id bigint;
+ALTER TABLE u_quota ADD vregion_id bigint;
+ALTER TABLE u_quota ADD itemtype varchar(50);
 
 -- a shop's demand (二级需求) by 分货类型: its posted, open orders, by order type (订货发货, 补货发货...)
 CREATE VIEW view_vfh_nums_second_item_xq AS

@@ -13,14 +13,17 @@ CREATE TABLE plat_user (
     username varchar(100)
 );
 
--- shops and warehouses
+-- shops and warehouses: d_type 0, 1, 10, 80, 81, 90, 91 are warehouses, others shops; lock_date: books are
+-- locked up to that date
 CREATE TABLE b_depot (
     id bigint PRIMARY KEY,
     depotid varchar(50),
     s_name varchar(100),
     states integer DEFAULT 1,
+    d_type integer DEFAULT 10,
     merchant_id bigint,
-    st_level varchar(50)
+    st_level varchar(50),
+    lock_date timestamp
 );
 
 CREATE TABLE b_merchant (
@@ -54,6 +57,8 @@ CREATE TABLE b_style (
     st_dl varchar(50),
     st_xl varchar(50),
     st_bd varchar(50),
+    j_cost numeric(18,2),
+    j_price numeric(18,2),
     x_price numeric(18,2),
     image_url varchar(200)
 );
@@ -79,10 +84,11 @@ CREATE TABLE b_stylesubc (
     color_id bigint,
     image_url varchar(200)
 );
--- sizeid and colorid repeat the codes of the size and the colour
+-- styleid, colorid and sizeid repeat the codes of the style, the colour and the size
 CREATE TABLE b_clothing (
     id bigint PRIMARY KEY,
     clothingid varchar(50),
+    styleid varchar(50),
     style_id bigint,
     color_id bigint,
     size_id bigint,
@@ -114,6 +120,7 @@ CREATE TABLE u_indent (
     id bigint PRIMARY KEY,
     code varchar(50),
     selltype varchar(50),
+    setdepot_id bigint,
     depot_id bigint,
     d_type int,
     sure int,
@@ -132,33 +139,68 @@ CREATE TABLE u_fh_fhstyle (
     style_id bigint
 );
 
--- quota bills (配货单) from a warehouse to a shop, cz_id = the shop order it serves; vfh_id / vregion_id: made by
--- the virtual distribution
+-- quota bills (配货单) from a warehouse (setdepot_id) to a shop (depot_id), cz_id = the shop order it serves;
+-- states 0 draft, 1 audited (chk_sure), 2 posted (sure); znums / xpsums / spsums: totals of the lines
 CREATE TABLE u_quota (
     id bigint PRIMARY KEY,
     code varchar(50),
     states int,
-    chk_sure int,
-    sure int,
-    depot_id bigint,
+    selltype varchar(50),
+    d_type int,
     cz_id bigint,
-    vfh_id bigint,
-    vregion_id bigint,
-    itemtype varchar(50),
-    znums int
+    setmerchant_id bigint,
+    setdepot_id bigint,
+    merchant_id bigint,
+    depot_id bigint,
+    crdate timestamp,
+    cr_date timestamp,
+    cr_name varchar(50),
+    chk_sure int,
+    chk_date timestamp,
+    chk_name varchar(50),
+    sure int,
+    sure_date timestamp,
+    sure_name varchar(50),
+    set_date timestamp,
+    comment varchar(500),
+    znums int,
+    xpsums numeric(18,2),
+    spsums numeric(18,2)
 );
 CREATE TABLE u_quotastyle (
     id bigint PRIMARY KEY,
     code bigint,
-    style_id bigint
+    boxid varchar(20),
+    style_id bigint,
+    j_cost numeric(18,2),
+    j_price numeric(18,2),
+    x_price numeric(18,2),
+    discount numeric(18,4),
+    s_price numeric(18,2)
 );
 CREATE TABLE u_quotasub (
     id bigint PRIMARY KEY,
     code bigint,
     style_code bigint,
     clothing_id bigint,
-    nums int
+    nums int,
+    j_cost numeric(18,2),
+    j_price numeric(18,2),
+    x_price numeric(18,2),
+    s_price numeric(18,2),
+    discount numeric(18,4)
 );
+
+-- a customer's account: ye (balance) = yfsums - yssums
+CREATE TABLE s_merchant_account (
+    merchant_id bigint PRIMARY KEY,
+    yfsums numeric(18,2),
+    yssums numeric(18,2)
+);
+
+-- retail sales of the shops
+CREATE TABLE u_retail (id bigint PRIMARY KEY, depot_id bigint, sure int, sure_date timestamp);
+CREATE TABLE u_retailsub (id bigint PRIMARY KEY, code bigint, clothing_id bigint, nums int);
 
 -- shipments to shops (发货单), cz_id = the quota bill shipped
 CREATE TABLE u_sell (id bigint PRIMARY KEY, depot_id bigint, sure int, cz_id bigint);

@@ -68,8 +68,8 @@ namespace GALROLIA.Hr.Tests
                 for (int s = 0; s < 2; s++)
                 {
                     skus[c, s] = NewId();
-                    Sql("INSERT INTO b_clothing (id, clothingid, style_id, color_id, size_id, colorid, sizeid) VALUES (@id, @code, @style, @color, @size, @colorid, @sizeid)",
-                        new { id = skus[c, s], code = "K" + skus[c, s], style, color = colors[c], size = sizes[s], colorid = "C" + c, sizeid = "Z" + s });
+                    Sql("INSERT INTO b_clothing (id, clothingid, styleid, style_id, color_id, size_id, colorid, sizeid) VALUES (@id, @code, @styleid, @style, @color, @size, @colorid, @sizeid)",
+                        new { id = skus[c, s], code = "K" + skus[c, s], styleid = "ST" + style, style, color = colors[c], size = sizes[s], colorid = "C" + c, sizeid = "Z" + s });
                 }
             }
             return skus;

@@ -34,17 +34,6 @@ SELECT seq FROM s_formbill_code WHERE tablename = @tablename;", new { tablename 
     }
 }
 
-namespace Cloud.Public.DataAccess
-{
-    internal static class BaseErp
-    {
-        internal static Exception NotYet(string what)
-        {
-            return new NotSupportedException(what + "尚未实现");
-        }
-    }
-}
-
 namespace Cloud.Public.BusinessLogic.system
 {
     /// <summary>单据类型</summary>
@@ -68,10 +57,14 @@ namespace Cloud.Public.BusinessLogic.domain
     /// <summary>单据汇总刷新</summary>
     public class BLRefreshSummary
     {
-        /// <summary>重算配货单的合计（总数量）</summary>
+        /// <summary>重算配货单的合计：总数量、吊牌金额、结算金额</summary>
         public void RefreshQuota(DbBase db, string id)
         {
-            db.Execute("UPDATE u_quota SET znums=(SELECT ISNULL(SUM(b.nums),0) FROM u_quotasub b WHERE b.code=@id) WHERE id=@id", new { id });
+            db.Execute(@"UPDATE u_quota SET
+znums=(SELECT ISNULL(SUM(b.nums),0) FROM u_quotasub b WHERE b.code=@id),
+xpsums=(SELECT ISNULL(SUM(b.nums*b.x_price),0) FROM u_quotasub b WHERE b.code=@id),
+spsums=(SELECT ISNULL(SUM(b.nums*b.s_price),0) FROM u_quotasub b WHERE b.code=@id)
+WHERE id=@id", new { id });
         }
     }
 }
@@ -81,10 +74,14 @@ namespace Cloud.Public.BusinessLogic.archives
     /// <summary>款式档案</summary>
     public class BLArchivesStyle
     {
-        /// <summary>按款式补配货单的吊牌价</summary>
+        /// <summary>按款式档案补配货单缺少的吊牌价</summary>
         public void GetStyleQuotadp(DbBase db, string id, EnumStyleDpkGetWay way)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotYet("补吊牌");
+            db.Execute(@"
+UPDATE a SET a.x_price=c.x_price FROM u_quotasub a INNER JOIN u_quotastyle b ON a.style_code=b.id INNER JOIN b_style c ON b.style_id=c.id
+WHERE a.code=@id AND ISNULL(a.x_price,0)=0;
+UPDATE a SET a.x_price=c.x_price FROM u_quotastyle a INNER JOIN b_style c ON a.style_id=c.id
+WHERE a.code=@id AND ISNULL(a.x_price,0)=0;", new { id });
         }
     }
 }
@@ -114,10 +111,16 @@ namespace Cloud.Domain.BusinessLogic.business
         {
         }
 
-        /// <summary>按发布价刷新配货单价格</summary>
+        /// <summary>按款式档案当前的吊牌价刷新配货单价格（结算价 = 吊牌价 × 折扣）</summary>
         public void RefreshPricePublic(DbBase db, string id, EnumStyleDpkGetWay way)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotYet("调价");
+            db.Execute(@"
+UPDATE a SET a.x_price=c.x_price,a.s_price=c.x_price*ISNULL(a.discount,1)
+FROM u_quotasub a INNER JOIN u_quotastyle b ON a.style_code=b.id INNER JOIN b_style c ON b.style_id=c.id
+WHERE a.code=@id;
+UPDATE a SET a.x_price=c.x_price,a.s_price=c.x_price*ISNULL(a.discount,1)
+FROM u_quotastyle a INNER JOIN b_style c ON a.style_id=c.id
+WHERE a.code=@id;", new { id });
         }
     }
 
@@ -128,16 +131,23 @@ namespace Cloud.Domain.BusinessLogic.business
         {
         }
 
-        /// <summary>日期在仓库的锁账日期之前时抛出异常</summary>
+        /// <summary>日期不晚于仓库的锁账日期时抛出异常</summary>
         public void CheckLockzmDate(DbBase db, string depotId, DateTime date)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotYet("锁账检查");
+            DbObject depot = db.QueryItem("SELECT lock_date FROM b_depot WHERE id=@id AND lock_date>=@date", new { id = depotId, date });
+            if (!depot.IsEmpty())
+            {
+                throw new Exception("单据日期已锁账，不允许登账！");
+            }
         }
 
-        /// <summary>配货单登账检查</summary>
+        /// <summary>配货单登账检查：单据存在、未登账且有数量时 tag 为 0</summary>
         public FormCheckResult GetQuota(DbBase db, string id)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotYet("配货单检查");
+            DbObject quota = db.QueryItem(@"
+SELECT a.id FROM u_quota a WHERE a.id=@id AND ISNULL(a.sure,0)=0
+AND EXISTS(SELECT 1 FROM u_quotasub b WHERE b.code=a.id AND b.nums>0)", new { id });
+            return new FormCheckResult { tag = quota.IsEmpty() ? 1 : 0 };
         }
     }
 }
@@ -147,18 +157,43 @@ namespace Cloud.DataService.BusinessLogic
     /// <summary>配货单审核、登账</summary>
     public class DSQuota
     {
+        private readonly CloudParamEntity p;
+
         public DSQuota(CloudParamEntity p)
         {
+            this.p = p;
         }
 
+        /// <summary>审核</summary>
         public void ChkSure(DbBase db, string id, DateTime date, string remark)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotYet("配货单审核");
+            db.Execute("UPDATE u_quota SET states=1,chk_sure=1,chk_date=@date,chk_name=@name WHERE id=@id AND ISNULL(sure,0)=0",
+                new { id, date, name = p.UserName });
         }
 
+        /// <summary>
+        /// 登账：配出仓的可配库存减少；虚拟分货生成的配货单在 P1005013（草稿配货单占用区域可分）开启时同时扣减区域可分
+        /// </summary>
         public void Sure(DbBase db, string id, DateTime date, string remark)
         {
-            throw Cloud.Public.DataAccess.BaseErp.NotYet("配货单登账");
+            db.Execute(@"
+UPDATE a SET a.p_num=ISNULL(a.p_num,0)-b.nums
+FROM b_stock a INNER JOIN
+(
+    SELECT bb.setdepot_id,aa.clothing_id,SUM(aa.nums) AS nums FROM u_quotasub aa INNER JOIN u_quota bb ON aa.code=bb.id
+    WHERE bb.id=@id GROUP BY bb.setdepot_id,aa.clothing_id
+) b ON (a.depot_id=b.setdepot_id AND a.clothing_id=b.clothing_id);
+UPDATE u_quota SET states=2,sure=1,sure_date=@date,sure_name=@name WHERE id=@id", new { id, date, name = p.UserName });
+            if (p.SystemParams.GetBoolean("P1005013"))
+            {
+                db.Execute(@"
+UPDATE a SET a.kf_num=ISNULL(a.kf_num,0)-b.nums
+FROM c_hr_b_stock a INNER JOIN
+(
+    SELECT bb.vregion_id,aa.clothing_id,SUM(aa.nums) AS nums FROM u_quotasub aa INNER JOIN u_quota bb ON aa.code=bb.id
+    WHERE bb.id=@id AND bb.vfh_id>0 GROUP BY bb.vregion_id,aa.clothing_id
+) b ON (a.depot_id=b.vregion_id AND a.clothing_id=b.clothing_id);", new { id });
+            }
         }
     }
 }

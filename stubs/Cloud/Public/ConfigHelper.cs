@@ -33,6 +33,28 @@ namespace Cloud.Public
             return token == null || token.Type == JTokenType.Null ? "" : token.ToString();
         }
 
+        /// <summary>改一个配置值（本进程内）：key 为 "UserId" 或 "SystemParams.P1005013" 这样的路径，value 为 JSON 值或文本</summary>
+        public static void Set(string key, string value)
+        {
+            JToken token;
+            try
+            {
+                token = JToken.Parse(value);
+            }
+            catch (Newtonsoft.Json.JsonReaderException)
+            {
+                token = new JValue(value);
+            }
+            string[] path = key.Split('.');
+            JObject target = Settings;
+            for (int i = 0; i < path.Length - 1; i++)
+            {
+                if (!(target[path[i]] is JObject)) target[path[i]] = new JObject();
+                target = (JObject)target[path[i]];
+            }
+            target[path[path.Length - 1]] = token;
+        }
+
         /// <summary>取一组配置（系统参数、用户参数）</summary>
         public static DbObject GetObject(string key)
         {

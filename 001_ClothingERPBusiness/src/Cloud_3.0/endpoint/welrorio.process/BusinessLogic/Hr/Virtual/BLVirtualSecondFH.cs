@@ -114,21 +114,21 @@ namespace GALROLIA.Hr.BusinessLogic
 
                 id = self.GetDbObject.GetString("id");
                 code = self.GetDbObject.GetString("code");
-                var setdepotid = self.GetDbObject.GetString("setdepot_id");
-                var regiondptid = self.GetDbObject.GetString("regiondpt_id");
+                var setdepot_id = self.GetDbObject.GetString("setdepot_id");
+                var regiondpt_id = self.GetDbObject.GetString("regiondpt_id");
                 var comment = self.GetDbObject.GetString("comment");
                 var itemtypes = self.GetDbObject.GetString("itemtypes");
                 //编辑
                 if (!string.IsNullOrEmpty(id))
                 { 
-                    da.UpdateFHBill(db, new { setdepotid, regiondptid, comment, itemtypes }, id);
+                    da.UpdateFHBill(db, new { setdepot_id, regiondpt_id, comment, itemtypes }, id);
                 }
                 //新增
                 else
                 {
                     id = self.NewId;
                     code = daSystemFormBill.GetCode(db, "c_hr_second_fh", self.UserId);
-                    da.SaveFHBill(db, new { id, states = 0, tag = 0, code, setdepotid, regiondptid, crname = self.UserName, crdate = self.GetDate, chkSure = 0, Sure = 0, comment, itemtypes });
+                    da.SaveFHBill(db, new { id, states = 0, tag = 0, code, setdepot_id, regiondpt_id, cr_name = self.UserName, cr_date = self.GetDate, chk_sure = 0, Sure = 0, comment, itemtypes });
                 }
 
                 var mo = new DbObject();
@@ -653,7 +653,7 @@ namespace GALROLIA.Hr.BusinessLogic
                         {
                             return checkResult;
                         }
-                        ret = da.Edit(db, new { states = 1, chkSure = 1, Sure = 0, chkName = self.UserName, chkDate = date }
+                        ret = da.Edit(db, new { states = 1, chk_sure = 1, Sure = 0, chk_name = self.UserName, chk_date = date }
                             , new { id = id });
                         break;
 
@@ -758,7 +758,7 @@ namespace GALROLIA.Hr.BusinessLogic
                         }
                         db.Execute(sqlStyles.ToString());
                         dbdata.Sure(db, id, date, "");
-                        ret = da.Edit(db, new { states = 2, chkSure = 1, Sure = 1, sureName = self.UserName, sureDate = date }
+                        ret = da.Edit(db, new { states = 2, chk_sure = 1, Sure = 1, sure_name = self.UserName, sure_date = date }
                             , new { id = id });
                         db.Commit();
 
@@ -776,7 +776,7 @@ namespace GALROLIA.Hr.BusinessLogic
                         {
                             throw new Exception("非审核状态的单不允许反审核！");
                         }
-                        ret = da.Edit(db, new { states = 0, chkSure = 0, Sure = 0, chkName = self.UserName, chkDate = self.GetDate }
+                        ret = da.Edit(db, new { states = 0, chk_sure = 0, Sure = 0, chk_name = self.UserName, chk_date = self.GetDate }
                                , new { id = id });
                         break;
 
