@@ -82,7 +82,10 @@ CREATE TABLE c_hr_first_fh (
     chk_date datetime,
     sure int,
     sure_name varchar(50),
-    sure_date datetime
+    sure_date datetime,
+    depot_states int,
+    dpk int,
+    flag int
 );
 
 -- styles of a bill (code = c_hr_first_fh.id)

@@ -57,6 +57,9 @@ CREATE TABLE b_style (
     st_dl varchar(50),
     st_xl varchar(50),
     st_bd varchar(50),
+    st_xz varchar(50),
+    st_brand varchar(50),
+    st_patern varchar(50),
     j_cost numeric(18,2),
     j_price numeric(18,2),
     x_price numeric(18,2),
@@ -109,6 +112,10 @@ CREATE TABLE b_stock (
 );
 CREATE VIEW view_b_stock AS
 SELECT depot_id, clothing_id, k_num, zt_num, p_num, kf_num FROM b_stock;
+
+-- the base distribution module's quota styles and lines (分货配货)
+CREATE TABLE u_fh_quotastyle (id bigint PRIMARY KEY);
+CREATE TABLE u_fh_quotasub (id bigint PRIMARY KEY, style_code bigint);
 
 -- the distribution warehouses (分货仓)
 CREATE TABLE u_fh_fhdpt (

@@ -102,11 +102,12 @@ namespace GALROLIA.Hr.BusinessLogic
                     {
                         id = id,
                         states = 0,
+                        dtype = 1,
                         depot_states = 1,
                         code = code,
                         setdepot_id = setdepot_id,
-                        maker = self.UserName,
-                        maketime = self.GetDate,
+                        cr_name = self.UserName,
+                        cr_date = self.GetDate,
                         dpk=0,
                         flag=0,
                         comment = comment,
@@ -405,6 +406,10 @@ namespace GALROLIA.Hr.BusinessLogic
         public CloudDataEntity DelBillHSStyle()
         {
             CloudDataEntity cce = new CloudDataEntity();
+            using (DbBase db = self.GetDbBase())
+            {
+                new DAVirtualReturn().DelBillHSStyle(db, self.Get("ids").Value);
+            }
             return cce;
         }
 
@@ -563,7 +568,7 @@ namespace GALROLIA.Hr.BusinessLogic
                             }          
                             data2 = checkkfnumBigThenpnum(id);
                             int data2_count = data2.Count;
-                            b = baDAO.edit(dbBase, new { states = 1, depot_states = 1, dpk = 0, checker = self.UserName, date = date }, new { id = id });
+                            b = baDAO.edit(dbBase, new { states = 1, depot_states = 1, dpk = 0, chk_name = self.UserName, chk_date = date }, new { id = id });
                         #endregion
                         break;
                     case "登账":
@@ -613,7 +618,7 @@ namespace GALROLIA.Hr.BusinessLogic
                                     }
                                         dbBase.BeginTransaction();
                                             baDAO1.Sure(dbBase, id, date, "");
-                                       b = baDAO.edit(dbBase, new { states = 2, depot_states = 1, dpk = 1, checker = self.UserName, date = date }, new { id = id });
+                                       b = baDAO.edit(dbBase, new { states = 2, depot_states = 1, dpk = 1, sure_name = self.UserName, sure_date = date }, new { id = id });
                                         dbBase.Commit();
                             }
                             else
@@ -625,7 +630,7 @@ namespace GALROLIA.Hr.BusinessLogic
                     case "反审核":
                         if (getstates("c_hr_first_fh", id) == 1)
                         {
-                            b = baDAO.edit(dbBase, new { states = 0, depot_states = 0, dpk = 0, checker = self.UserName, date = self.GetDate }, new { id = id });
+                            b = baDAO.edit(dbBase, new { states = 0, depot_states = 0, dpk = 0, chk_name = self.UserName, chk_date = self.GetDate }, new { id = id });
                         }
                         else
                         {
