@@ -85,7 +85,8 @@ CREATE TABLE c_hr_first_fh (
     sure_date datetime,
     depot_states int,
     dpk int,
-    flag int
+    flag int,
+    finish int
 );
 
 -- styles of a bill (code = c_hr_first_fh.id)
@@ -95,7 +96,8 @@ CREATE TABLE c_hr_first_fhstyle (
     style_id bigint
 );
 
--- lines: per region and SKU (style_code = c_hr_first_fhstyle.id), itemtype = 分货类型 (订货备量...)
+-- lines: per region and SKU (style_code = c_hr_first_fhstyle.id), itemtype = 分货类型 (订货备量...);
+-- x_nums: the quantity an adjustment application asked for
 CREATE TABLE c_hr_first_fhsub (
     id bigint NOT NULL PRIMARY KEY,
     code bigint,
@@ -104,6 +106,7 @@ CREATE TABLE c_hr_first_fhsub (
     regiondpt_id bigint,
     clothing_id bigint,
     nums int,
+    x_nums int,
     itemtype varchar(50)
 );
 

@@ -82,7 +82,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 {
                     id = self.NewId;
                     code = bill.GetCode(db, "c_hr_first_fh", self.UserId);
-                    vc.SaveBill(db, new { id = id, states = 0, type = 2, code = code, setdepot_id = setdepotid1, creator = self.UserName, credate = self.GetDate, sures = 0, finish = 0, comment = comment });
+                    vc.SaveBill(db, new { id = id, states = 0, dtype = 2, code = code, setdepot_id = setdepotid1, cr_name = self.UserName, cr_date = self.GetDate, sure = 0, finish = 0, comment = comment });
                 }
                 DbObject retobj = new DbObject();
                 retobj.Set("id", id);
@@ -401,7 +401,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
                         {
                             throw new Exception("虚拟区域库的可分库存超出：" + nums[0].GetString("styleid"));
                         }
-                        ret = vc.edit(db, new { typecode = 1, statescode = 1, dptkc = 0, editor = self.UserName, editdate = date }, new { id = id });
+                        ret = vc.edit(db, new { states = 1, chk_sure = 1, sure = 0, chk_name = self.UserName, chk_date = date }, new { id = id });
                         break;
                     case "登账":
                         if (getstates("c_hr_first_fh", id) == 1)
@@ -418,7 +418,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
                             //开启事务
                             db.BeginTransaction();
                             vcds.Sure(db, id, self.GetDate, "");
-                            ret = vc.edit(db, new { typecode = 2, statescode = 1, dptkc = 1, editor = self.UserName, editdate = date }, new { id = id });
+                            ret = vc.edit(db, new { states = 2, chk_sure = 1, sure = 1, sure_name = self.UserName, sure_date = date }, new { id = id });
                             //提交事务
                             db.Commit();
 
@@ -431,7 +431,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
                     case "反审核":
                         if (getstates("c_hr_first_fh", id) == 1)
                         {
-                            ret = vc.edit(db, new { typecode = 0, statescode = 0, dptkc = 0, editor = self.UserName, editdate = self.GetDate }, new { id = id });
+                            ret = vc.edit(db, new { states = 0, chk_sure = 0, sure = 0, chk_name = self.UserName, chk_date = self.GetDate }, new { id = id });
                         }
                         else
                         {
@@ -619,7 +619,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
                     //开启事务
                     db.BeginTransaction();
                     //单表
-                    changedt.SaveBill(db, new { id = id, states = 0, type = 2, code = code, setdepot_id = wsetdepot_id, creator = self.UserName, credate = self.GetDate, sures = 0, finish = 0, comment = "" });
+                    changedt.SaveBill(db, new { id = id, states = 0, dtype = 2, code = code, setdepot_id = wsetdepot_id, cr_name = self.UserName, cr_date = self.GetDate, sure = 0, finish = 0, comment = "" });
                     //明细
                     changedt.AddSub(db, id, tempTab, wsetdepot_id, setdepot_id);
                     //提交事务
@@ -751,7 +751,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
                         {
                             return cdem;
                         }
-                        ret = vc.edit(db, new { typecode = 1, statescode = 1, dptkc = 0, editor = self.UserName, editdate = date }, new { id = id });
+                        ret = vc.edit(db, new { states = 1, chk_sure = 1, sure = 0, chk_name = self.UserName, chk_date = date }, new { id = id });
                         break;
                     case "登账":
                         if (getstates("c_hr_first_fh", id) == 1)
@@ -772,7 +772,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
                             //开启事务
                             db.BeginTransaction();
                             vcds.Sure(db, id, self.GetDate, "");
-                            ret = vc.edit(db, new { typecode = 2, statescode = 1, dptkc = 1, editor = self.UserName, editdate = date }, new { id = id });
+                            ret = vc.edit(db, new { states = 2, chk_sure = 1, sure = 1, sure_name = self.UserName, sure_date = date }, new { id = id });
                             //提交事务
                             db.Commit();
 
@@ -789,7 +789,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
                             {
                                 self.ShowRaiseMessage("此登录账号没有调出区域的操作权限！");
                             }
-                            ret = vc.edit(db, new { typecode = 0, statescode = 0, dptkc = 0, editor = self.UserName, editdate = self.GetDate }, new { id = id });
+                            ret = vc.edit(db, new { states = 0, chk_sure = 0, sure = 0, chk_name = self.UserName, chk_date = self.GetDate }, new { id = id });
                         }
                         else
                         {
@@ -806,7 +806,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
                             //开启事务
                             db.BeginTransaction();
                             vcds.Unsure(db, id, self.GetDate, "");
-                            ret = vc.edit(db, new { typecode = 1, statescode = 1, dptkc = 0, editor = self.UserName, editdate = date }, new { id = id });
+                            ret = vc.edit(db, new { states = 1, chk_sure = 1, sure = 0, chk_name = self.UserName, chk_date = date }, new { id = id });
                             //提交事务
                             db.Commit();
                         }

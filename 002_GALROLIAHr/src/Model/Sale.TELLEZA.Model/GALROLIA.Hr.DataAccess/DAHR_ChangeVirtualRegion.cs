@@ -155,7 +155,7 @@ EXEC(@sql)
 ");
             return db.Query(sql, new
                 {
-                    id = id,
+                    code = id,
                     depot_id = depot_id,
                     style_id = style_id,
                     color_id = color_id
@@ -281,7 +281,7 @@ EXEC(@sql)
 ");
             return db.Query(sql, new
             {
-                id = id,
+                code = id,
                 depot_id = depot_id,
                 style_id = style_id,
                 color_id = color_id
@@ -450,7 +450,7 @@ EXEC(@sql)
 ");
             return db.Query(sql, new
             {
-                id = id,
+                code = id,
                 depot_id = depot_id,
                 style_id = style_id,
                 color_id = color_id
@@ -595,7 +595,7 @@ EXEC(@sql)
 ");
             return db.Query(sql, new
             {
-                id = id,
+                code = id,
                 depot_id = depot_id,
                 style_id = style_id,
                 color_id = color_id
@@ -983,7 +983,7 @@ and a.setdepot_id in {0}
                 filter_begdate = p.Get("filter_begdate").Value,
                 filter_enddate = p.Get("filter_enddate").Value,
                 filter_search_text = p.Get("filter_search_text").Value,
-                username = p.UserName,
+                filter_username = p.UserName,
                 user_id = p.User_Id
             });
 
@@ -1374,7 +1374,7 @@ FROM #tmp_xq a LEFT JOIN
 (
     select aa.regiondpt_id,aa.clothing_id,sum(bb.nums) yf_nums
     from #tmp1 aa left join {0} bb on (aa.clothing_id=bb.clothing_id)
-    left join c_hr_virtual_regiondptsub cc on bb.depot_id=cc.depot_id
+    left join c_hr_virtual_regiondptsub cc on (bb.depot_id=cc.depot_id and aa.regiondpt_id=cc.code)
     where cc.code<>@regiondpt_id
     and bb.style_id=@style_id and bb.color_id=@color_id
     group by aa.regiondpt_id,aa.clothing_id
@@ -1679,6 +1679,7 @@ select dbo.func_newid(),@code,sty.id,@regiondpt_id,aa.style_id,bb.id,sum(cast(aa
 from {0} aa 
 inner join c_hr_first_fhstyle sty on (sty.code=@code and aa.style_id=sty.style_id)
 inner join b_clothing bb(nolock) on (aa.style_id=bb.style_id and aa.color_id=bb.color_id and aa.sizeid=bb.sizeid)
+where aa.regiondpt_id=@setregiondpt_id
 group by sty.id,aa.style_id,bb.id
 ", tablename);
             db.Execute(sql, new
