@@ -75,7 +75,7 @@ namespace GALROLIA.Hr.Tests
         public string[] Lines(string id)
         {
             return Sql("SELECT regiondpt_id, clothing_id, nums FROM c_hr_first_fhsub WHERE code = @id", new { id })
-                .Select(r => (r.GetString("regiondpt_id") == A ? "A" : "B") + ":" + Index(r.GetInt64("clothing_id")) + ":" + r.GetInt32("nums"))
+                .Select(r => (r.GetString("regiondpt_id") == A ? "A" : "B") + ":" + Index(long.Parse(r.GetString("clothing_id"))) + ":" + r.GetInt32("nums"))
                 .OrderBy(x => x).ToArray();
         }
 

@@ -29,8 +29,8 @@ namespace GALROLIA.Hr.Tests
             Assert.Equal(2, quotas.Count);
             string quota = (string)quotas.Single(q => (string)q["selltype"] == "补货")["id"];
             var lines = Sql("SELECT id, clothing_id FROM u_quotasub WHERE code = @quota", new { quota });
-            string small = lines.Single(l => l.GetInt64("clothing_id") == r.Sku[0, 0]).GetString("id");
-            string large = lines.Single(l => l.GetInt64("clothing_id") == r.Sku[0, 1]).GetString("id");
+            string small = lines.Single(l => long.Parse(l.GetString("clothing_id")) == r.Sku[0, 0]).GetString("id");
+            string large = lines.Single(l => long.Parse(l.GetString("clothing_id")) == r.Sku[0, 1]).GetString("id");
 
             CallOk("business.virtual.region.reffh.fix", new { id = quota, data = new[] { new { id = large, fh_nums = "3" } } });
             Assert.Equal(4, Sql("SELECT znums FROM u_quota WHERE id = @quota", new { quota }).Single().GetInt32("znums"));

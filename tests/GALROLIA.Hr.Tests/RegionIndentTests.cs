@@ -147,8 +147,8 @@ namespace GALROLIA.Hr.Tests
             CallOk("business.virtual.regionindent.addstyle", new { id });
 
             var line = Sql("SELECT style_id, clothing_id, nums FROM c_hr_virtual_indentsub WHERE code = @id", new { id }).Single();
-            Assert.Equal(style, line.GetInt64("style_id"));
-            Assert.Equal(sku[1, 1], line.GetInt64("clothing_id"));
+            Assert.Equal(style, long.Parse(line.GetString("style_id")));
+            Assert.Equal(sku[1, 1], long.Parse(line.GetString("clothing_id")));
             Assert.Equal(0, line.GetInt32("nums"));
         }
 

@@ -64,7 +64,7 @@ INSERT INTO u_indentsub (id, code, clothing_id, nums) VALUES (@sub, @id, @sku, @
             public string[] Lines(string id)
             {
                 return Sql("SELECT depot_id, clothing_id, itemtype, nums FROM c_hr_second_fhsub WHERE code = @id", new { id })
-                    .Select(r => (r.GetInt64("depot_id") == Shop1 ? "1" : "2") + ":" + (r.GetInt64("clothing_id") == Sku[0, 0] ? 0 : 1) + ":" + r.GetString("itemtype") + ":" + r.GetInt32("nums"))
+                    .Select(r => (long.Parse(r.GetString("depot_id")) == Shop1 ? "1" : "2") + ":" + (long.Parse(r.GetString("clothing_id")) == Sku[0, 0] ? 0 : 1) + ":" + r.GetString("itemtype") + ":" + r.GetInt32("nums"))
                     .OrderBy(x => x).ToArray();
             }
 
@@ -114,7 +114,7 @@ INSERT INTO u_indentsub (id, code, clothing_id, nums) VALUES (@sub, @id, @sku, @
         {
             var r = new Region();
             string id = r.NewBill();
-            Assert.Equal(new[] { r.Shop1, r.Shop2 }, Sql("SELECT depot_id FROM c_hr_second_fhdpt WHERE code = @id", new { id }).Select(x => x.GetInt64("depot_id")).OrderBy(x => x));
+            Assert.Equal(new[] { r.Shop1, r.Shop2 }, Sql("SELECT depot_id FROM c_hr_second_fhdpt WHERE code = @id", new { id }).Select(x => long.Parse(x.GetString("depot_id"))).OrderBy(x => x));
             r.Edit(id, r.Shop1, "订货发货", 0, 1);
             r.Edit(id, r.Shop2, "补货发货", 0, 1);
 

@@ -7,13 +7,10 @@ namespace Cloud.Public
 {
     public class CloudParameter
     {
-        public CloudParameter(string name, string value)
+        public CloudParameter(string value)
         {
-            Name = name;
             Value = value ?? "";
         }
-
-        public string Name { get; private set; }
 
         /// <summary>参数值，未传时为空串</summary>
         public string Value { get; private set; }
@@ -69,7 +66,7 @@ namespace Cloud.Public
 
         public CloudParameter Get(string name)
         {
-            return new CloudParameter(name, Request.GetString(name));
+            return new CloudParameter(Request.GetString(name));
         }
 
         /// <summary>参数存在且不为空</summary>

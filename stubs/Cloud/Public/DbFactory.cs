@@ -13,20 +13,19 @@ namespace Cloud.Public
 {
     public class DbFactory : IDisposable
     {
+        private readonly string connectionString;
         private TSqlRunner runner;
 
         public DbFactory(string connectionString)
         {
-            ConnectionString = connectionString;
+            this.connectionString = connectionString;
         }
-
-        public string ConnectionString { get; private set; }
 
         private TSqlRunner Runner
         {
             get
             {
-                if (runner == null) runner = new TSqlRunner(ConnectionString);
+                if (runner == null) runner = new TSqlRunner(connectionString);
                 return runner;
             }
         }

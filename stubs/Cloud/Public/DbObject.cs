@@ -47,12 +47,7 @@ namespace Cloud.Public
             return (int)GetDecimal(key);
         }
 
-        public long GetInt64(string key)
-        {
-            return (long)GetDecimal(key);
-        }
-
-        public decimal GetDecimal(string key)
+        private decimal GetDecimal(string key)
         {
             object value = Get(key);
             if (value is bool) return (bool)value ? 1 : 0;

@@ -11,12 +11,12 @@ namespace System.Data.SqlClient
 {
     public class SqlBulkCopy : IDisposable
     {
+        private readonly string connectionString;
+
         public SqlBulkCopy(string connectionString)
         {
-            ConnectionString = connectionString;
+            this.connectionString = connectionString;
         }
-
-        public string ConnectionString { get; private set; }
 
         public int BatchSize { get; set; }
 
@@ -26,7 +26,7 @@ namespace System.Data.SqlClient
         {
             string[] parts = DestinationTableName.Split('.');
             string name = parts.Length == 3 ? parts[0] + "." + parts[2] : DestinationTableName;
-            using (var connection = new NpgsqlConnection(ConnectionString))
+            using (var connection = new NpgsqlConnection(connectionString))
             {
                 connection.Open();
                 using (var writer = connection.BeginTextImport("COPY " + name + " FROM STDIN"))
