@@ -133,11 +133,12 @@ namespace Cloud.Public.DataAccess
             return Name(name.DatabaseIdentifier) + "." + Name(name.BaseIdentifier);
         }
 
-        private static string PgType(DataTypeReference type, Func<TSqlFragment, string> render)
+        /// <summary>The T-SQL type's PostgreSQL name.</summary>
+        public string PgType(DataTypeReference type)
         {
             var sql = type as SqlDataTypeReference;
-            if (sql == null) return render(type);
-            string args = sql.Parameters.Count == 0 ? "" : "(" + string.Join(",", sql.Parameters.Select(p => render(p))) + ")";
+            if (sql == null) return Render(type);
+            string args = sql.Parameters.Count == 0 ? "" : "(" + string.Join(",", sql.Parameters.Select(Render)) + ")";
             bool max = sql.Parameters.Count == 1 && sql.Parameters[0] is MaxLiteral;
             switch (sql.SqlDataTypeOption)
             {
@@ -164,14 +165,8 @@ namespace Cloud.Public.DataAccess
                 case SqlDataTypeOption.Text:
                 case SqlDataTypeOption.NText: return "text";
                 case SqlDataTypeOption.UniqueIdentifier: return "uuid";
-                default: return render(type);
+                default: return Render(type);
             }
-        }
-
-        /// <summary>The T-SQL type's PostgreSQL name.</summary>
-        public string PgType(DataTypeReference type)
-        {
-            return PgType(type, Render);
         }
 
         private static readonly Dictionary<int, string> dateStyles = new Dictionary<int, string>
