@@ -231,8 +231,12 @@ namespace GALROLIA.Hr.Tests
         public void PanelsShowStockDemandAndShopOrders()
         {
             var w = new World(new[] { 6, 9, 9, 9 }, new[] { 4, 2, 0, 0 }, new[] { 5, 0, 0, 0 });
+            Sql(@"INSERT INTO u_fh_fhdpt (depot_id) VALUES (@w); INSERT INTO u_plan (id, depot_id, sure) VALUES (@posted, @w, 1), (@draft, @w, 0);
+INSERT INTO u_plansub (id, code, clothing_id, nums) VALUES (@l1, @posted, @sku, 20), (@l2, @draft, @sku, 100)",
+                new { w = w.Warehouse, posted = NewId(), draft = NewId(), l1 = NewId(), l2 = NewId(), sku = w.Sku[0, 0] });
             var po = JArray.Parse((string)JObject.Parse(CallOk("business.virtual.firstfh.po.query", new { depot_id = w.Warehouse, style_id = w.Style, color_id = w.Colors[0] }).Data)["data"]);
             Assert.Equal(6, (int)po.Single(r => (string)r["typename"] == "E可分")["xq_Z0"]);
+            Assert.Equal(20, (int)po.Single(r => (string)r["typename"] == "A采购")["xq_Z0"]);
             Assert.Equal(100, (int)po.Single(r => (string)r["typename"] == "D可配")["xq_Z1nums"]);
 
             var indents = JArray.Parse((string)JObject.Parse(CallOk("business.virtual.firstfh.indent.query", new { regiondpt_id = w.A, style_id = w.Style, color_id = w.Colors[0], itemtypes = "备量" }).Data)["data"]);

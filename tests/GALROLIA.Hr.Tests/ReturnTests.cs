@@ -115,11 +115,14 @@ namespace GALROLIA.Hr.Tests
             object line = new { id, style_id = w.Style, color_id = w.Colors[0], sizeid = "Z0", regiondpt_id = w.B, itemtype = "补货备量", nums = 2 };
             CallOk("business.virtual.hs.sub.edit", line);
             Assert.Equal("不允许为负数！", Call("business.virtual.hs.sub.edit", new { id, style_id = w.Style, color_id = w.Colors[0], sizeid = "Z0", regiondpt_id = w.B, itemtype = "补货备量", nums = -1 }).MessageInfo);
+            CallOk("business.virtual.hs.sub.edit", new { id, style_id = w.Style, color_id = w.Colors[0], sizeid = "Z0", regiondpt_id = w.A, itemtype = "订货备量", nums = 1 });
 
             var data = JArray.Parse((string)JObject.Parse(CallOk("business.virtual.hs.sub.query",
                 new { id, setdepot_id = w.Warehouse, style_id = w.Style, color_id = w.Colors[0], itemtypes = "订货备量,补货备量" }).Data)["data"]);
             var b = data.Single(r => (string)r["regiondpt_id"] == w.B && (string)r["itemtype"] == "补货备量");
             Assert.Equal("5|2", (int)b["yf_Z0"] + "|" + (int)b["bc_Z0"]);
+            var a = data.First(r => (string)r["regiondpt_id"] == w.A);
+            Assert.Equal("3|3", (int)a["sykhs_Z0"] + "|" + (int)b["sykhs_Z0"]);
         }
 
         [Fact]

@@ -93,6 +93,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 DataAccess.DAVirtualRegionIndent dal = new DataAccess.DAVirtualRegionIndent();
                 db.BeginTransaction();
                 dal.DeleteRegionIndentSub(db, id);
+                dal.RefreshZNums(db, id);
                 db.Commit();
             }
             return cde;

@@ -725,8 +725,8 @@ end
 --更新SKU的本次合计数量
 update a set a.total_bc=b.nums
 from #temp_data a left join 
-(select aa.clothing_id,sum(aa.bc_nums) as nums from #temp_data aa group by aa.clothing_id)
-b on (a.clothing_id=b.clothing_id)
+(select aa.regiondpt_id,aa.clothing_id,sum(aa.bc_nums) as nums from #temp_data aa group by aa.regiondpt_id,aa.clothing_id)
+b on (a.regiondpt_id=b.regiondpt_id and a.clothing_id=b.clothing_id)
 
 --更新剩余可回收
 update a set a.sykhs_nums=isnull(a.qysjkf_nums,0)-isnull(a.total_bc,0) from #temp_data a;

@@ -35,7 +35,7 @@ CREATE TABLE #tmp
 
 --采购数据（商品计划单）
 insert into #tmp(typename,itemname,clothing_id,style_id,color_id,size_id,sizeid,nums)
-select 'A采购','xq_',c.id,c.style_id,c.color_id,c.size_id,c.sizeid,sum(b.nums) as nums
+select 'A采购','xq_',c.id,c.style_id,c.color_id,c.size_id,c.sizeid,sum(case when d.depot_id is not null then b.nums end) as nums
 from b_clothing c(nolock) 
 left join u_plansub b(nolock) on b.clothing_id=c.id
 left join u_plan a(nolock) on (a.id=b.code and a.sure>0)
@@ -45,7 +45,7 @@ group by c.id,c.style_id,c.color_id,c.size_id,c.sizeid
 
 --实裁数据（商品裁床单）
 insert into #tmp(typename,itemname,clothing_id,style_id,color_id,size_id,sizeid,nums)
-select 'B实裁','xq_',c.id,c.style_id,c.color_id,c.size_id,c.sizeid,sum(b.nums) as nums
+select 'B实裁','xq_',c.id,c.style_id,c.color_id,c.size_id,c.sizeid,sum(case when d.depot_id is not null then b.nums end) as nums
 from b_clothing c(nolock) 
 left join u_planskedsub b(nolock) on b.clothing_id=c.id
 left join u_plansked a(nolock) on (a.id=b.code and a.sure>0)
@@ -57,7 +57,7 @@ group by c.id,c.style_id,c.color_id,c.size_id,c.sizeid
 insert into #tmp(typename,itemname,clothing_id,style_id,color_id,size_id,sizeid,nums)
 select 'C净入库','xq_',a.id,a.style_id,a.color_id,a.size_id,a.sizeid,sum(a.nums)
 from(
-    select c.id,c.style_id,c.color_id,c.size_id,c.sizeid,b.nums
+    select c.id,c.style_id,c.color_id,c.size_id,c.sizeid,case when d.depot_id is not null then b.nums end as nums
     from b_clothing c(nolock) 
     left join u_indepotsub b(nolock) on b.clothing_id=c.id
     left join u_indepot a(nolock) on (a.id=b.code and a.sure>0)
@@ -66,7 +66,7 @@ from(
 
     union all
     
-    select c.id,c.style_id,c.color_id,c.size_id,c.sizeid,-1*b.nums
+    select c.id,c.style_id,c.color_id,c.size_id,c.sizeid,case when d.depot_id is not null then -1*b.nums end
     from b_clothing c(nolock) 
     left join u_outdepotsub b(nolock) on b.clothing_id=c.id
     left join u_outdepot a(nolock) on (a.id=b.code and a.sure>0)
