@@ -130,7 +130,7 @@ namespace GALROLIA.Hr.Tests
             EditSub(id, style, colors[1], sizes[1], 4);
             CallOk("business.virtual.regionindent.delsub", new { id });
             Assert.Empty(Rows(CallOk("business.virtual.regionindent.billnums.query", new { id })));
-            Assert.Equal(0, Sql("SELECT ISNULL(znums, 0) AS n FROM c_hr_virtual_indent WHERE id = @id", new { id }).Single().GetInt32("n"));
+            Assert.Equal(0, ZNums(id));
         }
 
         [Fact]
