@@ -126,6 +126,7 @@ INSERT INTO u_indentsub (id, code, clothing_id, nums) VALUES (@line, @id, @sku, 
             Assert.Equal("", Edit("business.virtual.change.edit", id, "审核"));
             Assert.Equal("", Edit("business.virtual.change.edit", id, "登账"));
             Assert.Equal("不允许反登账！", Edit("business.virtual.change.edit", id, "反登账"));
+            Assert.Equal("非草稿状态的单不允许编辑！", Call("business.virtual.change.bill.save", new { id, setdepot_id = r.C, comment = "改" }).MessageInfo);
             Assert.Equal("3|7|3", r.Kf(r.A) + "|" + r.Kf(r.B) + "|" + r.Kf(r.C));
             Assert.Equal("2|1", string.Join("|", Sql("SELECT states, sure FROM c_hr_first_fh WHERE id = @id", new { id }).Single().Values));
         }

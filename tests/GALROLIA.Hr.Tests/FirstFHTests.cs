@@ -192,6 +192,25 @@ namespace GALROLIA.Hr.Tests
             CallOk("business.virtual.firstfh.autofh.item.save", new { id, depot_id = w.Warehouse, itemtypes = "订货备量,补货备量" });
             Assert.Equal(new[] { "A:0:1", "B:0:5" }, w.Lines(id));
             Assert.Equal("请勾选需要分货的分货类型！", Call("business.virtual.firstfh.autofh.item.save", new { id, depot_id = w.Warehouse, itemtypes = "" }).MessageInfo);
+
+            // a user of A alone keeps B's lines and the stock they take
+            Sql(@"UPDATE c_hr_virtual_regiondpt SET itemtype = CASE WHEN id = @a THEN '100020' ELSE '100021' END WHERE id IN (@a, @b);
+UPDATE c_hr_first_fhsub SET nums = 6 WHERE code = @id AND regiondpt_id = @b; DELETE FROM c_hr_virtual_regiondptuser WHERE code = @b", new { a = w.A, b = w.B, id });
+            Cloud.Public.ConfigHelper.Set("UserParams.P100023", "false");
+            Cloud.Public.ConfigHelper.Set("UserParams.P100020", "true");
+            try
+            {
+                foreach (string api in new[] { "autofh2.save", "autofh.save", "autofh.item.save" })
+                {
+                    CallOk("business.virtual.firstfh." + api, new { id, depot_id = w.Warehouse, system_menu_id = Standard, itemtypes = "订货备量,补货备量" });
+                    Assert.Equal(new[] { "A:0:1", "B:0:6" }, w.Lines(id));
+                }
+            }
+            finally
+            {
+                Cloud.Public.ConfigHelper.Set("UserParams.P100020", "false");
+                Cloud.Public.ConfigHelper.Set("UserParams.P100023", "true");
+            }
         }
 
         [Fact]

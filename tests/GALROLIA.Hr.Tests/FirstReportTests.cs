@@ -47,6 +47,16 @@ INSERT INTO u_sellsub (id, code, clothing_id, nums) VALUES (@l2, @sell, @sku, 2)
             return JArray.Parse((string)JObject.Parse(result.Data)["items"]);
         }
 
+        /// <summary>each report refuses a temp table name that it could not have handed out</summary>
+        private static void RefusesTempTable(params string[] apiSteps)
+        {
+            foreach (string apiStep in apiSteps)
+            {
+                string[] parts = apiStep.Split('|');
+                Assert.Equal("临时表名无效！", Call("business.vfh." + parts[0] + ".query", new { stepname = parts[1], temptable = "tmp 1", regions = "(1)", pageindex = 1, pagesize = 50 }).MessageInfo);
+            }
+        }
+
         private static JToken Row(JArray items, string region)
         {
             return items.Single(r => (string)r["regiondpt_id"] == region && (long)r["color_id"] == (long)items[0]["color_id"]);
@@ -74,6 +84,7 @@ INSERT INTO u_sellsub (id, code, clothing_id, nums) VALUES (@l2, @sell, @sku, 2)
             var rows = Rows(sub);
             Assert.Equal(3, (int)rows.Single(r => ((string)r["itemname"]).StartsWith("02") && (string)r["regioncode"] == "R" + w.A)["nums"]);
             Assert.Equal(rows.Count, CallOk("business.vfh.firstinfosub.query", new { temptable = sub.MessageInfo, pageindex = 1, pagesize = 50 }).RecordCount);
+            RefusesTempTable("first|4.汇总计算数据", "firstinfo|4.汇总计算数据", "firstinfosub|");
         }
 
         [Fact]
@@ -101,6 +112,7 @@ INSERT INTO u_sellsub (id, code, clothing_id, nums) VALUES (@l2, @sell, @sku, 2)
 
             var compare = Walk("business.vfh.jhf.compairnums.query", new { regions, depot_id = w.Warehouse }, "1.计算库存数据", "2.汇总计算数据");
             Assert.Equal("3|3", (int)Row(compare, w.A)["vkf_Z0"] + "|" + (int)Row(compare, w.A)["kf_Z0"]);
+            RefusesTempTable("jhf.firstinfo|4.汇总计算数据", "jhf.firstinfosub|", "jhf.cynums|5.汇总计算数据", "jhf.qfnums|3.汇总计算数据", "jhf.regionnums|2.汇总计算数据", "jhf.compairnums|2.汇总计算数据");
         }
     }
 }

@@ -37,6 +37,10 @@ namespace GALROLIA.Hr.Tests
             CallOk("business.virtual.region.sjkf.fix", new { id = quota, data = new[] { new { id = small, sjkf_nums = "0" } } });
             Assert.Equal(new[] { 3 }, Sql("SELECT nums FROM u_quotasub WHERE code = @quota", new { quota }).Select(l => l.GetInt32("nums")));
 
+            Sql("UPDATE b_style SET x_price = 99 WHERE id = @s; UPDATE b_depot SET lock_date = '2026-06-30' WHERE id = @w", new { s = r.Style, w = r.Warehouse });
+            Assert.Equal("单据日期已锁账，不允许登账！", Call("business.virtual.secondfh.quotabill.singlesure", new { id = quota, sure_quota = "true", dpk = "true", date = "2026-06-10", is_auto = "true" }).MessageInfo);
+            Assert.Empty(Sql("SELECT id FROM u_quotasub WHERE code = @quota AND x_price = 99", new { quota }));
+            Sql("UPDATE b_depot SET lock_date = NULL WHERE id = @w", new { w = r.Warehouse });
             Assert.True(CallOk("business.virtual.secondfh.quotabill.singlesure", new { id = quota, sure_quota = "true", dpk = "true", date = "2026-06-10", is_auto = "true" }).Success);
             Assert.Equal("2|1", string.Join("|", Sql("SELECT states, sure FROM u_quota WHERE id = @quota", new { quota }).Single().Values));
             Assert.Equal(47, Sql("SELECT p_num FROM b_stock WHERE depot_id = @w AND clothing_id = @sku", new { w = r.Warehouse, sku = r.Sku[0, 1] }).Single().GetInt32("p_num"));

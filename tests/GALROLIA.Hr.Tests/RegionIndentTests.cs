@@ -68,6 +68,13 @@ namespace GALROLIA.Hr.Tests
             var lines = Rows(CallOk("business.virtual.regionindent.billnums.query", new { id }));
             Assert.Equal(new[] { "K" + sku[0, 0] + ":9", "K" + sku[1, 1] + ":7" }, lines.Select(l => (string)l["clothingid"] + ":" + (int)l["nums"]));
             Assert.Equal(16, ZNums(id));
+
+            Assert.Equal("请选择需求类型！", Call("business.virtual.regionindent.merge", new
+            {
+                id, regiondpt_id = region, begdate = "2026-05-01", enddate = "2026-05-31", use_style = "0", use_depot = "0",
+                dh_flag = "0", bh_flag = "0", ph_flag = "0", md_flag = "0", dx_flag = "0"
+            }).MessageInfo);
+            Assert.Equal(16, ZNums(id));
         }
 
         [Fact]

@@ -142,6 +142,11 @@ INSERT INTO u_indentsub (id, code, clothing_id, nums) VALUES (@sub, @id, @sku, @
                 subs = new[] { new { nums = 6, sizeid = "Z1", depot_id = r.Shop2 } }
             });
             Assert.Equal("分货数不能大于欠分数,欠分：5", tooMany.MessageInfo);
+            Assert.Equal("未找到款色明细表内容或货号不存在！", Call("business.virtual.secondfh.stylesub.save", new
+            {
+                id, style_id = r.Style, style_code = styleCode, depot_id = r.Shop2, color_id = r.Colors[0], setdepot_id = r.Warehouse, regiondpt_id = r.Id,
+                subs = new[] { new { nums = 1, sizeid = "Z9", depot_id = r.Shop2 } }
+            }).MessageInfo);
 
             var grid = Rows(CallOk("business.virtual.secondfh.stylesub.get", new { id, style_id = r.Style, color_id = r.Colors[0], depot_id = r.Shop1, colorid = "C0", colorname = "C0" }));
             Assert.Equal(3, (int)grid.Single(g => (string)g["类型名称"] == "剩余可分")["Z0"]);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data;
 using System.Text;
+using System.Text.RegularExpressions;
 using Cloud.DataService.BusinessLogic;
 using Cloud.Public.DataAccess;
 
@@ -830,6 +831,9 @@ where a.id='{1}'
                 DbArray kfs = dao.GetCurKF(db, id, depot_id);
 
                 Dictionary<string, int> j = new Dictionary<string, int>();
+                // 其他区域在本单的分货保留，先占用可分
+                foreach (DbObject item in db.Query(string.Format("select clothing_id,sum(nums) as nums from c_hr_first_fhsub where code=@code and regiondpt_id not in ({0}) group by clothing_id", depotids), new { code = id }))
+                    j.Add(item.GetString("clothing_id"), item.GetInt32("nums"));
                 foreach (DbObject item in subs1)
                 {
                     string region_id = item.GetString("depot_id");
@@ -864,7 +868,7 @@ select dbo.func_newid(),@code,'{3}','{0}','{4}','{1}',{2}
                     }
                 }
                 db.BeginTransaction();
-                db.Execute("delete from c_hr_first_fhsub where code=@code", new { code = id });
+                db.Execute(string.Format("delete from c_hr_first_fhsub where code=@code and regiondpt_id in ({0})", depotids), new { code = id });
                 db.Execute(sb.ToString(), new { code = id });
                 db.Commit();
             }
@@ -977,7 +981,7 @@ select dbo.func_newid(),@code,'{3}','{0}','{4}','{1}',{2}
             CloudDataEntity result = new CloudDataEntity();
             string stepname = this.self.Get("stepname").Value;
             string regions = this.self.Get("regions").Value;
-            string temptable = this.self.Get("temptable").Value;
+            string temptable = CheckTempTable(this.self.Get("temptable").Value);
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
@@ -1081,7 +1085,7 @@ FROM {0} a INNER JOIN b_stylesubs c on a.style_id=c.style_id inner join b_size b
             CloudDataEntity result = new CloudDataEntity();
             string stepname = this.self.Get("stepname").Value;
             string regions = this.self.Get("regions").Value;
-            string temptable = this.self.Get("temptable").Value;
+            string temptable = CheckTempTable(this.self.Get("temptable").Value);
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
@@ -1164,7 +1168,7 @@ FROM {0} a INNER JOIN b_stylesubs c on a.style_id=c.style_id inner join b_size b
         public CloudDataEntity QueryFirstInfosub()
         {
             CloudDataEntity result = new CloudDataEntity();
-            string temptable = this.self.Get("temptable").Value;
+            string temptable = CheckTempTable(this.self.Get("temptable").Value);
             string style_id = this.self.Get("style_id").Value;
             DbPageTable ptable = new DbPageTable();
 
@@ -1233,7 +1237,7 @@ ORDER BY c.showorder
             CloudDataEntity result = new CloudDataEntity();
             string stepname = this.self.Get("stepname").Value;
             string regions = this.self.Get("regions").Value;
-            string temptable = this.self.Get("temptable").Value;
+            string temptable = CheckTempTable(this.self.Get("temptable").Value);
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
@@ -1279,7 +1283,7 @@ ORDER BY c.showorder
         public CloudDataEntity QueryJHFFirstInfosub()
         {
             CloudDataEntity result = new CloudDataEntity();
-            string temptable = this.self.Get("temptable").Value;
+            string temptable = CheckTempTable(this.self.Get("temptable").Value);
             string style_id = this.self.Get("style_id").Value;
             DbPageTable ptable = new DbPageTable();
 
@@ -1311,7 +1315,7 @@ ORDER BY c.showorder
             CloudDataEntity result = new CloudDataEntity();
             string stepname = this.self.Get("stepname").Value;
             string regions = this.self.Get("regions").Value;
-            string temptable = this.self.Get("temptable").Value;
+            string temptable = CheckTempTable(this.self.Get("temptable").Value);
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
@@ -1360,7 +1364,7 @@ ORDER BY c.showorder
             CloudDataEntity result = new CloudDataEntity();
             string stepname = this.self.Get("stepname").Value;
             string regions = this.self.Get("regions").Value;
-            string temptable = this.self.Get("temptable").Value;
+            string temptable = CheckTempTable(this.self.Get("temptable").Value);
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
@@ -1408,7 +1412,7 @@ ORDER BY c.showorder
             CloudDataEntity result = new CloudDataEntity();
             string stepname = this.self.Get("stepname").Value;
             string regions = this.self.Get("regions").Value;
-            string temptable = this.self.Get("temptable").Value;
+            string temptable = CheckTempTable(this.self.Get("temptable").Value);
             string begdate = this.self.Get("begdate").Value;
             string enddate = this.self.Get("enddate").Value;
 
@@ -1452,7 +1456,7 @@ ORDER BY c.showorder
             string stepname = this.self.Get("stepname").Value;
             string regions = this.self.Get("regions").Value;
             string depot_id = this.self.Get("depot_id").Value;
-            string temptable = this.self.Get("temptable").Value;
+            string temptable = CheckTempTable(this.self.Get("temptable").Value);
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
@@ -1509,6 +1513,20 @@ ORDER BY c.showorder
         private static string SqlText(string value)
         {
             return (value ?? string.Empty).Replace("'", "''");
+        }
+
+        /// <summary>
+        /// 检查前端传回的临时表名
+        /// </summary>
+        /// <param name="temptable"></param>
+        /// <returns></returns>
+        private static string CheckTempTable(string temptable)
+        {
+            if (!string.IsNullOrEmpty(temptable) && !Regex.IsMatch(temptable, @"^[\w#.]+$"))
+            {
+                throw new Exception("临时表名无效！");
+            }
+            return temptable;
         }
 
         /// <summary>

@@ -262,6 +262,10 @@ namespace GALROLIA.Hr.BusinessLogic
                     type_value += ph_flag.Equals("1") ? "2," : "";
                     type_value += md_flag.Equals("1") ? "4," : "";
                     type_value += dx_flag.Equals("1") ? "3," : "";
+                    if (type_value.Length <= 1)
+                    {
+                        throw new Exception("请选择需求类型！");
+                    }
                     type_value = type_value.Substring(0, type_value.Length - 1) + ")";
                     db.BeginTransaction();
                     dal.MegerIndent(db, dbp.Database, self.UserId, regiondpt_id, id, begdate, enddate, use_style, use_depot, type_value);

@@ -65,12 +65,12 @@ left join
     from #temp_data bb
     group by bb.clothing_id
 ) b on a.clothing_id=b.clothing_id
-left join view_b_stock v on (v.depot_id=@setdepot_id and v.clothing_id=a.clothing_id)
+left join (select vv.clothing_id,isnull(vv.kf_num,0)-isnull((select sum(ss.nums) from c_hr_first_fhsub ss where ss.code=@code and ss.clothing_id=vv.clothing_id and ss.regiondpt_id not in(select uu.code from c_hr_virtual_regiondptuser uu where uu.user_id=@user_id)),0) as kf_num from view_b_stock vv where vv.depot_id=@setdepot_id) v on (v.clothing_id=a.clothing_id)
 --where b.sum_nums>isnull(v.kf_num,0)
 
 --SELECT * FROM #tmp;
 
-DELETE FROM c_hr_first_fhsub where code=@code;
+DELETE FROM c_hr_first_fhsub where code=@code and regiondpt_id in(select uu.code from c_hr_virtual_regiondptuser uu where uu.user_id=@user_id);
 
 --插入更新数据
 insert into c_hr_first_fhsub(id,code,style_code,regiondpt_id,style_id,clothing_id,nums,itemtype)
@@ -149,12 +149,12 @@ left join
     from #tmp bb
     group by bb.clothing_id
 ) b on a.clothing_id=b.clothing_id
-left join view_b_stock v on (v.depot_id=@depot_id and v.clothing_id=a.clothing_id)
+left join (select vv.clothing_id,isnull(vv.kf_num,0)-isnull((select sum(ss.nums) from c_hr_first_fhsub ss where ss.code=@code and ss.clothing_id=vv.clothing_id and ss.regiondpt_id not in({ids})),0) as kf_num from view_b_stock vv where vv.depot_id=@depot_id) v on (v.clothing_id=a.clothing_id)
 where b.sum_nums>isnull(v.kf_num,0)
 
 --SELECT * FROM #tmp;
 
-DELETE FROM c_hr_first_fhsub where code=@code;
+DELETE FROM c_hr_first_fhsub where code=@code and regiondpt_id in({ids});
 
 --插入更新数据
 MERGE INTO c_hr_first_fhsub AS t

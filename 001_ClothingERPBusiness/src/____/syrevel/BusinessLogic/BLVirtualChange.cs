@@ -76,6 +76,10 @@ namespace GALROLIA.Hr.BusinessLogic
                 if (!string.IsNullOrEmpty(id))
                 {
                     //**编辑**//
+                    if (getstates("c_hr_first_fh", id) > 0)
+                    {
+                        throw new Exception("非草稿状态的单不允许编辑！");
+                    }
                     vc.UpdateBill(db, new { setdepot_id = setdepotid1, comment = comment }, id);
                 }
                 else

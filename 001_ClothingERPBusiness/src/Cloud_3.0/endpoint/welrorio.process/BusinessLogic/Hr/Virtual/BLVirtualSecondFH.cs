@@ -514,6 +514,10 @@ namespace GALROLIA.Hr.BusinessLogic
                         var nums = sub.GetInt32("nums");
                         var clothing_object=db.Single(@"SELECT id from b_clothing a where a.style_id=@style_id and a.color_id=@color_id and a.sizeid=@sizeid;",
                             new{style_id=styleid,color_id=colorid,sizeid=sub.GetString("sizeid")});
+                        if (clothing_object == null)
+                        {
+                            throw new Exception("未找到款色明细表内容或货号不存在！");
+                        }
                         var clothing_id = clothing_object.GetString("id");
 
                       DbObject sqlDbObject=  da.GetSYKF(db, id, setdepotId, depotid, regiondptid, clothing_id);
@@ -853,6 +857,7 @@ namespace GALROLIA.Hr.BusinessLogic
                         return response;
                     }
 
+                    db.BeginTransaction();
                     //刷新（还没有存款色的可以存，没有吊牌价的可以存）
                     //小异动1  配货单保存款式（因为需要保存新款）
                     blrs.RefreshQuota(db, id);
@@ -895,10 +900,13 @@ namespace GALROLIA.Hr.BusinessLogic
                         }
                         response.Success = true;
                     }
+                    db.Commit();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    db.Rollback();
                     response.Success = false;  
+                    response.MessageInfo = ex.Message;
                 }
             }
 
