@@ -113,10 +113,6 @@ CREATE TABLE b_stock (
 CREATE VIEW view_b_stock AS
 SELECT depot_id, clothing_id, k_num, zt_num, p_num, kf_num FROM b_stock;
 
--- the base distribution module's quota styles and lines (分货配货)
-CREATE TABLE u_fh_quotastyle (id bigint PRIMARY KEY);
-CREATE TABLE u_fh_quotasub (id bigint PRIMARY KEY, style_code bigint);
-
 -- the distribution warehouses (分货仓)
 CREATE TABLE u_fh_fhdpt (
     depot_id bigint

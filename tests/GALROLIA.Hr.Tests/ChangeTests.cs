@@ -77,6 +77,7 @@ INSERT INTO u_indentsub (id, code, clothing_id, nums) VALUES (@line, @id, @sku, 
             r.Save(id, r.B, 3);
             var list = Rows(CallOk("business.virtual.change.bills.get", new { pageindex = 1, pagesize = 10, filter_region = "1", regions = "(" + r.A + ")", filter_cr_user = "1" }));
             Assert.Equal("区域" + r.A, (string)list.Single()["setdepots"]);
+            Assert.Equal(0, CallOk("business.virtual.change.bills.get", new { pageindex = 1, pagesize = 10, filter_region = "1", regions = "()" }).RecordCount);
 
             var standard = JObject.Parse(CallOk("business.virtual.change.bill.get", new { id, system_menu_id = Standard }).Data);
             Assert.Equal(r.B, (string)standard["main"]["setdepot_id"]);

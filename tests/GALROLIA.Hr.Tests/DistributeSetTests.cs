@@ -77,8 +77,16 @@ namespace GALROLIA.Hr.Tests
         public void DelRemovesADraftRegion()
         {
             string id = NewRegion("X" + NewId(), "0");
+            Tick("power_user", long.Parse(Cloud.Public.ConfigHelper.GetValue("User_Id")));
+            CallOk("business.virtual.regiondpt.mergeusers", new { code = id });
             CallOk("business.virtual.regiondpt.del", new { id });
-            Assert.Empty(Sql("SELECT id FROM c_hr_virtual_regiondpt WHERE id = @id", new { id }));
+            Assert.Empty(Sql("SELECT id FROM c_hr_virtual_regiondpt WHERE id = @id UNION ALL SELECT id FROM c_hr_virtual_regiondptuser WHERE code = @id", new { id }));
+
+            long shop;
+            string enabled = NewRegionWithShop(out shop);
+            CallOk("business.virtual.regiondpt.save2", new { id = enabled, code = "E" + enabled, name = "启用", states = "1", d_types = "0" });
+            Assert.Equal("非草稿状态的虚拟区域仓不允许删除！", Call("business.virtual.regiondpt.del", new { id = enabled }).MessageInfo);
+            Assert.Single(Sql("SELECT id FROM c_hr_virtual_regiondptsub WHERE code = @enabled", new { enabled }));
         }
 
         [Fact]

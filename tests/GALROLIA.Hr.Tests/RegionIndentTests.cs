@@ -205,6 +205,7 @@ namespace GALROLIA.Hr.Tests
             Assert.Equal(1, found.RecordCount);
             Assert.Equal(id, (string)Rows(found).Single()["id"]);
             Assert.Equal(2, CallOk("business.virtual.regionindent.pager", new { pageindex = 1, pagesize = 1, filter_region = "1", regions = "(" + region + ")" }).RecordCount);
+            Assert.Equal(0, CallOk("business.virtual.regionindent.pager", new { pageindex = 1, pagesize = 1, filter_region = "1", regions = "()" }).RecordCount);
         }
 
         [Fact]

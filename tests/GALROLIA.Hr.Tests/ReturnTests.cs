@@ -84,10 +84,10 @@ namespace GALROLIA.Hr.Tests
             CallOk("business.virtual.hs.styles.del", new { id });
             Assert.Empty(Sql("SELECT id FROM c_hr_first_fhstyle WHERE code = @id", new { id }));
 
-            long style = NewId(), line = NewId();
-            Sql("INSERT INTO u_fh_quotastyle (id) VALUES (@style); INSERT INTO u_fh_quotasub (id, style_code) VALUES (@line, @style)", new { style, line });
-            CallOk("business.virtual.billhsstyle.del", new { ids = "(" + style + ")" });
-            Assert.Empty(Sql("SELECT id FROM u_fh_quotasub WHERE style_code = @style", new { style }));
+            id = NewReturn(w);
+            Save(w, id, w.A, 1);
+            CallOk("business.virtual.billhsstyle.del", new { ids = "(" + Sql("SELECT id FROM c_hr_first_fhstyle WHERE code = @id", new { id }).Single().GetString("id") + ")" });
+            Assert.Empty(Sql("SELECT id FROM c_hr_first_fhstyle WHERE code = @id UNION ALL SELECT id FROM c_hr_first_fhsub WHERE code = @id", new { id }));
         }
 
         [Fact]

@@ -275,7 +275,11 @@ where a.code=@code;
         public void DeleteRegionDpt(DbBase db, string id)
         {
             db.Delete("c_hr_virtual_regiondptsub", new { code = id });
-            db.Delete("c_hr_virtual_regiondpt", new { id = id, states = 0 });
+            db.Delete("c_hr_virtual_regiondptuser", new { code = id });
+            if (db.Delete("c_hr_virtual_regiondpt", new { id = id, states = 0 }) <= 0)
+            {
+                throw new Exception("非草稿状态的虚拟区域仓不允许删除！");
+            }
         }
 
         /// <summary>

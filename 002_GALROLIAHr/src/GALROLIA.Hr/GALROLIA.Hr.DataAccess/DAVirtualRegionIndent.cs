@@ -60,9 +60,9 @@ FROM c_hr_virtual_indent a left join c_hr_virtual_regiondpt b on a.regiondpt_id=
 
             if (p.CheckParameter("filter_region"))
             {
-                sbFilter.Append(string.Format(@"
-and a.regiondpt_id in {0}
-", p.Get("regions").Value));
+                sbFilter.Append(@"
+and a.regiondpt_id in (select str2table from dbo.func_str2table(@regions))
+");
             }
 
             if (p.CheckParameter("filter_style"))
@@ -88,7 +88,8 @@ and a.regiondpt_id in {0}
                 filter_begdate = p.Get("filter_begdate").Value,
                 filter_enddate = p.Get("filter_enddate").Value,
                 filter_search_text = p.Get("filter_search_text").Value,
-                filter_username = p.UserName
+                filter_username = p.UserName,
+                regions = p.Get("regions").Value.Trim().TrimStart('(').TrimEnd(')').Replace("'", "")
             }
             );
         }

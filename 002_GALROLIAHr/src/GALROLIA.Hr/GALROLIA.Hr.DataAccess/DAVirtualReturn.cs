@@ -912,8 +912,8 @@ and clothing_id=@clothing_id", new { code, regiondpt_id,itemtype,clothing_id });
         public DbArray DelBillHSStyle(DbBase db,string ids)
         {
             var sql = string.Format(@"
-delete from u_fh_quotastyle where id in {0};
-delete from u_fh_quotasub where style_code in{0};
+delete from c_hr_first_fhstyle where id in {0};
+delete from c_hr_first_fhsub where style_code in{0};
 ", ToIdList(ids));
             return ((DbFactory)db).Query(sql, new { });
         }

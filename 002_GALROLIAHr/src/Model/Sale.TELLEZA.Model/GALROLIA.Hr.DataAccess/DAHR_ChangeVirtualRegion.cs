@@ -958,9 +958,9 @@ FROM c_hr_first_fh a left join c_hr_virtual_regiondpt b on a.setdepot_id=b.id
             }
             if (p.CheckParameter("filter_region"))
             {
-                sql.Append(string.Format(@"
-and a.setdepot_id in {0}
-", p.Get("regions").Value));
+                sql.Append(@"
+and a.setdepot_id in (select str2table from dbo.func_str2table(@regions))
+");
             }
             if (p.CheckParameter("filter_style"))
             {
@@ -984,7 +984,8 @@ and a.setdepot_id in {0}
                 filter_enddate = p.Get("filter_enddate").Value,
                 filter_search_text = p.Get("filter_search_text").Value,
                 filter_username = p.UserName,
-                user_id = p.User_Id
+                user_id = p.User_Id,
+                regions = p.Get("regions").Value.Trim().TrimStart('(').TrimEnd(')').Replace("'", "")
             });
 
         }
