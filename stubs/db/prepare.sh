@@ -22,6 +22,8 @@ fi
 mkdir -p "/etc/postgresql/$version/main/conf.d"
 printf "listen_addresses = '127.0.0.1'\nport = %s\n" "$PORT" > "/etc/postgresql/$version/main/conf.d/clothing_erp.conf"
 if ! pg_lsclusters -h | awk -v v="$version" '$1==v && $2=="main"' | grep -q online; then
+    # lock files of a server that is down (e.g. left by a stopped machine) would stop the start
+    rm -f "/var/run/postgresql/.s.PGSQL.$PORT" "/var/run/postgresql/.s.PGSQL.$PORT.lock"
     pg_ctlcluster "$version" main start
 fi
 for i in $(seq 1 30); do
