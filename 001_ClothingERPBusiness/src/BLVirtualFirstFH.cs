@@ -239,7 +239,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 DbArray fs = new DbArray();
                 if (da.Count > 0)
                 {
-                    foreach (string fieldname in ((DbObject)da[0]).Keys)
+                    foreach (string fieldname in da[0].Keys)
                     {
                         if (fieldname.Contains("xq_") || fieldname.Contains("yf_") || fieldname.Contains("qf_") || fieldname.Contains("bc_")
                              || fieldname.Contains("sykf_") || fieldname.Contains("yjkf_"))
@@ -337,7 +337,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 DbArray fs = new DbArray();
                 if (da.Count > 0)
                 {
-                    foreach (string fieldname in ((DbObject)da[0]).Keys)
+                    foreach (string fieldname in da[0].Keys)
                     {
                         if (fieldname.Contains("xq_"))
                         {
@@ -385,7 +385,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 DbArray fs = new DbArray();
                 if (da.Count > 0)
                 {
-                    foreach (string fieldname in ((DbObject)da[0]).Keys)
+                    foreach (string fieldname in da[0].Keys)
                     {
                         if (fieldname.Contains("xq_") || fieldname.Contains("yf_") || fieldname.Contains("qf_") || fieldname.Contains("bc_")
                              || fieldname.Contains("sykf_") || fieldname.Contains("yjkf_"))
@@ -422,7 +422,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 DbArray fs = new DbArray();
                 if (da.Count > 0)
                 {
-                    foreach (string fieldname in ((DbObject)da[0]).Keys)
+                    foreach (string fieldname in da[0].Keys)
                     {
                         if (fieldname.Contains("xq_"))
                         {
