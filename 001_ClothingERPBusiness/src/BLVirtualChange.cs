@@ -19,7 +19,7 @@ namespace GALROLIA.Hr.BusinessLogic
         {
             CloudDataEntity m = new CloudDataEntity();
             string id = self.GetDbObject.GetString("id");
-            self.CheckStringParams("单据id", id, true, 301);
+            self.CheckStringParams("单据id", id, true, EnumErrorType.ParamsError);
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualChange vc = new DAVirtualChange();
@@ -109,8 +109,8 @@ namespace GALROLIA.Hr.BusinessLogic
                     string depotid = self.GetDbObject.GetString("depot_id");
                     int type = self.GetDbObject.GetInt32("type");
 
-                    self.CheckStringParams("单据id", id, true, 301);
-                    self.CheckStringParams("虚拟区域", depotid, true, 301);
+                    self.CheckStringParams("单据id", id, true, EnumErrorType.ParamsError);
+                    self.CheckStringParams("虚拟区域", depotid, true, EnumErrorType.ParamsError);
 
                     if (getstates("c_hr_first_fh", id) > 0)
                     {
@@ -138,10 +138,10 @@ namespace GALROLIA.Hr.BusinessLogic
                 string setdepot_id = self.GetDbObject.GetString("depot_id"); //虚拟区域id
                 string colorid1 = self.GetDbObject.GetString("colorid"); //颜色编码
                 string colorname = self.GetDbObject.GetString("colorname"); //颜色
-                self.CheckStringParams("单据id", id, true, 301);
-                self.CheckStringParams("款式id", styleid, true, 301);
-                self.CheckStringParams("color_id", colorid, true, 301);
-                self.CheckStringParams("虚拟区域", setdepot_id, true, 301);
+                self.CheckStringParams("单据id", id, true, EnumErrorType.ParamsError);
+                self.CheckStringParams("款式id", styleid, true, EnumErrorType.ParamsError);
+                self.CheckStringParams("color_id", colorid, true, EnumErrorType.ParamsError);
+                self.CheckStringParams("虚拟区域", setdepot_id, true, EnumErrorType.ParamsError);
                 DbArray ret = new DbArray();
                 string menu1 = self.Get("system_menu_id").Value; //获取菜单
                 if (menu1.Equals("6002453"))
@@ -193,8 +193,8 @@ namespace GALROLIA.Hr.BusinessLogic
                     string setdepot_id = self.GetDbObject.GetString("depot_id"); //虚拟区域id
                     string nds = self.GetDbObject.GetString("ids");
 
-                    self.CheckStringParams("单据id", id, true, 301);
-                    self.CheckStringParams("虚拟区域", setdepot_id, true, 301);
+                    self.CheckStringParams("单据id", id, true, EnumErrorType.ParamsError);
+                    self.CheckStringParams("虚拟区域", setdepot_id, true, EnumErrorType.ParamsError);
 
                     if (getstates("c_hr_first_fh", id) > 0)
                     {
@@ -265,10 +265,10 @@ namespace GALROLIA.Hr.BusinessLogic
         {
             CloudDataEntity m = new CloudDataEntity();
 
-            self.CheckStringParams("单据id", id, true, 301);
-            self.CheckStringParams("款式id", style_id, true, 301);
-            self.CheckStringParams("虚拟区域", depot_id, true, 301);
-            self.CheckStringParams("颜色id", color_id, true, 301);
+            self.CheckStringParams("单据id", id, true, EnumErrorType.ParamsError);
+            self.CheckStringParams("款式id", style_id, true, EnumErrorType.ParamsError);
+            self.CheckStringParams("虚拟区域", depot_id, true, EnumErrorType.ParamsError);
+            self.CheckStringParams("颜色id", color_id, true, EnumErrorType.ParamsError);
             //数据库
             DAVirtualChange vc = new DAVirtualChange();
             DbArray sizes = vc.GetStyleSize(db, style_id, color_id); //获取尺码
@@ -310,7 +310,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 //检查
 
                 //判断单据是否已存在
-                self.CheckStringParams("单据id", id, true, 301);
+                self.CheckStringParams("单据id", id, true, EnumErrorType.ParamsError);
                 //判断是 被单据引用且是非草稿状态的单
                 if (getstates("c_hr_first_fh", id) > 0)
                 {

@@ -62,8 +62,8 @@ namespace GALROLIA.Hr.BusinessLogic
                 string itemtype = self.Get("itemtype").Value;
                 string d_types = self.Get("d_types").Value;
 
-                self.CheckStringParams("虚拟区域仓编号", code, true, 301);
-                self.CheckStringParams("虚拟区域仓名称", name, true, 301);
+                self.CheckStringParams("虚拟区域仓编号", code, true, EnumErrorType.ParamsError);
+                self.CheckStringParams("虚拟区域仓名称", name, true, EnumErrorType.ParamsError);
 
                 if (!string.IsNullOrEmpty(id))
                 {
@@ -115,7 +115,7 @@ namespace GALROLIA.Hr.BusinessLogic
         {
             CloudDataEntity entity = new CloudDataEntity();
             string id = self.Get("id").Value;
-            self.CheckStringParams("id", id, true, 301);
+            self.CheckStringParams("id", id, true, EnumErrorType.ParamsError);
 
             using (DbBase dbBase = self.GetDbBase())
             {
@@ -137,7 +137,7 @@ namespace GALROLIA.Hr.BusinessLogic
         {
             CloudDataEntity entity = new CloudDataEntity();
             string code = self.Get("code").Value;
-            self.CheckStringParams("code", code, true, 301);
+            self.CheckStringParams("code", code, true, EnumErrorType.ParamsError);
 
             using (DbPower dbPower = self.GetDbPower())
             {
@@ -162,7 +162,7 @@ namespace GALROLIA.Hr.BusinessLogic
             CloudDataEntity entity = new CloudDataEntity();
 
             string code = self.Get("code").Value;
-            self.CheckStringParams("code", code, true, 301);
+            self.CheckStringParams("code", code, true, EnumErrorType.ParamsError);
 
             var query = new DAVirtualDistributeSet();
 
@@ -185,7 +185,7 @@ namespace GALROLIA.Hr.BusinessLogic
             DAVirtualDistributeSet query = new DAVirtualDistributeSet();
 
             string code = self.Get("code").Value;
-            self.CheckStringParams("code", code, true, 301);
+            self.CheckStringParams("code", code, true, EnumErrorType.ParamsError);
 
             using (DbBase dbBase = self.GetDbBase())
             {
@@ -203,7 +203,7 @@ namespace GALROLIA.Hr.BusinessLogic
         {
             CloudDataEntity entity = new CloudDataEntity();
             string code = self.Get("code").Value;
-            self.CheckStringParams("code", code, true, 301);
+            self.CheckStringParams("code", code, true, EnumErrorType.ParamsError);
 
             var query = new DAVirtualDistributeSet();
 
@@ -224,7 +224,7 @@ namespace GALROLIA.Hr.BusinessLogic
         {
             CloudDataEntity entity = new CloudDataEntity();
             string id = self.Get("id").Value;
-            self.CheckStringParams("id", id, true, 301);
+            self.CheckStringParams("id", id, true, EnumErrorType.ParamsError);
 
             var del = new DAVirtualDistributeSet();
 
@@ -280,8 +280,8 @@ namespace GALROLIA.Hr.BusinessLogic
                 string showorder = self.Get("showorder").Value;
                 string d_types = self.Get("d_types").Value;
 
-                self.CheckStringParams("虚拟区域编号", code, true, 301);
-                self.CheckStringParams("虚拟区域名称", name, true, 301);
+                self.CheckStringParams("虚拟区域编号", code, true, EnumErrorType.ParamsError);
+                self.CheckStringParams("虚拟区域名称", name, true, EnumErrorType.ParamsError);
 
 
                 if (!string.IsNullOrEmpty(d_types))
@@ -369,7 +369,7 @@ namespace GALROLIA.Hr.BusinessLogic
         {
             CloudDataEntity entity = new CloudDataEntity();
             string code = self.Get("code").Value;
-            self.CheckStringParams("code", code, true, 301);
+            self.CheckStringParams("code", code, true, EnumErrorType.ParamsError);
 
             using (DbPower dbPower = self.GetDbPower())
             {

@@ -150,7 +150,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 {
                     DAVirtualFirstFH dao = new DAVirtualFirstFH();
                     string id = this.self.GetDbObject.GetString("id");
-                    base.self.CheckStringParams("单据id", id, true, 301);
+                    base.self.CheckStringParams("单据id", id, true, EnumErrorType.ParamsError);
                     if (getstates(id) > 0)
                         throw new Exception("非草稿状态的单不允许操作！");
 
@@ -208,10 +208,10 @@ namespace GALROLIA.Hr.BusinessLogic
                     string style_id = this.self.GetDbObject.GetString("style_id");
                     string color_id = this.self.GetDbObject.GetString("color_id");
                     string depot_id = this.self.GetDbObject.GetString("depot_id");
-                    base.self.CheckStringParams("单据id", id, true, 301);
-                    base.self.CheckStringParams("款式id", style_id, true, 301);
-                    base.self.CheckStringParams("color_id", color_id, true, 301);
-                    base.self.CheckStringParams("分货仓", depot_id, true, 301);
+                    base.self.CheckStringParams("单据id", id, true, EnumErrorType.ParamsError);
+                    base.self.CheckStringParams("款式id", style_id, true, EnumErrorType.ParamsError);
+                    base.self.CheckStringParams("color_id", color_id, true, EnumErrorType.ParamsError);
+                    base.self.CheckStringParams("分货仓", depot_id, true, EnumErrorType.ParamsError);
                     DbArray d = dao.GetStyleSizeDetail(db, id, style_id, depot_id, color_id, this.GetXQViewName(self.Params));
                     result.Data = JsonHelper.ModelToJson(d);
                 }
@@ -474,7 +474,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 string depot_id = this.self.GetDbObject.GetString("depot_id");
                 string color_id = this.self.GetDbObject.GetString("color_id");
                 DbArray subs = JsonHelper.JsonToDbArray(this.self.Get("subs").Value);
-                base.self.CheckStringParams("单据id", id, true, 301);
+                base.self.CheckStringParams("单据id", id, true, EnumErrorType.ParamsError);
 
                 if (getstates(id) > 0)
                     throw new Exception("非草稿状态的单不允许编辑！");
@@ -884,7 +884,7 @@ select dbo.func_newid(),@code,'{3}','{0}','{4}','{1}',{2}
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
 
                 string id = this.self.GetDbObject.GetString("id");
-                base.self.CheckStringParams("单据id", id, true, 301);
+                base.self.CheckStringParams("单据id", id, true, EnumErrorType.ParamsError);
                 if (getstates(id) > 0)
                     throw new Exception("非草稿状态的单不允许操作！");
 
@@ -1657,10 +1657,10 @@ ORDER BY c.showorder
         {
             CloudDataEntity result = new CloudDataEntity();
 
-            base.self.CheckStringParams("单据id", id, true, 301);
-            base.self.CheckStringParams("款式id", style_id, true, 301);
-            base.self.CheckStringParams("分货仓", depot_id, true, 301);
-            base.self.CheckStringParams("颜色id", color_id, true, 301);
+            base.self.CheckStringParams("单据id", id, true, EnumErrorType.ParamsError);
+            base.self.CheckStringParams("款式id", style_id, true, EnumErrorType.ParamsError);
+            base.self.CheckStringParams("分货仓", depot_id, true, EnumErrorType.ParamsError);
+            base.self.CheckStringParams("颜色id", color_id, true, EnumErrorType.ParamsError);
 
             DAVirtualFirstFH dao = new DAVirtualFirstFH();
             DbArray sykfs = dao.GetStyleColorSYKF(db, id, depot_id, style_id, color_id);

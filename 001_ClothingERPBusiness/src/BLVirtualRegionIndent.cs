@@ -87,7 +87,7 @@ namespace GALROLIA.Hr.BusinessLogic
         {
             CloudDataEntity cde = new CloudDataEntity();
             string id = self.Get("id").Value;
-            self.CheckStringParams("id", id, true, 301);
+            self.CheckStringParams("id", id, true, EnumErrorType.ParamsError);
             using (DbBase db = self.GetDbBase())
             {
                 DataAccess.DAVirtualRegionIndent dal = new DataAccess.DAVirtualRegionIndent();
@@ -103,7 +103,7 @@ namespace GALROLIA.Hr.BusinessLogic
         {
             CloudDataEntity cde = new CloudDataEntity();
             string id = self.Get("id").Value;
-            self.CheckStringParams("id", id, true, 301);
+            self.CheckStringParams("id", id, true, EnumErrorType.ParamsError);
             using (DbPower dbp = self.GetDbPower())
             {
                 using (DbBase db = self.GetDbBase())
@@ -308,8 +308,8 @@ namespace GALROLIA.Hr.BusinessLogic
                 DataAccess.DAVirtualRegionIndent dal = new DataAccess.DAVirtualRegionIndent();
                 string id = self.Get("id").Value;
                 string style_id = self.Get("style_id").Value;
-                self.CheckStringParams("单据id", id, true, 301);
-                self.CheckStringParams("款式id", style_id, true, 301);
+                self.CheckStringParams("单据id", id, true, EnumErrorType.ParamsError);
+                self.CheckStringParams("款式id", style_id, true, EnumErrorType.ParamsError);
                 //获取行
                 DbArray clothings = dal.GetStyleClothings(db, style_id);
                 //获取列

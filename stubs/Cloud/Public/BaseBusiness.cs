@@ -100,13 +100,8 @@ namespace Cloud.Public
             CheckStringParams(caption, value, true, EnumErrorType.ParamsError);
         }
 
+        /// <summary>必填参数为空时抛出异常（errorType：平台的错误类型）</summary>
         public void CheckStringParams(string caption, string value, bool required, EnumErrorType errorType)
-        {
-            CheckStringParams(caption, value, required, (int)errorType);
-        }
-
-        /// <summary>必填参数为空时抛出异常（errorCode：平台的错误码，如 301 参数错误）</summary>
-        public void CheckStringParams(string caption, string value, bool required, int errorCode)
         {
             if (required && string.IsNullOrEmpty(value))
             {
