@@ -499,21 +499,21 @@ namespace GALROLIA.Hr.BusinessLogic
                         if (nums < 0)
                             throw new Exception("输入的数据不能为负数！");
 
-                        DbObject p = da.Find(
+                        DbObject qf = da.Find(
                             delegate (DbObject x)
                             {
                                 return x.GetString("depot_id") == depot_id && x.GetString("clothing_id") == clothing_id && x.GetString("typename") == "欠分";
                             }
                         );
-                        if (p == null || p.GetInt32("nums") < nums)
+                        if (qf == null || qf.GetInt32("nums") < nums)
                             throw new Exception("分货数不能超出欠分数");
-                        DbObject p1 = da.Find(
+                        DbObject kf = da.Find(
                            delegate (DbObject x)
                            {
                                return x.GetString("clothing_id") == clothing_id && x.GetString("typename") == "可分";
                            }
                        );
-                        List<DbObject> p2 = da.FindAll(
+                        List<DbObject> fhs = da.FindAll(
                            delegate (DbObject x)
                            {
                                return x.GetString("clothing_id") == clothing_id && x.GetString("typename") == "分货";
@@ -521,16 +521,16 @@ namespace GALROLIA.Hr.BusinessLogic
                        );
 
                         int kfnums = 0;
-                        if (p2 != null)
+                        if (fhs != null)
                         {
-                            foreach (var p3 in p2)
+                            foreach (var fh in fhs)
                             {
-                                if (p3.GetString("depot_id") != depot_id)
-                                    kfnums = kfnums + p3.GetInt32("nums");
+                                if (fh.GetString("depot_id") != depot_id)
+                                    kfnums = kfnums + fh.GetInt32("nums");
                             }
 
                         }
-                        if (p1 == null || p1.GetInt32("nums") < (nums + kfnums))
+                        if (kf == null || kf.GetInt32("nums") < (nums + kfnums))
                             throw new Exception("分货数不能超出分货仓的可分数");
                     }
                 }
@@ -560,13 +560,13 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(item.GetString("depot_id"
                 result.Data = dot == null ? "0" : dot.GetInt32("nums").ToString();
                 if (syscode.Equals("6002451"))
                 {
-                    DbArray d1 = dao.GetRowDatas_JHF(db, id, depot_id, style_id, color_id);
-                    result.MessageInfo = JsonHelper.ModelToJson(d1);
+                    DbArray rows = dao.GetRowDatas_JHF(db, id, depot_id, style_id, color_id);
+                    result.MessageInfo = JsonHelper.ModelToJson(rows);
                 }
                 else if (syscode.Equals("6002403"))
                 {
-                    DbArray d2 = dao.GetRowDatas(db, id, depot_id, style_id, color_id);
-                    result.MessageInfo = JsonHelper.ModelToJson(d2);
+                    DbArray rows = dao.GetRowDatas(db, id, depot_id, style_id, color_id);
+                    result.MessageInfo = JsonHelper.ModelToJson(rows);
                 }
             }
 
@@ -629,8 +629,6 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(item.GetString("depot_id"
                 bool asitem = string.IsNullOrEmpty(this.self.GetDbObject.GetString("asItem")) ? false : true;
                 int i = 0;
 
-                DbArray style_sizes = new DbArray();
-                DbObject o = dao.GetBillInfo(db, id);
                 DSVirtualFirstFH ds = new DSVirtualFirstFH(base.self.Params);
                 switch (typename)
                 {
@@ -830,17 +828,17 @@ where a.id='{1}'
 
                 DbArray kfs = dao.GetCurKF(db, id, depot_id);
 
-                Dictionary<string, int> j = new Dictionary<string, int>();
+                Dictionary<string, int> yfnums = new Dictionary<string, int>();
                 // 其他区域在本单的分货保留，先占用可分
                 foreach (DbObject item in db.Query(string.Format("select clothing_id,sum(nums) as nums from c_hr_first_fhsub where code=@code and regiondpt_id not in ({0}) group by clothing_id", depotids), new { code = id }))
-                    j.Add(item.GetString("clothing_id"), item.GetInt32("nums"));
+                    yfnums.Add(item.GetString("clothing_id"), item.GetInt32("nums"));
                 foreach (DbObject item in subs1)
                 {
                     string region_id = item.GetString("depot_id");
                     string stylecode = item.GetString("style_code");
                     string clothing_id = item.GetString("clothing_id");
                     int nums = item.GetInt32("nums");
-                    int j1 = j.ContainsKey(clothing_id) ? j[clothing_id] : 0;
+                    int yf = yfnums.ContainsKey(clothing_id) ? yfnums[clothing_id] : 0;
                     DbObject each = kfs.Find(
                            delegate (DbObject p)
                            {
@@ -850,15 +848,15 @@ where a.id='{1}'
                     int kf = each == null ? 0 : each.GetInt32("kf_num");
                     if (kf > 0
                         /* 还有可分*/
-                        && (kf - j1) > 0)
+                        && (kf - yf) > 0)
                     {
                         if (nums > 0)
                         {
-                            int eachfh = Math.Min(kf - j1, nums);
-                            if (j.ContainsKey(clothing_id))
-                                j[clothing_id] = j[clothing_id] + eachfh;
+                            int eachfh = Math.Min(kf - yf, nums);
+                            if (yfnums.ContainsKey(clothing_id))
+                                yfnums[clothing_id] = yfnums[clothing_id] + eachfh;
                             else
-                                j.Add(clothing_id, eachfh);
+                                yfnums.Add(clothing_id, eachfh);
 
                             sb.Append(string.Format(@"
 insert into c_hr_first_fhsub(id,code,style_code,regiondpt_id,style_id,clothing_id,nums)
@@ -985,7 +983,6 @@ select dbo.func_newid(),@code,'{3}','{0}','{4}','{1}',{2}
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
-                DbObject dataBase = new DbObject();
 
                 if (stepname.Equals("1.计算需求"))
                 {
@@ -1046,16 +1043,16 @@ FROM {0} a INNER JOIN b_stylesubs c on a.style_id=c.style_id inner join b_size b
                     //动态加值
                     foreach (DbObject size in sizes)
                     {
-                        string o = size.GetString("fieldname");
+                        string sizeid = size.GetString("fieldname");
                         foreach (DbObject item in items)
                         {
-                            item.Set("zxq_" + o, item.GetInt32("dhxq_" + o)
-                                + item.GetInt32("bhxq_" + o)
-                                + item.GetInt32("phxq_" + o));
-                            item.Set("zyf_" + o, item.GetInt32("dhyf_" + o)
-                                + item.GetInt32("bhyf_" + o)
-                                + item.GetInt32("phyf_" + o));
-                            item.Set("zwf_" + o, item.GetInt32("zxq_" + o) - item.GetInt32("zyf_" + o));//计算
+                            item.Set("zxq_" + sizeid, item.GetInt32("dhxq_" + sizeid)
+                                + item.GetInt32("bhxq_" + sizeid)
+                                + item.GetInt32("phxq_" + sizeid));
+                            item.Set("zyf_" + sizeid, item.GetInt32("dhyf_" + sizeid)
+                                + item.GetInt32("bhyf_" + sizeid)
+                                + item.GetInt32("phyf_" + sizeid));
+                            item.Set("zwf_" + sizeid, item.GetInt32("zxq_" + sizeid) - item.GetInt32("zyf_" + sizeid));//计算
                         }
                     }
 
@@ -1089,7 +1086,6 @@ FROM {0} a INNER JOIN b_stylesubs c on a.style_id=c.style_id inner join b_size b
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
-                DbObject dataBase = new DbObject();
 
                 if (stepname.Equals("1.计算需求"))
                 {
@@ -1177,7 +1173,6 @@ FROM {0} a INNER JOIN b_stylesubs c on a.style_id=c.style_id inner join b_size b
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
-                DbObject dataBase = new DbObject();
 
                 if (string.IsNullOrEmpty(temptable))
                 {
@@ -1203,7 +1198,6 @@ FROM {0} a INNER JOIN b_stylesubs c on a.style_id=c.style_id inner join b_size b
             string code = this.self.Get("id").Value;
             using (DbBase db = self.GetDbBase())
             {
-                DbObject dataBase = new DbObject();
 
 
                 string tmp = dao.StepQueryFirstBillInfoJHF(db, this.self.Params, code);
@@ -1241,7 +1235,6 @@ ORDER BY c.showorder
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
-                DbObject dataBase = new DbObject();
 
                 if (stepname.Equals("1.计算一级需求"))
                 {
@@ -1292,7 +1285,6 @@ ORDER BY c.showorder
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
-                DbObject dataBase = new DbObject();
 
                 if (string.IsNullOrEmpty(temptable))
                 {
@@ -1319,7 +1311,6 @@ ORDER BY c.showorder
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
-                DbObject dataBase = new DbObject();
 
                 if (stepname.Equals("1.计算需求"))
                 {
@@ -1368,7 +1359,6 @@ ORDER BY c.showorder
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
-                DbObject dataBase = new DbObject();
 
                 if (stepname.Equals("1.计算需求"))
                 {
@@ -1419,7 +1409,6 @@ ORDER BY c.showorder
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
-                DbObject dataBase = new DbObject();
 
                 if (stepname.Equals("1.计算数据"))
                 {
@@ -1460,7 +1449,6 @@ ORDER BY c.showorder
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualFirstFH dao = new DAVirtualFirstFH();
-                DbObject dataBase = new DbObject();
 
                 if (stepname.Equals("1.计算库存数据"))
                 {
