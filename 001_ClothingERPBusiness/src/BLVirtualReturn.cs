@@ -45,21 +45,21 @@ namespace GALROLIA.Hr.BusinessLogic
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualReturn baDAO = new DAVirtualReturn();
-                DbObject Actu = baDAO.GetBillInfo(db, BillId);
+                DbObject bill = baDAO.GetBillInfo(db, BillId);
                 DbObject Res = new DbObject();
-                if (Actu != null)
+                if (bill != null)
                 {
                     DbArray styles = new DbArray();
                     string pd = self.Get("system_menu_id").Value;
                     if (pd.Equals("6002452"))
                     {
-                        styles = baDAO.GetHSStyle_JHF(db, Actu.GetString("id"), Actu.GetString("setdepot_id"));
+                        styles = baDAO.GetHSStyle_JHF(db, bill.GetString("id"), bill.GetString("setdepot_id"));
                     }
                     else if (pd.Equals("6002405"))
                     {
-                        styles = baDAO.GetFHStylec(db, Actu.GetString("id"));
+                        styles = baDAO.GetFHStylec(db, bill.GetString("id"));
                     }
-                    Res.Set("main", Actu);
+                    Res.Set("main", bill);
                     Res.Set("styles", styles);
                     cce.Data = JsonHelper.ModelToJson<DbObject>(Res);
                 }
@@ -82,7 +82,7 @@ namespace GALROLIA.Hr.BusinessLogic
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualReturn baDAO = new DAVirtualReturn();
-                DASystemFormBill baSave = new DASystemFormBill();
+                DASystemFormBill formBill = new DASystemFormBill();
                 string id = string.Empty;
                 string code = string.Empty;
                 id = self.GetDbObject.GetString("id");
@@ -97,7 +97,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 else
                 {
                     id = this.self.NewId;
-                    code = baSave.GetCode(db, "c_hr_first_fh", self.UserId);
+                    code = formBill.GetCode(db, "c_hr_first_fh", self.UserId);
                     var saveinfo = new
                     {
                         id = id,
@@ -136,12 +136,10 @@ namespace GALROLIA.Hr.BusinessLogic
                 DAVirtualReturn fhBase = new DAVirtualReturn();
                 string id = self.GetDbObject.GetString("id");
                 string depot_id = self.GetDbObject.GetString("depot_id");
-                int i_type = self.GetDbObject.GetInt32("type");
 
                 self.CheckStringParams("单据id", id);
                 self.CheckStringParams("分货仓", depot_id);
-                var x_code = getstates("c_hr_first_fh", id);
-                if (x_code > 0) throw new Exception("非草稿状态的单不允许编辑！");
+                if (getstates("c_hr_first_fh", id) > 0) throw new Exception("非草稿状态的单不允许编辑！");
                 db.BeginTransaction();
                 fhBase.SelectSty(db, powerDb.Database, self.UserId, self.UserName, id);
                 db.Commit();
@@ -186,7 +184,6 @@ namespace GALROLIA.Hr.BusinessLogic
             CloudDataEntity cce = new CloudDataEntity();
             using (DbBase db = self.GetDbBase())
             {
-                DAVirtualReturn dvrBase = new DAVirtualReturn();
                 string id = self.GetDbObject.GetString("id");
                 string style_id = self.GetDbObject.GetString("style_id");
                 string depot_id = self.GetDbObject.GetString("depot_id");
@@ -248,8 +245,7 @@ namespace GALROLIA.Hr.BusinessLogic
             string regiondpt_id = dObj.GetString("regiondpt_id");
             string itemtype = dObj.GetString("itemtype");
             int nums = dObj.GetInt32("nums");
-            var x_code = getstates("c_hr_first_fh", id);
-            if (x_code > 0) throw new Exception("非草稿状态的单不允许编辑！");
+            if (getstates("c_hr_first_fh", id) > 0) throw new Exception("非草稿状态的单不允许编辑！");
             //找出sub的id
             using (DbBase db = self.GetDbBase())
             {
@@ -266,7 +262,7 @@ namespace GALROLIA.Hr.BusinessLogic
                     sizeid = sizeid
                 });
                 if (hsstys == null || cls == null) throw new Exception("未找到款色明细表内容或货号不存在！");
-                string code2 = hsstys.GetString("id");
+                string stylecode = hsstys.GetString("id");
                 string clothing_id = cls.GetString("id");
                 if (nums < 0)
                 {
@@ -284,7 +280,7 @@ namespace GALROLIA.Hr.BusinessLogic
                         {
                             id = this.self.NewId,
                             code = id,
-                            style_code = code2,
+                            style_code = stylecode,
                             style_id = style_id,
                             regiondpt_id = regiondpt_id,
                             itemtype = itemtype,
@@ -320,12 +316,12 @@ namespace GALROLIA.Hr.BusinessLogic
             DbArray regiondpts = baDAO.GetRegionDpt(db);
             //明细
             DbArray datas = baDAO.GetRegionHSDetail(db, id, style_id, color_id, depot_id);
-            DbObject IDatas = new DbObject();
-            IDatas.Set("sykfs", sykfs);
-            IDatas.Set("sizes", sizes);
-            IDatas.Set("regiondpts", regiondpts);
-            IDatas.Set("datas", datas);
-            cce.Data = JsonHelper.ModelToJson<DbObject>(IDatas);
+            DbObject obj = new DbObject();
+            obj.Set("sykfs", sykfs);
+            obj.Set("sizes", sizes);
+            obj.Set("regiondpts", regiondpts);
+            obj.Set("datas", datas);
+            cce.Data = JsonHelper.ModelToJson<DbObject>(obj);
             return cce;
         }
         /// <summary>
@@ -349,8 +345,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 string color_id = self.GetDbObject.GetString("color_id");
                 DbArray data_subs = JsonHelper.JsonToDbArray(self.Get("subs").Value);
                 self.CheckStringParams("单据id", id);
-                var x_code = getstates("c_hr_first_fh", id);
-                if (x_code > 0) throw new Exception("非草稿状态的单不允许编辑！");
+                if (getstates("c_hr_first_fh", id) > 0) throw new Exception("非草稿状态的单不允许编辑！");
                 //循环所有的subs
                 DbArray datas = baDAO.GetRegionHSDetail(db, id, style_id, color_id, setdepot_id);
                 foreach (DbObject item in data_subs)
@@ -359,8 +354,8 @@ namespace GALROLIA.Hr.BusinessLogic
                     string clothing_id = item.GetString("clothing_id");
                     if (nums != 0)
                     {
-                        var data_sub_ = datas.Find(p => p.GetString("depot_id") == depot_id && p.GetString("clothing_id") == clothing_id && p.GetString("typename") == "可分");
-                        if (data_sub_ == null || data_sub_.GetInt32("nums") < nums)
+                        var kf = datas.Find(p => p.GetString("depot_id") == depot_id && p.GetString("clothing_id") == clothing_id && p.GetString("typename") == "可分");
+                        if (kf == null || kf.GetInt32("nums") < nums)
                         {
                             throw new Exception("回收数不能超出可回收数");
                         }
@@ -426,8 +421,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 DAVirtualReturn baDAO = new DAVirtualReturn();
                 string id = self.GetDbObject.GetString("id");
                 string depot_id = self.GetDbObject.GetString("depot_id");
-                var x_code = getstates("c_hr_first_fh", id);
-                if (x_code > 0) throw new Exception("非草稿状态的单不允许编辑！");
+                if (getstates("c_hr_first_fh", id) > 0) throw new Exception("非草稿状态的单不允许编辑！");
                 baDAO.AutoHSSave(db, id);
             }
             return cce;
@@ -444,8 +438,7 @@ namespace GALROLIA.Hr.BusinessLogic
             {
                 DAVirtualReturn baDAO = new DAVirtualReturn();
                 string id = self.GetDbObject.GetString("id");
-                var x_code = getstates("c_hr_first_fh", id);
-                if (x_code > 0) throw new Exception("非草稿状态的单不允许删除！");
+                if (getstates("c_hr_first_fh", id) > 0) throw new Exception("非草稿状态的单不允许删除！");
                 db.BeginTransaction();
                 if (baDAO.HSDel(db, id) > 0)
                 {
@@ -472,8 +465,7 @@ namespace GALROLIA.Hr.BusinessLogic
             {
                 DAVirtualReturn fhBase = new DAVirtualReturn();
                 string id = self.GetDbObject.GetString("id");
-                var x_code = getstates("c_hr_first_fh", id);
-                if (x_code > 0) throw new Exception("非草稿状态的单不允许删除！");
+                if (getstates("c_hr_first_fh", id) > 0) throw new Exception("非草稿状态的单不允许删除！");
                 db.BeginTransaction();
                 fhBase.DeleteSty(db, powerDb.Database, self.UserId, self.UserName, id);
                 db.Commit();
@@ -493,8 +485,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 DAVirtualReturn baDAO = new DAVirtualReturn();
                 string id = self.GetDbObject.GetString("id");
                 self.CheckStringParams("单据id", id);
-                var x_code = getstates("c_hr_first_fh", id);
-                if (x_code > 0) throw new Exception("非草稿状态的单不允许编辑！");
+                if (getstates("c_hr_first_fh", id) > 0) throw new Exception("非草稿状态的单不允许编辑！");
                 baDAO.DelSub1(db, id);
             }
             return cce;
@@ -524,15 +515,13 @@ namespace GALROLIA.Hr.BusinessLogic
                 {
                     pd1 = true;
                 }
-                DSVirtualReturn baDAO1 = new DSVirtualReturn(self.Params);
+                DSVirtualReturn ds = new DSVirtualReturn(self.Params);
                 switch (typename)
                 {
                     case "审核":
                         #region 审核检查是否有足够的可分库存
-                            var x_code = getstates("c_hr_first_fh", id);
-                            if (x_code > 0) throw new Exception("非草稿状态的单不允许审核！");
-                            var dr = getsubscnt("c_hr_first_fhsub", id);
-                            if (dr <= 0) throw new Exception("没有明细，不允许操作！");
+                            if (getstates("c_hr_first_fh", id) > 0) throw new Exception("非草稿状态的单不允许审核！");
+                            if (getsubscnt("c_hr_first_fhsub", id) <= 0) throw new Exception("没有明细，不允许操作！");
                             if (pd1)
                             {
                                 data = checkItemYfnum(self.Params, id);
@@ -567,17 +556,14 @@ namespace GALROLIA.Hr.BusinessLogic
                                 }
                             }          
                             data2 = checkkfnumBigThenpnum(id);
-                            int data2_count = data2.Count;
                             b = baDAO.edit(dbBase, new { states = 1, depot_states = 1, dpk = 0, chk_name = self.UserName, chk_date = date }, new { id = id });
                         #endregion
                         break;
                     case "登账":
                         #region 登账检查是否有足够的可分库存
-                            var x_code2 = getstates("c_hr_first_fh", id);
-                            if (x_code2 == 1)
+                            if (getstates("c_hr_first_fh", id) == 1)
                             {
-                                    var dr2 = getsubscnt("c_hr_first_fhsub", id);
-                                    if (dr2 <= 0) throw new Exception("没有明细，不允许操作！");
+                                    if (getsubscnt("c_hr_first_fhsub", id) <= 0) throw new Exception("没有明细，不允许操作！");
                                     if (pd1)
                                     {
                                         data = checkItemYfnum(self.Params, id);
@@ -617,7 +603,7 @@ namespace GALROLIA.Hr.BusinessLogic
                                         throw new Exception("回收数量+回收仓可分数量 不可大于回收仓的可配数量！" + data2[0].GetString("clothingid"));
                                     }
                                         dbBase.BeginTransaction();
-                                            baDAO1.Sure(dbBase, id, date, "");
+                                            ds.Sure(dbBase, id, date, "");
                                        b = baDAO.edit(dbBase, new { states = 2, depot_states = 1, dpk = 1, sure_name = self.UserName, sure_date = date }, new { id = id });
                                         dbBase.Commit();
                             }
@@ -664,7 +650,7 @@ namespace GALROLIA.Hr.BusinessLogic
             {
                 DAVirtualReturn baDAO = new DAVirtualReturn();
                 string id = self.GetDbObject.GetString("id");
-                DbObject IHSMXB = new DbObject();
+                DbObject mxb = new DbObject();
                 DbArray sizes = new DbArray();
                 DbArray datas = new DbArray();
                 string pd = self.Get("system_menu_id").Value;
@@ -678,9 +664,9 @@ namespace GALROLIA.Hr.BusinessLogic
                     sizes = baDAO.getHSMXBsizes(db, id);
                     datas = baDAO.getHSMXBdatas(db, id);
                 }
-                IHSMXB.Set("sizes", sizes);
-                IHSMXB.Set("datas", datas);
-                cce.Data = JsonHelper.ModelToJson<DbObject>(IHSMXB);
+                mxb.Set("sizes", sizes);
+                mxb.Set("datas", datas);
+                cce.Data = JsonHelper.ModelToJson<DbObject>(mxb);
             }
             return cce;
         }
@@ -702,37 +688,37 @@ namespace GALROLIA.Hr.BusinessLogic
         //检查回收数量是否大于此类型的已分数量
         private DbArray checkItemYfnum(CloudParamEntity p, string id)
         {
-            DbArray dy1 = new DbArray();
+            DbArray data = new DbArray();
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualReturn dvrDAO = new DAVirtualReturn();
-                dy1 = dvrDAO.checkItemYfnum(db, id);
+                data = dvrDAO.checkItemYfnum(db, id);
             }
-            return dy1;
+            return data;
         }
 
         //检查虚拟区域的可分库存是否足够
         private DbArray CheckRegionSJKF(string calc_zy, string id)
         {
-            DbArray dy1 = new DbArray();
+            DbArray data = new DbArray();
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualReturn dvrDAO = new DAVirtualReturn();
-                dy1 = dvrDAO.CheckRegionSJKF(db, calc_zy, id);
+                data = dvrDAO.CheckRegionSJKF(db, calc_zy, id);
             }
-            return dy1;
+            return data;
         }
 
         //检查此仓可分数量+回收数量是否足够
         private DbArray checkkfnumBigThenpnum(string id)
         {
-            DbArray dy1 = new DbArray();
+            DbArray data = new DbArray();
             using (DbBase db = self.GetDbBase())
             {
                 DAVirtualReturn dvrDAO = new DAVirtualReturn();
-                dy1 = dvrDAO.checkkfnumBigThenpnum(db, id);
+                data = dvrDAO.checkkfnumBigThenpnum(db, id);
             }
-            return dy1;
+            return data;
         }
         /// <summary>
         /// 获取子表总数
