@@ -27,13 +27,13 @@ namespace GALROLIA.Hr.BusinessLogic
                 DbObject data = new DbObject();
                 if (ret != null)
                 {
-                    DbArray ret1 = new DbArray();
-                    string menu1 = self.Get("system_menu_id").Value; //获取菜单
-                    if (menu1.Equals("6002453"))
+                    DbArray styles = new DbArray();
+                    string menu = self.Get("system_menu_id").Value; //获取菜单
+                    if (menu.Equals("6002453"))
                     {
-                        ret1 = vc.GetSSStyle_JHF(db, id, ret.GetString("setdepot_id"));
+                        styles = vc.GetSSStyle_JHF(db, id, ret.GetString("setdepot_id"));
                     }
-                    else if (menu1.Equals("6002406"))
+                    else if (menu.Equals("6002406"))
                     {
                         //根据单号获取区域分货调整的调入区域 
                         DbObject regiondpt = vc.GetRegiondpt(db, id);
@@ -41,10 +41,10 @@ namespace GALROLIA.Hr.BusinessLogic
                         ret.Set("setdepotid", regiondpt.GetString("setdepotid"));
                         ret.Set("setdepotname", regiondpt.GetString("setdepotname"));
 
-                        ret1 = vc.GetSSStyle(db, id, ret.GetString("setdepot_id"));
+                        styles = vc.GetSSStyle(db, id, ret.GetString("setdepot_id"));
                     }
                     data.Set("main", ret);
-                    data.Set("styles", ret1);
+                    data.Set("styles", styles);
                     m.Data = JsonHelper.ModelToJson<DbObject>(data);
                 }
                 else
@@ -70,7 +70,7 @@ namespace GALROLIA.Hr.BusinessLogic
                 id = self.GetDbObject.GetString("id");
                 code = self.GetDbObject.GetString("code");
 
-                string setdepotid1 = self.GetDbObject.GetString("setdepot_id");
+                string setdepot_id = self.GetDbObject.GetString("setdepot_id");
                 string comment = self.GetDbObject.GetString("comment");
 
                 if (!string.IsNullOrEmpty(id))
@@ -80,13 +80,13 @@ namespace GALROLIA.Hr.BusinessLogic
                     {
                         throw new Exception("非草稿状态的单不允许编辑！");
                     }
-                    vc.UpdateBill(db, new { setdepot_id = setdepotid1, comment = comment }, id);
+                    vc.UpdateBill(db, new { setdepot_id = setdepot_id, comment = comment }, id);
                 }
                 else
                 {
                     id = self.NewId;
                     code = bill.GetCode(db, "c_hr_first_fh", self.UserId);
-                    vc.SaveBill(db, new { id = id, states = 0, dtype = 2, code = code, setdepot_id = setdepotid1, cr_name = self.UserName, cr_date = self.GetDate, sure = 0, finish = 0, comment = comment });
+                    vc.SaveBill(db, new { id = id, states = 0, dtype = 2, code = code, setdepot_id = setdepot_id, cr_name = self.UserName, cr_date = self.GetDate, sure = 0, finish = 0, comment = comment });
                 }
                 DbObject retobj = new DbObject();
                 retobj.Set("id", id);
@@ -143,13 +143,13 @@ namespace GALROLIA.Hr.BusinessLogic
                 self.CheckStringParams("color_id", colorid, true, EnumErrorType.ParamsError);
                 self.CheckStringParams("虚拟区域", setdepot_id, true, EnumErrorType.ParamsError);
                 DbArray ret = new DbArray();
-                string menu1 = self.Get("system_menu_id").Value; //获取菜单
-                if (menu1.Equals("6002453"))
+                string menu = self.Get("system_menu_id").Value; //获取菜单
+                if (menu.Equals("6002453"))
                 {
                     //获取款色尺码联动
                     ret = vc.GetStyleSizeDetail_JHF(db, id, styleid, setdepot_id, colorid);
                 }
-                else if (menu1.Equals("6002406"))
+                else if (menu.Equals("6002406"))
                 {
                     ret = vc.GetStyleSizeDetail(db, id, styleid, setdepot_id, colorid);
                 }
@@ -191,7 +191,7 @@ namespace GALROLIA.Hr.BusinessLogic
 
                     string id = self.GetDbObject.GetString("id");
                     string setdepot_id = self.GetDbObject.GetString("depot_id"); //虚拟区域id
-                    string nds = self.GetDbObject.GetString("ids");
+                    string ids = self.GetDbObject.GetString("ids");
 
                     self.CheckStringParams("单据id", id, true, EnumErrorType.ParamsError);
                     self.CheckStringParams("虚拟区域", setdepot_id, true, EnumErrorType.ParamsError);
@@ -203,7 +203,7 @@ namespace GALROLIA.Hr.BusinessLogic
                     //开启事务
                     db.BeginTransaction();
                     //计算
-                    vc.Calc(nds, db, dbp.Database, self.UserId, self.UserName, id, setdepot_id);
+                    vc.Calc(ids, db, dbp.Database, self.UserId, self.UserName, id, setdepot_id);
                     //删除所有空单
                     vc.DelSub1(db, id);
                     vc.DelSub2(db, id);
@@ -273,19 +273,19 @@ namespace GALROLIA.Hr.BusinessLogic
             DAVirtualChange vc = new DAVirtualChange();
             DbArray sizes = vc.GetStyleSize(db, style_id, color_id); //获取尺码
             DbArray datas = new DbArray();
-            string menu1 = self.Get("system_menu_id").Value; //获取菜单
-            if (menu1.Equals("6002453"))
+            string menu = self.Get("system_menu_id").Value; //获取菜单
+            if (menu.Equals("6002453"))
             {
                 datas = vc.GetSSDetail_JHF(db, id, depot_id, style_id, color_id); //获取明细
             }
-            else if (menu1.Equals("6002406"))
+            else if (menu.Equals("6002406"))
             {
                 datas = vc.GetSSDetail(db, id, depot_id, style_id, color_id); //获取明细
             }
-            DbObject data1 = new DbObject();
-            data1.Set("sizes", sizes);
-            data1.Set("datas", datas);
-            m.Data = JsonHelper.ModelToJson<DbObject>(data1);
+            DbObject obj = new DbObject();
+            obj.Set("sizes", sizes);
+            obj.Set("datas", datas);
+            m.Data = JsonHelper.ModelToJson<DbObject>(obj);
             return m;
         }
 
@@ -387,7 +387,6 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
 
                 int ret = 0;
                 DbArray nums = new DbArray();
-                DbArray messages = new DbArray();
                 DSVirtualChange vcds = new DSVirtualChange(self.Params);
                 switch (typename)
                 {
@@ -514,29 +513,29 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
         public CloudDataEntity QueryRegion1()
         {
             CloudDataEntity m = new CloudDataEntity();
-            DAVirtualChange changedt = new DAVirtualChange(self.Params);
+            DAVirtualChange vc = new DAVirtualChange(self.Params);
             using (DbBase db = self.GetDbBase())
             {
                 string regiondpt_id = self.Get("regiondpt_id").Value;
                 DbObject obj = new DbObject();
 
-                DbArray ret = changedt.QueryRegion1(db, self.Params, self.SystemParams.GetBoolean("P1005013") ? "1" : "0", regiondpt_id);
+                DbArray ret = vc.QueryRegion1(db, self.Params, self.SystemParams.GetBoolean("P1005013") ? "1" : "0", regiondpt_id);
 
                 //返回fs字段格式
-                DbArray ret1 = new DbArray();
+                DbArray fs = new DbArray();
                 if (ret.Count > 0)
                 {
                     foreach (string colName in ret[0].Keys)
                     {
                         if (colName.Contains("xq_") || colName.Contains("yf_") || colName.Contains("qf_") || colName.Contains("sjkf_") || colName.Contains("cy_"))
                         {
-                            DbObject obj1 = new DbObject();
-                            obj1.Set("fieldname", colName);
-                            ret1.Add(obj1);
+                            DbObject field = new DbObject();
+                            field.Set("fieldname", colName);
+                            fs.Add(field);
                         }
                     }
                 }
-                obj.Set("fs", JsonHelper.ModelToJson<DbArray>(ret1));
+                obj.Set("fs", JsonHelper.ModelToJson<DbArray>(fs));
                 obj.Set("data", JsonHelper.ModelToJson<DbArray>(ret));
                 m.Data = JsonHelper.ModelToJson<DbObject>(obj);
             }
@@ -551,7 +550,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
         public CloudDataEntity QueryRegion2()
         {
             CloudDataEntity m = new CloudDataEntity();
-            DAVirtualChange changedt = new DAVirtualChange(self.Params);
+            DAVirtualChange vc = new DAVirtualChange(self.Params);
             using (DbBase db = self.GetDbBase())
             {
                 string regiondpt_id = self.Get("regiondpt_id").Value;
@@ -559,23 +558,23 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
                 string colorid = self.Get("color_id").Value;
                 DbObject obj = new DbObject();
 
-                DbArray ret = changedt.QueryRegion2(db, self.Params, self.SystemParams.GetBoolean("P1005013") ? "1" : "0", regiondpt_id, styleid, colorid);
+                DbArray ret = vc.QueryRegion2(db, self.Params, self.SystemParams.GetBoolean("P1005013") ? "1" : "0", regiondpt_id, styleid, colorid);
 
                 //返回fs字段格式
-                DbArray ret1 = new DbArray();
+                DbArray fs = new DbArray();
                 if (ret.Count > 0)
                 {
                     foreach (string colName in ret[0].Keys)
                     {
                         if (colName.Contains("xq_") || colName.Contains("yf_") || colName.Contains("qf_") || colName.Contains("sjkf_") || colName.Contains("cy_") || colName.Contains("sq_"))
                         {
-                            DbObject obj1 = new DbObject();
-                            obj1.Set("fieldname", colName);
-                            ret1.Add(obj1);
+                            DbObject field = new DbObject();
+                            field.Set("fieldname", colName);
+                            fs.Add(field);
                         }
                     }
                 }
-                obj.Set("fs", JsonHelper.ModelToJson<DbArray>(ret1));
+                obj.Set("fs", JsonHelper.ModelToJson<DbArray>(fs));
                 obj.Set("data", JsonHelper.ModelToJson<DbArray>(ret));
                 m.Data = JsonHelper.ModelToJson<DbObject>(obj);
             }
@@ -590,7 +589,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
         public CloudDataEntity SureSQ()
         {
             CloudDataEntity m = new CloudDataEntity();
-            DAVirtualChange changedt = new DAVirtualChange(self.Params);
+            DAVirtualChange vc = new DAVirtualChange(self.Params);
             DASystemFormBill bill = new DASystemFormBill();
 
             string setdepot_id = self.Get("regiondpt_id").Value;
@@ -623,9 +622,9 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
                     //开启事务
                     db.BeginTransaction();
                     //单表
-                    changedt.SaveBill(db, new { id = id, states = 0, dtype = 2, code = code, setdepot_id = wsetdepot_id, cr_name = self.UserName, cr_date = self.GetDate, sure = 0, finish = 0, comment = "" });
+                    vc.SaveBill(db, new { id = id, states = 0, dtype = 2, code = code, setdepot_id = wsetdepot_id, cr_name = self.UserName, cr_date = self.GetDate, sure = 0, finish = 0, comment = "" });
                     //明细
-                    changedt.AddSub(db, id, tempTab, wsetdepot_id, setdepot_id);
+                    vc.AddSub(db, id, tempTab, wsetdepot_id, setdepot_id);
                     //提交事务
                     db.Commit();
                 }
@@ -641,7 +640,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
         public CloudDataEntity QueryChangeSub()
         {
             CloudDataEntity m = new CloudDataEntity();
-            DAVirtualChange changedt = new DAVirtualChange(self.Params);
+            DAVirtualChange vc = new DAVirtualChange(self.Params);
             using (DbBase db = self.GetDbBase())
             {
                 string id = self.Get("id").Value;
@@ -649,23 +648,23 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
                 string colorid = self.Get("color_id").Value;
                 DbObject obj = new DbObject();
 
-                DbArray ret = changedt.QueryChangeSub(db, self.Params, self.SystemParams.GetBoolean("P1005013") ? "1" : "0" , id, styleid, colorid);
+                DbArray ret = vc.QueryChangeSub(db, self.Params, self.SystemParams.GetBoolean("P1005013") ? "1" : "0" , id, styleid, colorid);
 
                 //返回fs字段格式
-                DbArray ret1 = new DbArray();
+                DbArray fs = new DbArray();
                 if (ret.Count > 0)
                 {
                     foreach (string colName in ret[0].Keys)
                     {
                         if (colName.Contains("sq_") || colName.Contains("bc_") || colName.Contains("sjkf_"))
                         {
-                            DbObject obj1 = new DbObject();
-                            obj1.Set("fieldname", colName);
-                            ret1.Add(obj1);
+                            DbObject field = new DbObject();
+                            field.Set("fieldname", colName);
+                            fs.Add(field);
                         }
                     }
                 }
-                obj.Set("fs", JsonHelper.ModelToJson<DbArray>(ret1));
+                obj.Set("fs", JsonHelper.ModelToJson<DbArray>(fs));
                 obj.Set("data", JsonHelper.ModelToJson<DbArray>(ret));
                 m.Data = JsonHelper.ModelToJson<DbObject>(obj);
             }
@@ -698,7 +697,6 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
                 {
                     throw new Exception("未找到款色明细表内容或货号不存在！");
                 }
-                string style_sub_id = sub.GetString("id");
                 string clothing_id = cid.GetString("id");
                 if (nums < 0)
                 {
@@ -730,7 +728,6 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
 
                 int ret = 0;
                 DbArray nums = new DbArray();
-                DbArray messages = new DbArray();
                 DSVirtualChange vcds = new DSVirtualChange(self.Params);
 
                 DbObject power = db.QueryItem("select top 1 a.id from c_hr_first_fh a where a.id=@id and exists(select 1 from c_hr_virtual_regiondptuser aa where aa.code=a.setdepot_id and aa.user_id=@user_id)", new { id = id, user_id = self.User_Id });
@@ -913,7 +910,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
         /// <returns></returns>
         private string GetTMPtable(DbFactory db, DataTable dt)
         {
-            DAVirtualChange dac = new DAVirtualChange();
+            DAVirtualChange vc = new DAVirtualChange();
 
             //根据datatable创建表
             string strsql = string.Empty;
@@ -921,7 +918,7 @@ values(dbo.func_newid(),@code,@style_code,'" + SqlText(dat.GetString("depot_id")
             {
                 strsql += "[" + dt.Columns[i].ColumnName.Replace("]", "]]") + "] VARCHAR(333),";
             }
-            string TableName = dac.CreateTMP(db, strsql);
+            string TableName = vc.CreateTMP(db, strsql);
 
             using (System.Data.SqlClient.SqlBulkCopy bulk = new System.Data.SqlClient.SqlBulkCopy(ConfigHelper.GetValue("DbTemp")))
             {
