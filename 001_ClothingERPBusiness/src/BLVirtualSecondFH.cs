@@ -395,9 +395,9 @@ namespace GALROLIA.Hr.BusinessLogic
                             || key.Contains("xq_") || key.Contains("qf_") || key.Contains("syzwf_") || key.Contains("zwf_") || key.Contains("kf_")
                             || key.Contains("sykf_"))
                         {
-                            DbObject T = new DbObject();
-                            T.Set("fieldname", key); 
-                            fs.Add(T);
+                            DbObject field = new DbObject();
+                            field.Set("fieldname", key); 
+                            fs.Add(field);
                         }
                     }
                 }
@@ -434,9 +434,9 @@ namespace GALROLIA.Hr.BusinessLogic
                     {
                         if (key.Contains("0_") || key.Contains("1_") || key.Contains("2_") || key.Contains("3_") || key.Contains("4_"))
                         {
-                            DbObject T = new DbObject();
-                            T.Set("fieldname", key);
-                            fs.Add(T);
+                            DbObject field = new DbObject();
+                            field.Set("fieldname", key);
+                            fs.Add(field);
                         }
                     }
                 }
@@ -520,15 +520,15 @@ namespace GALROLIA.Hr.BusinessLogic
                         }
                         var clothing_id = clothing_object.GetString("id");
 
-                      DbObject sqlDbObject=  da.GetSYKF(db, id, setdepotId, depotid, regiondptid, clothing_id);
+                      DbObject sykf=  da.GetSYKF(db, id, setdepotId, depotid, regiondptid, clothing_id);
 
-                        if (sqlDbObject.GetInt32("qf_nums") < nums)
+                        if (sykf.GetInt32("qf_nums") < nums)
                         {
-                            self.ShowRaiseMessage("分货数不能大于欠分数,欠分：" + sqlDbObject.GetInt32("qf_nums"));
+                            self.ShowRaiseMessage("分货数不能大于欠分数,欠分：" + sykf.GetInt32("qf_nums"));
                         }
-                        if (sqlDbObject.GetInt32("sykf_nums") < nums)
+                        if (sykf.GetInt32("sykf_nums") < nums)
                         {
-                            self.ShowRaiseMessage("分货数不能大于剩余可分数,剩余可分：" + sqlDbObject.GetInt32("sykf_nums"));
+                            self.ShowRaiseMessage("分货数不能大于剩余可分数,剩余可分：" + sykf.GetInt32("sykf_nums"));
                         }
                         sqlsub.Append("\r\ndelete from c_hr_second_fhsub where code=@code and style_code=@style_code and depot_id='"+ SqlText(sub.GetString("depot_id"))+ "' and clothing_id='"+ SqlText(clothing_id) + "'");
 
@@ -540,7 +540,7 @@ namespace GALROLIA.Hr.BusinessLogic
                             db.Commit();
                             var total = da.GetBCNUMS(db, id, styleid).GetInt32("nums");
                             response.Data = total.ToString();
-                            response.MessageInfo = (sqlDbObject.GetInt32("sykf_nums") - nums).ToString();
+                            response.MessageInfo = (sykf.GetInt32("sykf_nums") - nums).ToString();
                         }
                     } 
                 }
@@ -573,14 +573,14 @@ namespace GALROLIA.Hr.BusinessLogic
             using (var db = self.GetDbBase())
             {
                 var da = new DAVirtualSecondFH(self.Params);
-                DbObject sizeInfo = db.Single("SELECT id from c_hr_second_fhstyle a where a.code=@code and a.style_id=@style_id;",new {code=id,style_id=styleid});
-                DbObject shoesInfo = db.Single("SELECT id from b_clothing a where a.style_id=@style_id and a.color_id=@color_id and a.sizeid=@sizeid;", new { style_id = styleid, color_id = colorid, sizeid = sizeID });
-                if (sizeInfo == null || shoesInfo == null)
+                DbObject styleInfo = db.Single("SELECT id from c_hr_second_fhstyle a where a.code=@code and a.style_id=@style_id;",new {code=id,style_id=styleid});
+                DbObject clothingInfo = db.Single("SELECT id from b_clothing a where a.style_id=@style_id and a.color_id=@color_id and a.sizeid=@sizeid;", new { style_id = styleid, color_id = colorid, sizeid = sizeID });
+                if (styleInfo == null || clothingInfo == null)
                 {
                     throw new Exception("未找到款色明细表内容或货号不存在！");
                 }
-                var styleCodeId = sizeInfo.GetString("id");
-                var goodsId = shoesInfo.GetString("id");
+                var styleCodeId = styleInfo.GetString("id");
+                var goodsId = clothingInfo.GetString("id");
 
                 if(qty < 0)
                 {
@@ -629,7 +629,7 @@ namespace GALROLIA.Hr.BusinessLogic
 
                 DbArray newIDs = new DbArray();
 
-                var dbdata = new Cloud.DataService.BusinessLogic.DSVirtualSecondFH(self.Params);
+                var ds = new Cloud.DataService.BusinessLogic.DSVirtualSecondFH(self.Params);
                 switch (type)
                 {
                     //审核
@@ -761,7 +761,7 @@ namespace GALROLIA.Hr.BusinessLogic
                             }
                         }
                         db.Execute(sqlStyles.ToString());
-                        dbdata.Sure(db, id, date, "");
+                        ds.Sure(db, id, date, "");
                         ret = da.Edit(db, new { states = 2, chk_sure = 1, Sure = 1, sure_name = self.UserName, sure_date = date }
                             , new { id = id });
                         db.Commit();
@@ -1155,9 +1155,9 @@ namespace GALROLIA.Hr.BusinessLogic
                     {
                         if (key.Contains("xq_"))
                         {
-                            DbObject T = new DbObject();
-                            T.Set("fieldname", key);
-                            fslist.Add(T);
+                            DbObject field = new DbObject();
+                            field.Set("fieldname", key);
+                            fslist.Add(field);
                         }
                     }
                 }
@@ -1173,12 +1173,12 @@ namespace GALROLIA.Hr.BusinessLogic
         private string GetTMPtable(DbFactory db, System.Data.DataTable dt)
         {
             var da = new DAVirtualSecondFH(self.Params);
-            var sp = string.Empty;
+            var columns = string.Empty;
             for (int i = 0; i < dt.Columns.Count; i++)
             {
-                sp += "[" + dt.Columns[i].ColumnName.Replace("]", "]]") + "] VARCHAR(333),";
+                columns += "[" + dt.Columns[i].ColumnName.Replace("]", "]]") + "] VARCHAR(333),";
             }
-            var tmptb = da.CreateTMP(db, sp); 
+            var tmptb = da.CreateTMP(db, columns); 
             using (System.Data.SqlClient.SqlBulkCopy sbc = new System.Data.SqlClient.SqlBulkCopy(ConfigHelper.GetValue("DbTemp")))
             {
                 sbc.BatchSize = 100;
