@@ -146,7 +146,6 @@ namespace GALROLIA.Hr.BusinessLogic
                 DateTime date = self.GetDbObject.GetDateTime("date");
                 string comment = self.GetDbObject.GetString("comment");
                 int editcnt = 0;
-                DbArray subs = new DbArray();
                 switch (typename)
                 {
                     case "审核":
