@@ -43,7 +43,7 @@ a.code as depotid,a.name as depotname
 FROM c_hr_virtual_regiondpt a
 where a.states=1
 ORDER BY a.showorder asc");
-            return ((DbFactory)db).Query(strSql.ToString(), new { });
+            return db.Query(strSql.ToString(), new { });
         }
         #endregion
 
@@ -66,7 +66,7 @@ WHEN NOT MATCHED
 THEN INSERT(id,code,style_id)
 VALUES(dbo.func_newid(),s.code,s.style_id);", powerdb, userid, username, id, depot_id);
 
-            ((DbFactory)db).Execute(sql, new { code = id });
+            db.Execute(sql, new { code = id });
         }
         #endregion
 
@@ -141,7 +141,7 @@ SELECT @sql='select [itemname] as [款式尺码],'+@sql+',sum([nums]) as [小计
 --PRINT @sql
 EXEC(@sql)
 ");
-            return ((DbFactory)db).Query(sql, new { code = id,depot_id,style_id,color_id});
+            return db.Query(sql, new { code = id,depot_id,style_id,color_id});
         }
         #endregion
         #region 款式尺码
@@ -159,7 +159,7 @@ left join b_clothing c on (c.style_id=a.style_id and c.color_id=@color_id and a.
 where a.style_id=@style_id 
 order by b.showorder asc
 ";
-            return ((DbFactory)db).Query(sql, new { style_id, color_id });
+            return db.Query(sql, new { style_id, color_id });
         }
         #endregion
         #region 款式尺码剩余可配
@@ -188,7 +188,7 @@ where a.style_id=@style_id
 and a.color_id=@color_id
 ORDER BY c.showorder asc
 ";
-            return ((DbFactory)db).Query(sql,new { code = id,style_id, color_id, depot_id }); 
+            return db.Query(sql,new { code = id,style_id, color_id, depot_id }); 
         }
         #endregion
 
@@ -261,7 +261,7 @@ and c.color_id=@color_id
 
 select * from #tmp;
 ");
-            return ((DbFactory)db).Query(sql, new { code = id,style_id, color_id, hsdepot_id});
+            return db.Query(sql, new { code = id,style_id, color_id, hsdepot_id});
         }
 
         #region 获取单据数据
@@ -274,7 +274,7 @@ b.s_name as setdepotname
 from c_hr_first_fh a left join b_depot b on a.setdepot_id=b.id
 where a.id=@id
 ");
-            return ((DbFactory)db).Single(sql, new { id});
+            return db.Single(sql, new { id});
         }
 
         #endregion
@@ -358,7 +358,7 @@ and exists(select 1 from c_hr_first_fhsub aa where aa.code=a.id and aa.regiondpt
             pt.PrimaryKey = "cr_date desc";
 
 
-            return ((DbFactory)db).PageQuery(pt, new { filter_states = p.Get("filter_states").ToInt32()
+            return db.PageQuery(pt, new { filter_states = p.Get("filter_states").ToInt32()
                 , filter_begdate = p.Get("filter_begdate").Value,
                 filter_enddate = p.Get("filter_enddate").Value,
                 filter_search_text = p.Get("filter_search_text").Value,
@@ -370,7 +370,7 @@ and exists(select 1 from c_hr_first_fhsub aa where aa.code=a.id and aa.regiondpt
         /* 未登帐保存 */
         public void SaveHSBill(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("c_hr_first_fh", data);
+            db.Insert("c_hr_first_fh", data);
         }
         #endregion
 
@@ -405,7 +405,7 @@ and style_code not in
     where aa.code=@code
 )
 ", powerdb, userid, username, id);
-            ((DbFactory)db).Execute(sql, new { code = id });
+            db.Execute(sql, new { code = id });
         }
 
         #endregion
@@ -426,7 +426,7 @@ and style_code not in
     where aa.code=@code
 )
 ", powerdb, userid, username, id);
-            ((DbFactory)db).Execute(sql, new { code=id});
+            db.Execute(sql, new { code=id});
         }
         #endregion
 
@@ -449,7 +449,7 @@ and style_code not in
         #endregion
         public void SaveSub(DbBase db, string sql, string code, string style_id, string style_code, string depot_id, string color_id)
         {
-            ((DbFactory)db).Execute(sql, new
+            db.Execute(sql, new
             {
                 code,
                 style_id,
@@ -463,7 +463,7 @@ and style_code not in
         /* 未登帐保存 */
         public void UpdateHSBill(DbBase db, object data,string id)
         {
-            ((DbFactory)db).Update("c_hr_first_fh", data,new { id});
+            db.Update("c_hr_first_fh", data,new { id});
         }
         #endregion
         #region 获取分货款式数据
@@ -525,7 +525,7 @@ LEFT JOIN
     GROUP BY aa.style_id
 ) d on a.style_id=d.style_id
 ");
-            return ((DbFactory)db).Query(sql, new { code,depot_id});
+            return db.Query(sql, new { code,depot_id});
         }
         #endregion
 
@@ -554,7 +554,7 @@ left join b_color d on c.color_id=d.id
 where a.code=@code
 order by b.styleid,d.showorder;
 ");
-            return ((DbFactory)db).Query(sql, new {code });
+            return db.Query(sql, new {code });
         }
         #endregion
         #region 获取分货款式数据 (JHF)
@@ -616,7 +616,7 @@ LEFT JOIN
     GROUP BY aa.style_id
 ) d on a.style_id=d.style_id
 ");
-            return ((DbFactory)db).Query(sql, new { code, depot_id });
+            return db.Query(sql, new { code, depot_id });
         }
         #endregion
 
@@ -789,7 +789,7 @@ ORDER BY px.showorder,e.code,c.styleid,d.colorid;
 '
 EXEC(@sql)
 ");
-            return ((DbFactory)db).Query(sql, new { code = id, setdepot_id, style_id,color_id, itemtypes, user_id, calc_sjkf });
+            return db.Query(sql, new { code = id, setdepot_id, style_id,color_id, itemtypes, user_id, calc_sjkf });
         }
         #endregion
 
@@ -837,7 +837,7 @@ LEFT JOIN b_style d on c.style_id=d.id
 WHERE a.cy_nums>0
 ORDER BY b.code,d.styleid,c.clothingid
 ");
-            return ((DbFactory)db).Query(sql, new { code = id });
+            return db.Query(sql, new { code = id });
         }
 
         /* 校验分货的区域总和是否大于区域某一尺码的可分（占用数量）数量 */
@@ -893,7 +893,7 @@ left join b_clothing c on a.clothing_id=c.id
 where isnull(a.bc_nums,0)>isnull(a.sjkf_nums,0)
 
 ");
-            return ((DbFactory)db).Query(sql, new { code = id, calc_zy });
+            return db.Query(sql, new { code = id, calc_zy });
         }
 
         public void DelSub(DbFactory db, string code, string regiondpt_id, string itemtype, string clothing_id)
@@ -915,7 +915,7 @@ and clothing_id=@clothing_id", new { code, regiondpt_id,itemtype,clothing_id });
 delete from c_hr_first_fhstyle where id in {0};
 delete from c_hr_first_fhsub where style_code in{0};
 ", ToIdList(ids));
-            return ((DbFactory)db).Query(sql, new { });
+            return db.Query(sql, new { });
         }
 
         /* 打开单据时获取单据的状态 */
@@ -924,7 +924,7 @@ delete from c_hr_first_fhsub where style_code in{0};
             string sql = string.Format(@"
 select [states] from {0} where id=@id; 
 ",tablename);
-            return ((DbFactory)db).Single(sql, new
+            return db.Single(sql, new
             {
                 id
             });
@@ -989,14 +989,14 @@ VALUES(dbo.func_newid(),s.code,s.style_code,s.depot_id,s.style_id,s.clothing_id,
 WHEN MATCHED THEN UPDATE SET t.nums=s.nums;
 
 ");
-            ((DbFactory)db).Execute(sql, new { code = id });
+            db.Execute(sql, new { code = id });
         }
         #endregion
 
         #region 未登帐删除虚拟回收单
         public int HSDel(DbBase db,string id)
         {
-            return ((DbFactory)db).Execute(@"
+            return db.Execute(@"
 delete from c_hr_first_fh where id=@id;
 delete from c_hr_first_fhstyle where code=@id;
 delete from c_hr_first_fhsub where code=@id;
@@ -1008,7 +1008,7 @@ delete from c_hr_first_fhsub where code=@id;
 
         public int edit(DbBase db, object values, object where)
         {
-            return ((DbFactory)db).Update("c_hr_first_fh", values, where);
+            return db.Update("c_hr_first_fh", values, where);
         }
 
         #region 检查库存
@@ -1025,7 +1025,7 @@ group by a.regiondpt_id,a.clothing_id
 HAVING sum(a.nums)>isnull(MAX(v.kf_num),0)
 
 ";
-            return ((DbFactory)db).Query(sql, new { code = id });
+            return db.Query(sql, new { code = id });
         }
         #endregion
 
@@ -1051,14 +1051,14 @@ FROM #temp1 A
 WHERE ISNULL(A.HS_NUMS,0)+ISNULL(A.KF_NUM,0)>ISNULL(A.P_NUM,0)
 
 ";
-            return ((DbFactory)db).Query(sql, new { code = id });
+            return db.Query(sql, new { code = id });
         }
         #endregion
 
         #region 生成调拨单
         public void createMoveBill(DbBase db, string sql)
         {
-            ((DbFactory)db).Execute(sql, new { });
+            db.Execute(sql, new { });
         }
 
 
@@ -1092,7 +1092,7 @@ LEFT JOIN dbo.c_hr_virtual_regiondpt h ON g.depot_id=h.id
 WHERE a.code=@code AND h.code IS NOT NULL
 ORDER BY f.showorder
 ";
-            return ((DbFactory)db).Query(sql, new { code});
+            return db.Query(sql, new { code});
         }
 
         public DbArray getHSMXBsizes_JHF(DbBase db, string code)
@@ -1123,7 +1123,7 @@ LEFT JOIN dbo.c_hr_virtual_regiondpt h ON g.depot_id=h.id
 WHERE a.code=@code AND h.code IS NOT NULL
 ORDER BY f.showorder
 ";
-            return ((DbFactory)db).Query(sql, new { code });
+            return db.Query(sql, new { code });
         }
 
         #endregion 
@@ -1285,7 +1285,7 @@ SELECT @sql='select [styleid],[stylename],[colorid],[colorname],[depotid],[depot
 --PRINT @sql
 EXEC(@sql)
 ";
-            return ((DbFactory)db).Query(sql, new { code });
+            return db.Query(sql, new { code });
         }
 
         public DbArray getHSMXBdatas_JHF(DbBase db, string code)
@@ -1445,7 +1445,7 @@ SELECT @sql='select [styleid],[stylename],[colorid],[colorname],[depotid],[depot
 --PRINT @sql
 EXEC(@sql)
 ";
-            return ((DbFactory)db).Query(sql, new { code });
+            return db.Query(sql, new { code });
         }
 
         #endregion
@@ -1457,7 +1457,7 @@ EXEC(@sql)
             string sql = string.Format(@"
 select top 1 id from {0} where code=@id and nums>0; 
 ", tablename);
-            return ((DbFactory)db).Query(sql, new
+            return db.Query(sql, new
             {
                 id
             });
@@ -1516,7 +1516,7 @@ UPDATE A SET A.KHS_NUMS=CASE WHEN ISNULL(A.VKF_NUMS,0)>ISNULL(A.CY_NUMS,0) THEN 
 
 SELECT * FROM #TMP1;
 ");
-            return ((DbFactory)db).Query(sql, new { code,hsdepot_id,depot_id,style_id,color_id});
+            return db.Query(sql, new { code,hsdepot_id,depot_id,style_id,color_id});
         }
         #endregion
     }
