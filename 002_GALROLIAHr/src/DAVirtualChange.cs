@@ -1644,8 +1644,8 @@ EXEC(@sql)
 
         public string CreateTMP(DbFactory db, string fields_type)
         {
-            SqlBuilderEntity p = new SqlBuilderEntity(db);
-            p.Sql.AppendLine(string.Format(@"
+            SqlBuilderEntity b = new SqlBuilderEntity(db);
+            b.Sql.AppendLine(string.Format(@"
 IF OBJECT_ID(N'tempdb.dbo.#tmp') IS NOT NULL DROP TABLE #tmp;
 CREATE TABLE #tmp
 (
@@ -1656,8 +1656,8 @@ SELECT *
 INTO @@temptable
 FROM #tmp
 ", fields_type));
-            p.Execute(new { });
-            return p.TableName;
+            b.Execute(new { });
+            return b.TableName;
         }
         #endregion
 

@@ -380,16 +380,16 @@ INTO @@temptable FROM #tmp a;
         /// <returns></returns>
         public DbPageTable GetTempDownloadTBSubsPager(DbBase db, DbPageTable pt, string temptable)
         {
-            StringBuilder StringBuilder = new StringBuilder();
-            StringBuilder.AppendLine(string.Format(@"SELECT 
+            StringBuilder builder = new StringBuilder();
+            builder.AppendLine(string.Format(@"SELECT 
 a.*
 FROM {0} a
 ", temptable));
 
-            StringBuilder.AppendLine(" WHERE 1=1 ");
+            builder.AppendLine(" WHERE 1=1 ");
 
             //自定义排序
-            pt.Sql = StringBuilder.ToString();
+            pt.Sql = builder.ToString();
             pt.PrimaryKey = "xuhao asc";
 
             //执行

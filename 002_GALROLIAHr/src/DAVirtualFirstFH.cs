@@ -137,8 +137,7 @@ left join b_depot b on a.setdepot_id=b.id
 left join b_merchant c on b.merchant_id=c.id
 where a.id=@id
 ");
-            var data = db.Single(sql, new { id = id });
-            return data;
+            return db.Single(sql, new { id = id });
         }
 
         public DbArray GetFHStyle(DbBase db, String code, string setdepot_id, string viewName)
