@@ -267,7 +267,7 @@ namespace GALROLIA.Hr.BusinessLogic
                     }
                     type_value = type_value.Substring(0, type_value.Length - 1) + ")";
                     db.BeginTransaction();
-                    dal.MegerIndent(db, dbp.Database, self.UserId, regiondpt_id, id, begdate, enddate, use_style, use_depot, type_value);
+                    dal.MergeIndent(db, dbp.Database, self.UserId, regiondpt_id, id, begdate, enddate, use_style, use_depot, type_value);
                     dal.RefreshZNums(db, id);
                     db.Commit();
                 }

@@ -310,7 +310,7 @@ where a.states=1
         /// <summary>
         /// 汇总 合并虚拟调拨单
         /// </summary>
-        public void MegerIndent(
+        public void MergeIndent(
             DbFactory db,
             string powerdb,
             string userid,
